@@ -139,7 +139,7 @@ public static class Combat
             V2 dir;
             double lineEnd;
             var geometry = wd.Geometry;
-            if (geometry is Geometry.Cross or Geometry.CrossLinear)
+            if (geometry is Geometry.Cross or Geometry.Line)
             {
                 // Fixed-arm geometry: a cross fires along its latched arm, the other along its facing.
                 dir = FacingExt.Dir(wd.Geometry == Geometry.Cross ? s.AimDir : s.Facing);
@@ -314,14 +314,14 @@ public static class Combat
     //  weapons) that the weapon geometry reaches; ties go to the lower id.
     // ---------------------------------------------------------------
 
-    public static TargetRef AcquireTarget(World w, Structure s, WeaponDef wd, int excludeId = 0)
+    public static TargetRef AcquireTarget(World w, Structure s, WeaponDef wd, int excludeStructureId = 0)
     {
         double best = double.MaxValue;
         TargetRef bestRef = TargetRef.None;
 
         foreach (Structure t in w.Structures)
         {
-            if (t.Dead || !t.Completed || t.Team == s.Team || t.Id == excludeId) continue;
+            if (t.Dead || !t.Completed || t.Team == s.Team || t.Id == excludeStructureId) continue;
             if (IsCollateralObjective(w, t)) continue;
             if (WeaponGeometry.Test(w, s, wd, t.Rect) is { } dist && (dist < best || (dist == best && t.Id < bestRef.Id)))
             { best = dist; bestRef = new TargetRef(t.Id, false); }
@@ -739,7 +739,7 @@ public static class Combat
     /// <summary>Apply damage to a structure, honoring its shield.
     /// Returns (damage that reached it, whether its shield absorbed it).</summary>
     public static (double dealt, bool negated) ApplyDamage(World w, Structure s,
-        double damage, V2? travelDir, bool aerial, V2? at = null)
+        double damage, V2? travelDir = null, bool aerial = false, V2? at = null)
     {
         // Dead or unfinished structures take nothing and report no negation.
         if (s.Dead || !s.Completed) return (0, false);
@@ -773,7 +773,7 @@ public static class Combat
 
     /// <summary>Destroy a structure: clear its footprint, leave rubble, and when scavenged
     /// return part of its cost as flux to its owner. Losing a core eliminates the player.</summary>
-    public static void DestroyStructure(World w, Structure s, bool scavenge)
+    public static void DestroyStructure(World w, Structure s, bool scavenge = false)
     {
         // The guard keeps a second destruction from paying flux or eliminating the owner again.
         if (s.Dead) return;

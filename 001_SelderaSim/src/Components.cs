@@ -87,13 +87,13 @@ public sealed class PlayerStats
     /// <summary>The splash part of the damage, kept apart per weapon key.</summary>
     public Dictionary<string, (double Dmg, double Flux)> SplashDamageBy { get; } = new();
     /// <summary>Hits landed on flyers, by the weapon that landed them.</summary>
-    public Dictionary<string, (double Dmg, int Hits)> AirDamageBy { get; } = new();
+    public Dictionary<string, (double Hp, int Downed)> AirDamageBy { get; } = new();
     /// <summary>Damage each weapon key inflicted that was negated.</summary>
-    public Dictionary<string, (double Dmg, double Flux)> NegatedBy { get; } = new();
+    public Dictionary<string, (double Immune, double Shielded)> NegatedBy { get; } = new();
     /// <summary>Damage tallied per tower key.</summary>
-    public Dictionary<string, (double Dmg, double Flux)> TowerDamageBy { get; } = new();
-    /// <summary>Cover amounts keyed by (tick, tower, defense).</summary>
-    public Dictionary<(int Tick, string Tower, string Defense), double> TowerCoverBy { get; } = new();
+    public Dictionary<string, (double Taken, double Intercepted)> TowerDamageBy { get; } = new();
+    /// <summary>Cover amounts keyed by (tower id, covered unit, purpose).</summary>
+    public Dictionary<(int Tower, string Unit, string Purpose), double> TowerCoverBy { get; } = new();
     /// <summary>Damage dealt at cores, by the weapon that hit.</summary>
     public Dictionary<string, double> CoreDamageBy { get; } = new();
     /// <summary>Damage dealt to each structure by id.</summary>

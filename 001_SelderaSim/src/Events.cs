@@ -2,6 +2,14 @@ using System.Linq;
 
 namespace Seldera.Sim
 {
+    /// <summary>Base of every event the simulation raises.</summary>
+    public abstract record SimEvent;
+    /// <summary>The answer to one submitted command.</summary>
+    public sealed record CommandResultEvent(int PlayerId, bool Ok, string Message) : SimEvent;
+    public sealed record StructurePlacedEvent(int StructureId) : SimEvent;
+    public sealed record StructureCompletedEvent(int StructureId) : SimEvent;
+    /// <summary>A scenario entered its stage Index.</summary>
+    public sealed record ScenarioStageEvent(string Scenario, string Stage, int Index) : SimEvent;
     /// <summary>
     /// structure destroyed — Killed defaults to true, so a removal that is not a kill must pass
     /// false explicitly.
@@ -19,4 +27,12 @@ namespace Seldera.Sim
     public sealed record NodeSpawnedEvent(int NodeId) : SimEvent;
     public sealed record NodeRemovedEvent(int NodeId) : SimEvent;
     public sealed record PlayerEliminatedEvent(int PlayerId) : SimEvent;
+
+    /// <summary>A match ended; carries the winning team.</summary>
+    public sealed record GameOverEvent(int WinningTeam) : SimEvent;
+
+    /// <summary>
+    /// Carries no fields, because its arrival alone is the signal.
+    /// </summary>
+    public sealed record SecondElementOpenedEvent : SimEvent;
 }

@@ -1,7 +1,16 @@
 namespace Seldera.Sim;
 
-/// <summary>Cardinal direction in a top-down view.</summary>
-public enum Facing { North, East, South, West }
+/// <summary>Cardinal footprint facing, clockwise from north.</summary>
+public enum Facing
+{
+    /// <summary>
+    /// Order matters: each value plus one, modulo four, is the next facing clockwise.
+    /// </summary>
+    North,
+    East,
+    South,
+    West
+}
 
 public static class FacingExt
 {

@@ -1,8 +1,5 @@
 namespace Seldera.Sim;
 
-/// <summary>How a flier behaves.</summary>
-public enum FlyerBehavior { Impactor, Pursuer }
-
 /// <summary>
 /// Stats for one flier body, kept separate from the buildable units in UnitsFile.
 /// </summary>

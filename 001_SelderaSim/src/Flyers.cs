@@ -42,7 +42,7 @@ public sealed class Structure
     /// <summary>
     /// Every state but UnderConstruction counts as completed, while Firing holds only in Active.
     /// </summary>
-    public bool Completed => State != StructureState.UnderConstruction;
+    public bool Completed => State != StructureState.Constructing;
     public double FlyerDamageScale { get; set; } = 1.0;
     public bool Dead { get; set; }
     public TargetRef Target { get; set; } = TargetRef.None;

@@ -139,5 +139,13 @@ public static class Influence
         /// Copies into a new instance, so the original snapshot is unchanged.
         /// </summary>
         public Sources With(V2 center, double range, InfluenceType type) => new(_list.Append((center, range, type)));
+        /// <summary>The same rule as <see cref="Check"/>: a point exactly at a range's edge is covered.</summary>
+        public bool Satisfied(IReadOnlyList<InfluenceType> required, V2 point)
+        {
+            var covering = new Dictionary<InfluenceType, int>();
+            foreach (var (center, range, type) in _list)
+                if (V2.Distance(center, point) <= range) covering[type] = covering.GetValueOrDefault(type) + 1;
+            return IsSatisfied(required, covering);
+        }
     }
 }

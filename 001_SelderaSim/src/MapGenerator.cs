@@ -66,7 +66,7 @@ public static class MapGenerator
     {
         MapGrid grid = layout.Grid;
         List<V2> cores = layout.CoreSpots
-            .Select(c => new V2(c.x + Core / 2.0, c.y + Core / 2.0)).ToList();
+            .Select(c => new V2(c.X + Core / 2.0, c.Y + Core / 2.0)).ToList();
         int[] count = new int[cores.Count];
         for (int ty = 0; ty < grid.Height; ty++)
             for (int tx = 0; tx < grid.Width; tx++)
@@ -122,7 +122,7 @@ public static class MapGenerator
             MapLayout layout = Build(cfg, playerCount, seed, scatter, evaluateEveryTile, homeClear, sizeKey);
             // Core / 2 is 4, the centre tile of the 9-tile square. The largest island under any
             // start is the one tested against the cap.
-            int core = layout.CoreSpots.Max(c => layout.Grid.IslandSizes[layout.Grid.Island(c.x + Core / 2, c.y + Core / 2)]);
+            int core = layout.CoreSpots.Max(c => layout.Grid.IslandSizes[layout.Grid.Island(c.X + Core / 2, c.Y + Core / 2)]);
             if (core <= cfg.MaxCoreIslandTiles) return layout;
             if (core < bestSize) { bestSize = core; best = layout; }
             // Example: cap 400 and a start island of 625 tiles scale the clearance by

@@ -217,7 +217,7 @@ namespace Seldera.Sim
 					if (node.Amount <= 1e-9)
 					{
 						w.RemoveNode(node);
-						Combat.DestroyStructure(w, s, byRubble: false);
+						Combat.DestroyStructure(w, s, scavenge: false);
 					}
 				}
 				var income = raw * (seat?.Income ?? 1);

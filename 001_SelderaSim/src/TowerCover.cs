@@ -104,7 +104,7 @@ public static class TowerCover
     {
         if (s.Def is not { } d) return "gun";
         // First match wins, so a Command structure is "core" even if it is also a tower.
-        if (d.Category == UnitCategory.Command) return "core";
+        if (d.Category == UnitCategory.Core) return "core";
         if (d.IsTower) return "tower";
         if (d.Category == UnitCategory.Infrastructure) return "infra";
         if (d.Weapon is { } wd)

@@ -13,7 +13,7 @@ public sealed class UnitDef
     public UnitCategory Category { get; set; }
     public Element? Element { get; set; }     // null for Common
     public InfraRole Role { get; set; }
-    public double Cost { get; set; }          // Flux to build one
+    public double Cost { get; set; }          // Cost rating; GameData.CostOf gives the Flux
     public double Hp { get; set; }
     public bool Rotatable { get; set; }
     public bool IsTower { get; set; }

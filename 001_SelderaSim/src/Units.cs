@@ -168,3 +168,41 @@ public sealed class PlacementConfig
         ["9"] = 0,
     };
 }
+
+/// <summary>Map generator settings (balance.json "map").</summary>
+public sealed class MapConfig
+{
+    /// <summary>Keyed by a size key or by the symmetry, "2" or "4".</summary>
+    public Dictionary<string, MapSizeConfig> Sizes { get; set; } = new();
+    public bool Symmetric { get; set; }
+    public double FairLandTolerance { get; set; }
+    public double GapMin { get; set; }
+    public double GapMax { get; set; }
+    public int MaxCoreIslandTiles { get; set; }
+    public int NodeSize { get; set; } = 2;
+    public double CellArea { get; set; }
+    public double EdgeSeedClearance { get; set; }
+    public double EdgeSeaSpacing { get; set; }
+    public double EdgeSeaOffsetMin { get; set; }
+    public double EdgeSeaOffsetMax { get; set; }
+    public double WaterCellChance { get; set; }
+    public int MinWaterCells { get; set; }
+    /// <summary>0 means no cap.</summary>
+    public int MaxWaterCells { get; set; }
+    public double MergeChance { get; set; }
+    public int MaxIslandCells { get; set; }
+    public int EdgeMargin { get; set; }
+    public int MinIslandTiles { get; set; }
+    public double NodeCoreExclusion { get; set; }
+    public double NodeMinSpacing { get; set; }
+    public int NodesPerPlayer { get; set; }
+    public double ClumpChance { get; set; }
+}
+
+/// <summary>One map size in tiles, with the cores' distance from the edge.</summary>
+public sealed class MapSizeConfig
+{
+    public int Width { get; set; }
+    public int Height { get; set; }
+    public int CoreInset { get; set; }
+}

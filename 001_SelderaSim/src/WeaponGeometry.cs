@@ -35,7 +35,7 @@ public static class WeaponGeometry
         // before the shape test.
         if (d > range) return null;
         // These skip the check below because Aim applies minRange to each tile centre itself.
-        if (wd.Geometry is Geometry.Arc or Geometry.Cone or Geometry.Fan)
+        if (wd.Geometry is Geometry.Arc or Geometry.Fan)
             return Aim(c, facing, wd, range, t, minRange) is { } p ? V2.Distance(c, p) : null;
         if (d < minRange) return null;
         switch (wd.Geometry)

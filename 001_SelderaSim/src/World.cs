@@ -122,7 +122,7 @@ public sealed class World
 		// Nodes are added after the cores, so the cores always take the first ids and the nodes
 		// follow in layout order.
 		var amounts = StartingNodeAmounts(data, layout, setup.Seed);
-		for (int i = 0; i < layout.Nodes.Count; i++) w.AddNode(layout.Nodes[i].x, layout.Nodes[i].y, amounts[i]);
+		for (int i = 0; i < layout.Nodes.Count; i++) w.AddNode(layout.Nodes[i].X, layout.Nodes[i].Y, amounts[i]);
 		return w;
 	}
 
@@ -233,9 +233,9 @@ public sealed class World
 		foreach (var s in Structures)
 		{
 			if (!s.Completed || s.Dead) continue;
-			// Only Structure-category entries and beacons count as Control sources, and only once
+			// Only cores and beacons count as Control sources, and only once
 			// completed and alive.
-			if (s.Def.Category != DefCategory.Structure && s.Def.Role != InfraRole.Beacon) continue;
+			if (s.Def.Category != UnitCategory.Core && s.Def.Role != InfraRole.Beacon) continue;
 			var c = s.Center;
 			// The island is taken from the tile under the truncated centre.
 			if (Map.Island((int)c.X, (int)c.Y) == island) set.Add(s.Owner);
@@ -250,7 +250,7 @@ public sealed class World
 		foreach (var s in Structures)
 		{
 			if (!s.Completed || s.Dead) continue;
-			if (s.Def.Category != DefCategory.Structure && s.Def.Role != InfraRole.Beacon) continue;
+			if (s.Def.Category != UnitCategory.Core && s.Def.Role != InfraRole.Beacon) continue;
 			var c = s.Center;
 			int il = Map.Island((int)c.X, (int)c.Y);
 			if (il < 0) continue;
@@ -271,7 +271,7 @@ public sealed class World
 			Id = NewId(), Owner = owner.Id, Team = owner.Team, Def = def,
 			X = x, Y = y, Facing = def.Rotatable ? facing : Facing.North,
 			AimDir = def.Rotatable ? facing : Facing.North,
-			State = buildTime > 0 ? StructureState.Building : StructureState.Active,
+			State = buildTime > 0 ? StructureState.Constructing : StructureState.Active,
 			BuildTotal = buildTime, MaxHp = Data.MaxHp(def),
 		};
 		s.Hp = s.MaxHp;

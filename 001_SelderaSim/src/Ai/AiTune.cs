@@ -3,12 +3,6 @@ using System.Text.Json;
 
 namespace Seldera.Sim.Ai;
 
-/// <summary>One tunable dial of the AI, with its slider range.</summary>
-public sealed record AiDial(string Key, string Label, string Help, double Min, double Max, double Step, bool Boolean) {
-    /// <summary>The part of the key before the first dot: "personality", "utility" or "candidates".</summary>
-    public string Section => Key[..Key.IndexOf('.')];
-}
-
 /// <summary>The .AI settings as dials, each with the range a slider or a sweep can turn it over.</summary>
 public static class AiDials {
     /// <summary>

@@ -93,7 +93,7 @@ public sealed class AirDefense {
         // arrival, plus one. Example: lifetime 10, arrival 4 and interval 2 give floor(3)+1 = 4
         // shots.
         var shots = fd.Behavior switch {
-            FlyerBehavior.Ray => System.Math.Max(1, fd.Shots),
+            FlyerBehavior.Skimmer => System.Math.Max(1, fd.Shots),
             FlyerBehavior.Ashwing => 1,
             _ => System.Math.Max(1, (int)System.Math.Floor(System.Math.Max(0, fd.LifetimeSeconds - arrival) / System.Math.Max(0.05, fd.ShotInterval)) + 1),
         };

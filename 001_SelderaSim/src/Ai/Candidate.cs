@@ -1,5 +1,3 @@
-using Seldera.Sim.Core;
-
 namespace Seldera.Sim.Ai;
 
 /// <summary>One thing the planner could do, graded in advance.</summary>

@@ -90,8 +90,7 @@ public static class DecisionProbe
         // they act for that player whatever id they carried.
         foreach (var command in plan.BuyNow)
         {
-            var c = command.Fork();
-            c.PlayerId = playerId;
+            var c = command with { PlayerId = playerId };
             sim.Enqueue(c);
         }
         // Only the probed player's results count. Any rejection raises RejectedCommands, and a
@@ -107,7 +106,7 @@ public static class DecisionProbe
                 result.RejectedCommands++;
                 // reservedCommands holds the very instances queued at purchase, so buy-now orders
                 // never match here.
-                if (reservedCommands.Contains(command))
+                if (reservedCommands.Any(r => ReferenceEquals(r, command)))
                 {
                     result.ReservationOutcome = "purchase-rejected";
                     result.PurchasedAfterSeconds = null;
@@ -170,8 +169,7 @@ public static class DecisionProbe
                 {
                     foreach (var command in required)
                     {
-                        var c = command.Fork();
-                        c.PlayerId = playerId;
+                        var c = command with { PlayerId = playerId };
                         reservedCommands.Add(c);
                         sim.Enqueue(c);
                     }

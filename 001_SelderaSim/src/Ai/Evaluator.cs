@@ -56,7 +56,7 @@ public static class Evaluator
         foreach (var s in w.Structures)
         {
             // Command structures add no value here; the core is scored by its HP below.
-            if (s.Dead || s.Owner != playerId || s.Def.Category == UnitCategory.Command)
+            if (s.Dead || s.Owner != playerId || s.Def.Category == UnitCategory.Core)
             {
                 continue;
             }

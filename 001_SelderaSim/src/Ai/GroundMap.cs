@@ -68,7 +68,7 @@ public sealed class GroundMap {
         // build, not a sample.
         var troops = data.UnitList.Where(u => u.Weapon != null
                       && u.Category != UnitCategory.Infrastructure
-                      && u.Category != UnitCategory.Factory
+                      && u.Category != UnitCategory.Core
                       && foes.Any(e => Placement.IsAvailable(w, e, u))).ToList();
         var ground = troops.Where(u => u.Weapon.Mode != WeaponMode.Launcher).ToList();
         var cheap  = data.UnitList.Where(u => u.Category == UnitCategory.Common

@@ -26,7 +26,7 @@ public static class ShotModel
         double range, double minRange, RectD target)
     {
         if (WeaponGeometry.Test(from, facing, wd, range, minRange, target, out var hit) is not { } d) return null;
-        if (wd.Geometry is Geometry.Directional or Geometry.Cone)
+        if (wd.Geometry is Geometry.Line or Geometry.Cross)
             return FacingExt.Dir(hit);
         // Falls back to the target tile nearest the attacker when the weapon reports no aim point.
         var aim = WeaponGeometry.Aim(from, facing, wd, range, target) ?? target.NearestTileCenter(from);

@@ -32,7 +32,7 @@ public sealed class Personality
     /// <summary>
     /// Empty by default, meaning no element order is preferred.
     /// </summary>
-    public List<Core.Element> Elements { get; set; } = new();
+    public List<Element> Elements { get; set; } = new();
     public List<string> SlotRoles { get; set; } = new() { "attacker", "launcher", "tower" };
     public List<string> CommonRoles { get; set; } = new() { "attacker", "antiAir", "tower" };
 }

@@ -15,7 +15,7 @@ public sealed class NetStatus
     public int PausedBy { get; set; } = -1;
     public int[] PausesLeft { get; set; } = Array.Empty<int>();
     public double ResumeIn { get; set; }
-    public List<(int player, double seconds)> Waiting { get; } = new();
+    public List<(int Player, double Seconds)> Waiting { get; } = new();
 
     // One entry per player, alongside PausesLeft.
     public bool[] Dropped { get; set; } = Array.Empty<bool>();

@@ -16,7 +16,7 @@ public static class WorldSync
         foreach (var s in w.Structures)
         {
             // Build progress counts up while spin-up counts down; other states keep their timers.
-            if (s.State == StructureState.Building) s.BuildElapsed += dt;
+            if (s.State == StructureState.Constructing) s.BuildElapsed += dt;
             else if (s.State == StructureState.SpinUp) s.SpinUpLeft = TickTimer.Down(s.SpinUpLeft, dt);
             // Structures without a weapon have no weapon timers to run.
             if (s.Def.Weapon == null) continue;
@@ -40,8 +40,8 @@ public static class WorldSync
                 // Anti-air shots are not moved locally; their positions come only from deltas.
                 case ProjectileKind.AntiAir:
                     continue;
-                case ProjectileKind.DroneCarrier:
-                case ProjectileKind.AntiAirCarrier:
+                case ProjectileKind.Aerial:
+                case ProjectileKind.Bomb:
                     // Carriers are not moved here either; only their fuse runs.
                     p.FuseLeft = TickTimer.Down(p.FuseLeft, dt);
                     continue;

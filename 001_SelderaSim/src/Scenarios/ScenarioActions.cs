@@ -41,5 +41,7 @@ public enum ScenarioCommsMode
     /// </summary>
     Radio,
     Paused,
-    Alert
+    Alert,
+    /// <summary>Starts only when the channel is idle; otherwise waits in the queue.</summary>
+    Background
 }

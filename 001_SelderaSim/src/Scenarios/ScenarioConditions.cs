@@ -27,7 +27,8 @@ public enum ScenarioConditionKind
     Sampled,
     Engaged,
     CannotAffordBuild,
-    TriggerFired
+    TriggerFired,
+    AllOf
 }
 
 /// <summary>Rising/falling handling for a latched scenario condition.</summary>

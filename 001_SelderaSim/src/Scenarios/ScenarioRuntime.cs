@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Seldera.Sim.Maps;
 
 namespace Seldera.Sim.Scenarios;
 
@@ -406,12 +405,12 @@ public sealed class ScenarioRuntime
     Mark MarkNow() => new(
         W.Time,
         _built.Count,
-        W.Players.ToDictionary(p => p.Id, p => p.Stats.AirDamageBy.Values.Sum(v => v.Count)),
+        W.Players.ToDictionary(p => p.Id, p => p.Stats.AirDamageBy.Values.Sum(v => v.Downed)),
         W.Players.ToDictionary(p => p.Id, Absorbed),
         W.Players.ToDictionary(p => p.Id, p => p.Stats.FluxMined));
 
     static double Absorbed(Player p)
-        => p.Stats.TowerDamageBy.Values.Sum(v => v.Absorbed) + p.Stats.NegatedBy.Values.Sum(v => v.Absorbed + v.Overflow);
+        => p.Stats.TowerDamageBy.Values.Sum(v => v.Taken) + p.Stats.NegatedBy.Values.Sum(v => v.Immune + v.Shielded);
 
     /// <summary>
     /// The stage mark is taken first so that OnEnter actions and stage-scoped conditions count from
@@ -827,7 +826,7 @@ public sealed class ScenarioRuntime
         {
             ScenarioConditionKind.Built => _built.Skip(scope.Built).Count(b => b.Player == c.Player && b.Unit == c.Unit &&
                 (c.Area == null || c.Area.Contains(b.X, b.Y))),
-            ScenarioConditionKind.AirKills => p.Stats.AirDamageBy.Values.Sum(v => v.Count) - scope.AirKills.GetValueOrDefault(c.Player),
+            ScenarioConditionKind.AirKills => p.Stats.AirDamageBy.Values.Sum(v => v.Downed) - scope.AirKills.GetValueOrDefault(c.Player),
             ScenarioConditionKind.Standing => W.Structures.Count(s => !s.Dead && s.Owner == c.Player && s.Def.Id == c.Unit &&
                 (c.Area == null || c.Area.Contains(s.X, s.Y))),
             _ => null,
@@ -863,7 +862,7 @@ public sealed class ScenarioRuntime
     {
         var p = W.PlayerById(c.Player);
         // Most kinds count from the mission start unless SinceStage is true. Only Elapsed and the
-        // nested AnyOf/NoneOf use the scope passed in.
+        // nested AnyOf/NoneOf/AllOf use the scope passed in.
         var since = c.SinceStage == true ? _stage : _mission;
         return c.Kind switch
         {
@@ -878,7 +877,7 @@ public sealed class ScenarioRuntime
             ScenarioConditionKind.Destroyed => c.Targets.All(t => _tags.TryGetValue(t, out var id) && W.GetStructure(id) == null),
             ScenarioConditionKind.Influence => HasInfluence(c),
             ScenarioConditionKind.Claimed => W.ControllersOf(W.Map.Island(c.Point!.X, c.Point.Y)).Contains(c.Player),
-            ScenarioConditionKind.AirKills => p.Stats.AirDamageBy.Values.Sum(v => v.Count) - since.AirKills.GetValueOrDefault(c.Player) >= c.Count,
+            ScenarioConditionKind.AirKills => p.Stats.AirDamageBy.Values.Sum(v => v.Downed) - since.AirKills.GetValueOrDefault(c.Player) >= c.Count,
             ScenarioConditionKind.TowerAbsorbed => Absorbed(p) - since.Absorbed.GetValueOrDefault(c.Player) > c.Amount,
             ScenarioConditionKind.DeniedBuild => c.Targets.All(_denied.Contains),
             ScenarioConditionKind.Elapsed => W.Time + 1e-6 >= From(c, scope).Time + c.Seconds,
@@ -886,6 +885,7 @@ public sealed class ScenarioRuntime
             ScenarioConditionKind.ClearIsland => ClearIsland(c),
             ScenarioConditionKind.AnyOf => c.Conditions.Any(inner => Holds(inner, scope)),
             ScenarioConditionKind.NoneOf => !c.Conditions.Any(inner => Holds(inner, scope)),
+            ScenarioConditionKind.AllOf => c.Conditions.All(inner => Holds(inner, scope)),
             ScenarioConditionKind.FluxAtLeast => p.Flux + 1e-9 >= c.Amount,
             ScenarioConditionKind.Eliminated => p.Eliminated,
             ScenarioConditionKind.Standing => W.Structures.Count(s => !s.Dead && s.Owner == c.Player && s.Def.Id == c.Unit

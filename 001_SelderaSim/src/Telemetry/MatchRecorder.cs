@@ -150,7 +150,7 @@ public sealed class MatchRecorder
         {
             // Dead structures and node derricks are left out of the structure count and the combat
             // and infra values.
-            var mine = w.Structures.Where(s => !s.Dead && s.Owner == p.Id && s.Def.Category != UnitCategory.NodeDerrick).ToList();
+            var mine = w.Structures.Where(s => !s.Dead && s.Owner == p.Id && s.Def.Role != InfraRole.Nodejack).ToList();
             return new Dictionary<string, object>
             {
                 ["id"] = p.Id,
