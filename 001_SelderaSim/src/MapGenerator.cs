@@ -16,7 +16,7 @@ public static class MapGenerator
 
     /// Build a layout from ASCII rows: '~' is water, everything else land.
     public static MapLayout FromRows(IReadOnlyList<string> rows, List<(int, int)> coreSpots,
-        List<(int x, int y)>? nodes = null, int symmetry = 1)
+        List<(int x, int y)>? nodes = null, int symmetry = 1, ulong seed = 0)
     {
         // Shorter rows are padded with water up to the longest row.
         int height = rows.Count, width = rows.Max(r => r.Length);
@@ -25,7 +25,7 @@ public static class MapGenerator
             for (int tx = 0; tx < width; tx++)
                 grid.Land[grid.Index(tx, ty)] = tx < rows[ty].Length && rows[ty][tx] != '~';
         grid.LabelIslands(1);
-        return new MapLayout { Grid = grid, CoreSpots = coreSpots, Nodes = nodes ?? [], Symmetry = symmetry };
+        return new MapLayout { Grid = grid, CoreSpots = coreSpots, Nodes = nodes ?? [], Symmetry = symmetry, Seed = seed };
     }
 
     public static MapLayout Generate(MapConfig cfg, int playerCount, ulong seed)

@@ -225,7 +225,7 @@ public partial class CampaignComms : Control
                 _role.Text = speaker.Role;
                 _portrait.SetSpeaker(line.Speaker, speaker.Name, color, line.Expression);
                 _message.Text = line.Text;
-                Cue(comms.Conversation.Mode == ScenarioCommsMode.Cinematic ? 2 : line.Speaker == "ilan" ? 1 : 0);
+                Cue(comms.Conversation.Mode == ScenarioCommsMode.Alert ? 2 : line.Speaker == "ilan" ? 1 : 0);
                 // The structure is highlighted only if the tag is known and the structure still
                 // exists.
                 if ((line.Select ?? (newTransmission ? comms.Conversation.Select : null)) is { } selectTag && mission.Tags.TryGetValue(selectTag, out int structureId) && _session.World.GetStructure(structureId) is not null) _pc.Highlight(structureId);
@@ -234,9 +234,9 @@ public partial class CampaignComms : Control
                     _requestedFocus = p;
                     _session.SendMarker(p.X, p.Y);
                     // Only Opening conversations move the camera; other modes just place a marker.
-                    if (comms.Conversation.Mode == ScenarioCommsMode.Opening) _rig.PanTo(new(p.X, p.Y));
+                    if (comms.Conversation.Mode == ScenarioCommsMode.Paused) _rig.PanTo(new(p.X, p.Y));
                 }
-                if (newTransmission && comms.Conversation.Mode == ScenarioCommsMode.Cinematic)
+                if (newTransmission && comms.Conversation.Mode == ScenarioCommsMode.Alert)
                 {
                     _transition.Text = comms.Conversation.Title; _transition.AddThemeColorOverride("font_color", new("f1bd73")); _bannerUntil = now + 3;
                 }
@@ -282,7 +282,7 @@ public partial class CampaignComms : Control
         var objective = _mission.Stage.Objectives.FirstOrDefault(c=>!c.Optional && !_mission.IsSatisfied(c));
         Structure? tagged = objective is null ? null : objective.Targets.Select(t => _mission.Tags.TryGetValue(t, out int id)?_session.World.GetStructure(id):null).FirstOrDefault(s=>s is not null);
         if (tagged is not null) return new() { X=(int)tagged.Center.X, Y=(int)tagged.Center.Y };
-        if (objective?.Kind == ScenarioConditionKind.ResourceUnits && objective.Unit == "nodejack")
+        if (objective?.Kind == ScenarioConditionKind.Built && objective.Unit == "nodejack")
         {
             var foundation = _session.World.Structures.FirstOrDefault(s=>!s.Dead && s.Owner==_session.LocalPlayerId && s.Def.Role==InfraRole.Nodejack && !s.Completed);
             if (foundation is not null) return new() { X=(int)foundation.Center.X, Y=(int)foundation.Center.Y };

@@ -48,7 +48,7 @@ public partial class CampaignFeaturesSmoke : SceneTree
                     // No right-click dependency: forecast and hazard appear as soon as the stage begins.
                     definition.Stages[0].OnEnter.Add(new ScenarioAction
                     {
-                        Kind = ScenarioActionKind.Discover, Marker = new ScenarioMarker
+                        Kind = ScenarioActionKind.AddMarker, Marker = new ScenarioMarker
                         {
                             Id = "forecast",
                             Label = "Forecast deposit / survey site",
@@ -60,7 +60,7 @@ public partial class CampaignFeaturesSmoke : SceneTree
                     // checks. Any other active marker would break the "exactly 2" check.
                     definition.Stages[0].OnEnter.Add(new ScenarioAction
                     {
-                        Kind = ScenarioActionKind.Discover, Marker = new ScenarioMarker
+                        Kind = ScenarioActionKind.AddMarker, Marker = new ScenarioMarker
                         {
                             Id = "hazard",
                             Label = "Tremor warning",

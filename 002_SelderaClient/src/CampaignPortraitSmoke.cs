@@ -74,7 +74,7 @@ public partial class CampaignPortraitSmoke : SceneTree
                 // Keep exactly four lines: neutral, smiling, frowning, surprised.
                 _session.Scenario.Definition.Presentation.Dialogues["portrait-preview"] = new ScenarioConversation
                 {
-                    Mode = ScenarioCommsMode.Webcam, Title = $"{_speaker.ToUpperInvariant()} PORTRAIT PREVIEW",
+                    Mode = ScenarioCommsMode.Radio, Title = $"{_speaker.ToUpperInvariant()} PORTRAIT PREVIEW",
                     Lines =
                     {
                         new ScenarioDialogueLine { Speaker = "mara", Expression = "neutral", Text = "Recovery order confirmed. Keep the original records intact." },

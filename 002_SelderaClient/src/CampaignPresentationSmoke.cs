@@ -70,7 +70,7 @@ public partial class CampaignPresentationSmoke : SceneTree
 				_session.Paused = false;
 				// This fires 0.05 s into the next 0.25 s step, so the conversation starts partway
 				// through one frame's ticks.
-				_session.Scenario.Definition.Triggers.Add(new ScenarioTrigger { Id="smoke-block", When={new ScenarioCondition{Kind=ScenarioConditionKind.ElapsedTime,Seconds=_session.World.Time+.05,SinceStage=false}}, Actions={new ScenarioAction{Kind=ScenarioActionKind.Conversation,Conversation="firing-bay"}} });
+				_session.Scenario.Definition.Triggers.Add(new ScenarioTrigger { Id="smoke-block", When={new ScenarioCondition{Kind=ScenarioConditionKind.Elapsed,Seconds=_session.World.Time+.05,SinceStage=false}}, Actions={new ScenarioAction{Kind=ScenarioActionKind.Comms,Conversation="firing-bay"}} });
 				tick = _session.World.Tick; _session._Process(.25);
 				// Up to two ticks are allowed for the part of the frame before the trigger fires.
 				Check(_session.Comms.IsBlocking && _session.World.Tick - tick <= 2, "An event-triggered pause must stop the same frame's remaining ticks.");

@@ -461,7 +461,7 @@ public partial class CampaignScreen : Control
 		string Names(IEnumerable<string> ids) => string.Join(", ",
 			ids.Where(data.Units.ContainsKey).Select(u => data.Units[u].Name));
 
-		bool Real(string u) => data.Units.TryGetValue(u, out var def) && def.Category != UnitCategory.Production;
+		bool Real(string u) => data.Units.TryGetValue(u, out var def) && def.Category != UnitCategory.Core;
 
 		// A non-empty AllowedUnits means a fixed roster, so element lines and LockedUnits are not
 		// shown at all.
@@ -483,7 +483,7 @@ public partial class CampaignScreen : Control
 
 			// An AllowElement action counts as a later unlock only for this player. A null Player
 			// means the scenario's own player, and actions with no element are skipped.
-			bool LockedLater(ScenarioAction a) => a.Kind == ScenarioActionKind.AllowElement
+			bool LockedLater(ScenarioAction a) => a.Kind == ScenarioActionKind.GrantElement
 				&& (a.Player ?? d.Player) == d.Player && a.Element.HasValue;
 
 			// A negative SecondElementSeconds, or a per-player cap of one element, both mean the

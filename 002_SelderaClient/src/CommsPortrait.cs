@@ -91,7 +91,7 @@ public partial class CommsPortrait : Control
             DrawCircle(new Vector2(Size.X * 0.5f, Size.Y * 0.30f), Size.X * 0.16f,
                 new Color(_color, 0.45f));
             DrawStyleBox(Ui.Box(new Color(_color, 0.3f), Colors.Transparent,
-                    radius: 12, bottom: 6),
+                    radius: 12),
                 new Rect2(Size.X * 0.18f, Size.Y * 0.50f, Size.X * 0.64f, Size.Y * 0.27f));
             DrawString(ThemeDB.FallbackFont, new Vector2(8, Size.Y - 7), _initials + " / COMMS",
                 HorizontalAlignment.Left, -1, 10, _color);

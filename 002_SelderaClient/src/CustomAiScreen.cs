@@ -45,7 +45,7 @@ public partial class CustomAiScreen : Control
         var title = Ui.Label("Custom AI", 26, Palette.Flux);
         title.HorizontalAlignment = HorizontalAlignment.Center;
         box.AddChild(title);
-        box.AddChild(Ui.Label("Two computer players to tune by hand. Pick \"custom1\" or \"custom2\" as the personality to play against or watch one. Highlighted values differ from \"balanced\"; hover a name for what it does.", 12, Palette.TextDim, autowrap: true));
+        box.AddChild(Ui.Label("Two computer players to tune by hand. Pick \"custom1\" or \"custom2\" as the personality to play against or watch one. Highlighted values differ from \"balanced\"; hover a name for what it does.", 12, Palette.TextDim, wrap: true));
 
         _tabs = new TabContainer { CustomMinimumSize = new Vector2(0, 520) };
         box.AddChild(_tabs);

@@ -57,16 +57,16 @@ public static class DemoScenario
         // with no valid spot.
         for (int i = 0; i < 4; i++)
         {
-            var s = PlaceNear(w, p, relay, last + dir * 13, Facing.N, 0, 9);
+            var s = PlaceNear(w, p, relay, last + dir * 13, Facing.North, 0, 9);
             if (s is null) break;
             last = s.Center;
         }
         // The side relay turns +90 and the armory -90, so they sit on opposite sides of the spine.
-        PlaceNear(w, p, relay, last + dir.Rotated(90) * 6, Facing.N, 0, 8);
+        PlaceNear(w, p, relay, last + dir.Rotated(90) * 6, Facing.North, 0, 8);
 
         // an armory out toward the front line
-        var armory = w.Data.UnitList.First(u => u.Role == InfraRole.Armory);
-        PlaceNear(w, p, armory, core.Center + dir * 30 + dir.Rotated(-90) * 8, Facing.N, 0, 12);
+        var armory = w.Data.UnitList.First(u => u.Role == InfraRole.Beacon);
+        PlaceNear(w, p, armory, core.Center + dir * 30 + dir.Rotated(-90) * 8, Facing.North, 0, 12);
 
         // then claim the nearest free node with a nodejack so flux income shows climbing
         var nj = w.Data.UnitList.First(u => u.Role == InfraRole.Nodejack);
@@ -74,12 +74,12 @@ public static class DemoScenario
         var free = w.Nodes.Where(n => !n.Removed && n.NodejackId == 0).OrderBy(n => V2.Distance(n.Rect.Center, core.Center));
         foreach (var n in free)
         {
-            var nj2 = PlaceNear(w, p, nj, n.Rect.Center, Facing.N, 0, 1);
+            var nj2 = PlaceNear(w, p, nj, n.Rect.Center, Facing.North, 0, 1);
             if (nj2 is not null) break;
         }
 
         // the arsenal: one of each chosen-element piece facing the enemy
-        var f = Math.Abs(dir.X) >= Math.Abs(dir.Y) ? (dir.X > 0 ? Facing.E : Facing.W) : (dir.Y > 0 ? Facing.S : Facing.N);
+        var f = Math.Abs(dir.X) >= Math.Abs(dir.Y) ? (dir.X > 0 ? Facing.East : Facing.West) : (dir.Y > 0 ? Facing.South : Facing.North);
         // Build times run 3, 4.5, 6 …, so front pieces finish one after another. Skipped ids don't
         // advance t.
         double t = 3;
@@ -106,7 +106,7 @@ public static class DemoScenario
         {
             if (!Placement.Validate(w, p.Id, def, x, y).Ok) continue;
             var s = w.AddStructure(def, p, x, y, facing, buildTime);
-            if (buildTime <= 0) s.State = StructureState.Live;
+            if (buildTime <= 0) s.State = StructureState.Active;
             return s;
         }
         return null;

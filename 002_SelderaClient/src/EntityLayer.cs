@@ -176,13 +176,44 @@ public partial class EntityLayer : Node3D
         }
     }
 
+    // Resource nodes: one crystal cluster each, shrinking toward CrystalMinHeight and fading to
+    // slate as the stock runs out; a removed node's cluster goes.
+    private void SyncNodes(World w)
+    {
+        var alive = new HashSet<int>();
+        foreach (var n in w.Nodes)
+        {
+            if (n.Removed) continue;
+            alive.Add(n.Id);
+            if (!_nodes.TryGetValue(n.Id, out var v))
+            {
+                var (root, crystals, glow) = ModelFactory.CreateCrystalCluster(n.Id);
+                root.Position = new Vector3((float)n.Center.X, 0, (float)n.Center.Y);
+                int tier = Palette.CrystalTier(n, w.Data);
+                v = new NodeView { Root = root, Crystals = crystals, Glow = glow, Full = Palette.Crystal(tier), FullGlow = Palette.CrystalGlow(tier) };
+                AddChild(root);
+                _nodes[n.Id] = v;
+            }
+            // The cluster is built for a 2×2 node; only its height follows the stock left.
+            float size = n.Size / 2f, k = (float)n.Fraction;
+            v.Root.Scale = new Vector3(size, size * Mathf.Lerp(CrystalMinHeight, 1f, k), size);
+            v.Glow.AlbedoColor = CrystalDull.Lerp(v.Full, k);
+            v.Glow.Emission = CrystalDullGlow.Lerp(v.FullGlow, k);
+        }
+        foreach (var id in _nodes.Keys.Where(id => !alive.Contains(id)).ToList())
+        {
+            _nodes[id].Root.QueueFree();
+            _nodes.Remove(id);
+        }
+    }
+
     /// <summary>
     /// Airbeam flyers sit at the pyrelance muzzle height.
     /// </summary>
     public static float FlyerAltitude(FlyerDef d) => d.Behavior switch
     {
-        FlyerBehavior.LowStrafer => 2.8f,
-        FlyerBehavior.Airbeam => PyrelanceMuzzle,
+        FlyerBehavior.Skimmer => 2.8f,
+        FlyerBehavior.Stormray => PyrelanceMuzzle,
         _ => 4.3f, // bombers fly above the fortress band
     };
 
@@ -205,7 +236,7 @@ public partial class EntityLayer : Node3D
                     Model = model,
                     Def = f.Def,
                     Yaw = YawOf(f.Heading),
-                    Altitude = f.Def.Behavior == FlyerBehavior.LowStrafer ? 0.35f : 0.8f,
+                    Altitude = f.Def.Behavior == FlyerBehavior.Skimmer ? 0.35f : 0.8f,
                 };
                 AddChild(v.Root);
                 _flyers[f.Id] = v;
@@ -215,7 +246,7 @@ public partial class EntityLayer : Node3D
             // Exponential smoothing, independent of frame rate. At 60 fps each frame closes about
             // 4.9% of the remaining gap.
             v.Altitude = Mathf.Lerp(v.Altitude, targetAlt, 1 - Mathf.Exp(-3 * dt));
-            var bob = f.Def.Behavior == FlyerBehavior.LowStrafer
+            var bob = f.Def.Behavior == FlyerBehavior.Skimmer
                 ? 0.12f * Mathf.Sin(time * 9 + f.Id)   // jinking
                 : 0.05f * Mathf.Sin(time * 2 + f.Id);  // hovering
             v.Root.Position = new Vector3((float)p.X, v.Altitude + bob, (float)p.Y);
@@ -282,7 +313,7 @@ public partial class EntityLayer : Node3D
             alive.Add(p.Id);
             if (!_projectiles.TryGetValue(p.Id, out var node))
             {
-                if (p.Kind == ProjectileKind.BeamStrike && p.Visual == "stormray")
+                if (p.Kind == ProjectileKind.Aerial && p.Visual == "stormray")
                 {
                     SpawnLightning(w, p);
                     // An empty placeholder registers the id, so the bolt is spawned once per
@@ -313,7 +344,7 @@ public partial class EntityLayer : Node3D
             var y = ShotHeight;
             switch (p.Kind)
             {
-                case ProjectileKind.Airbeam:
+                case ProjectileKind.AntiAir:
                     var air = w.GetFlyer(p.Target.Id);
                     var altitude = air != null ? FlyerAltitude(air.Def) : 3f;
                     var gap = air != null ? V2.Distance(p.Pos, air.Pos) : 0;
@@ -325,12 +356,12 @@ public partial class EntityLayer : Node3D
                     y = Mathf.Lerp(altitude, ShotHeight, (float)Math.Clamp(
                         gap / Math.Max(1, gap + p.Traveled), 0, 1));
                     break;
-                case ProjectileKind.BeamStrike: // falls from above as its fuse runs down
+                case ProjectileKind.Aerial: // falls from above as its fuse runs down
                     // Drops from 3.0 to 0.6 over the last 0.15 s of fuse. FuseLeft 0.075 gives 0.6
                     // + 2.4 × 0.5 = 1.8.
                     y = 0.6f + 2.4f * (float)Math.Clamp(p.FuseLeft / 0.15, 0, 1);
                     break;
-                case ProjectileKind.Obstruction:
+                case ProjectileKind.Bomb:
                     // Starts at 0.4 + 3.9 = 4.3, the default flyer altitude, and lands at 0.4 over
                     // the last 0.5 s of fuse.
                     y = 0.4f + 3.9f * (float)Math.Clamp(p.FuseLeft / 0.5, 0, 1);
@@ -339,7 +370,7 @@ public partial class EntityLayer : Node3D
             node.Position = new Vector3((float)p2.X, y, (float)p2.Y);
             var dir = p.Dir;
             var flatDir = new Vector3((float)dir.X, 0, (float)dir.Y);
-            if (p.Kind is ProjectileKind.BeamStrike or ProjectileKind.Obstruction) flatDir = Vector3.Down;
+            if (p.Kind is ProjectileKind.Aerial or ProjectileKind.Bomb) flatDir = Vector3.Down;
             if (flatDir.LengthSquared() > 1e-6f)
             {
                 // LookingAt cannot use Up as its reference when aiming straight down (BeamStrike,
@@ -349,7 +380,7 @@ public partial class EntityLayer : Node3D
                 // shrapnel growth and the 1.15/1.3/0.75 body scales.
                 node.Basis = Basis.LookingAt(flatDir, reference).Scaled(node.Basis.Scale);
             }
-            if (p.Kind == ProjectileKind.Shrapnel)
+            if (p.Kind == ProjectileKind.FirstContact)
             {
                 // Grows only across the ring, not along travel. Half the max distance gives 1.3,
                 // and the full distance gives 1.6.
@@ -392,7 +423,7 @@ public partial class EntityLayer : Node3D
         // Split charges keep their colour but always take the small capsule, whatever the base
         // weapon's size.
         if (p.Visual.EndsWith(":split")) { height = 0.35f; radius = 0.14f; }
-        Mesh mesh = p.Kind == ProjectileKind.Shrapnel
+        Mesh mesh = p.Kind == ProjectileKind.FirstContact
             ? new TorusMesh { InnerRadius = 0.45f, OuterRadius = 0.6f, Rings = 24, RingSegments = 8 }
             : new CapsuleMesh { Radius = radius, Height = Math.Max(height, radius * 2.05f), RadialSegments = 8, Rings = 2 };
         var material = new StandardMaterial3D
@@ -403,7 +434,7 @@ public partial class EntityLayer : Node3D
         // Runs once per cache key. The torus gets the same turn, so the shrapnel ring faces along
         // its travel.
         mesh = RotatedToZ((PrimitiveMesh)mesh);
-        if (p.Kind == ProjectileKind.Shrapnel)
+        if (p.Kind == ProjectileKind.FirstContact)
         {
             material.Transparency = BaseMaterial3D.TransparencyEnum.Alpha;
             material.AlbedoColor = new Color(color, 0.7f);
@@ -564,7 +595,7 @@ public partial class EntityLayer : Node3D
                     var fp = new Vector3((float)fd.Pos.X, 3, (float)fd.Pos.Y);
                     if (fd.ShotDown) SpawnFlash(fp, new Color("ffd0a0"), 1.2f, 0.3f);
                     else if (w.Data.Flyers.TryGetValue(fd.DefId, out var fdef)
-                             && fdef.Behavior == FlyerBehavior.Bomber)
+                             && fdef.Behavior == FlyerBehavior.Ashwing)
                     {
                         // The id has to be in _bombRuns when SyncFlyers first finds this flyer
                         // gone. Only then is its view ghosted rather than freed.
@@ -849,7 +880,7 @@ public partial class EntityLayer : Node3D
 
     // A plain or airbeam shot of the given visual.
     private static bool IsShot(Projectile p, string id)
-        => p.Visual == id && p.Kind is ProjectileKind.Normal or ProjectileKind.Airbeam;
+        => p.Visual == id && p.Kind is ProjectileKind.Direct or ProjectileKind.AntiAir;
     private static bool IsFault(Projectile p)
         => p.Visual is "crossfault" or "crossfault:split";
 

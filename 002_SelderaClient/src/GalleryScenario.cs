@@ -28,7 +28,7 @@ public static class GalleryScenario
             nd.Amount = nd.Initial * NodeStages[k];
 
         var p1 = w.Players[0]; var p2 = w.Players[1];
-        var units = w.Data.UnitList.Where(u => u.Category != UnitCategory.Base).ToList();
+        var units = w.Data.UnitList.Where(u => u.Category != UnitCategory.Core).ToList();
         const int colLo = 6, rowLo = 12;
         int i = 0;
         foreach (var def in units)
@@ -43,25 +43,25 @@ public static class GalleryScenario
                 var nd = w.Nodes.First(n => n.NodejackId == 0);
                 Spawn(w, def, pl, nd.X, nd.Y);
             }
-            else Spawn(w, def, pl, col, row, Facing.S);
+            else Spawn(w, def, pl, col, row, Facing.South);
             i++;
         }
 
         // Emitters & backline
-        Spawn(w, w.Data.Units["skimmer_bay"], p1, 30, 36, Facing.E);
-        Spawn(w, w.Data.Units["stormray_dock"], p1, 30, 41, Facing.E);
-        Spawn(w, w.Data.Units["ashdrop_rack"], p1, 30, 46, Facing.E);
-        Spawn(w, w.Data.Units["shieldpost"], p2, 52, 38, Facing.N);
-        Spawn(w, w.Data.Units["ironroot_bastion"], p2, 52, 43, Facing.N);
-        Spawn(w, w.Data.Units["tidewatch_array"], p2, 47, 41, Facing.N);
-        Spawn(w, w.Data.Units["crossrail"], p1, 62, 36, Facing.N);
-        Spawn(w, w.Data.Units["fire_relay"], p2, 75, 36, Facing.N);
+        Spawn(w, w.Data.Units["skimmer_bay"], p1, 30, 36, Facing.East);
+        Spawn(w, w.Data.Units["stormray_dock"], p1, 30, 41, Facing.East);
+        Spawn(w, w.Data.Units["ashdrop_rack"], p1, 30, 46, Facing.East);
+        Spawn(w, w.Data.Units["shieldpost"], p2, 52, 38, Facing.North);
+        Spawn(w, w.Data.Units["ironroot_bastion"], p2, 52, 43, Facing.North);
+        Spawn(w, w.Data.Units["tidewatch_array"], p2, 47, 41, Facing.North);
+        Spawn(w, w.Data.Units["crossrail"], p1, 62, 36, Facing.North);
+        Spawn(w, w.Data.Units["fire_relay"], p2, 75, 36, Facing.North);
     }
 
-    private static void Spawn(World w, UnitDef def, Player owner, int x, int y, Facing f = Facing.N)
+    private static void Spawn(World w, UnitDef def, Player owner, int x, int y, Facing f = Facing.North)
     {
         var s = w.AddStructure(def, owner, x, y, f, 0);
         // Zero build time plus forced Live makes every piece show finished.
-        s.State = StructureState.Live;
+        s.State = StructureState.Active;
     }
 }

@@ -713,10 +713,10 @@ public partial class Hud : Control
 				}
 				// Unreachable says why; a working bloc teaches its own radius by example.
 				if (r.Influence is not null && def.Requires.Count > 0
-					&& r.Primary != PlaceError.InfluenceTooWeak)
+					&& r.Primary != PlaceError.MissingInfluence)
 					text += "\nInfluence: " + r.Influence.CoveringText();
 				if (def.Role == InfraRole.Nodejack && _pc.GhostTile is { } g
-					&& _session.World.NodeAtTile(g.tx, g.ty) is { } node && node.X == g.tx && node.Y == g.ty)
+					&& _session.World.NodeAtTile(g.X, g.Y) is { } node && node.X == g.X && node.Y == g.Y)
 				{
 					var eco = _session.Data.Balance.Economy;
 					// Pulses left times pulse length. Example: 300 left at 5 per pulse and a 2 s

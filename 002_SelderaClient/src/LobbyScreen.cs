@@ -14,9 +14,9 @@ public partial class LobbyScreen : Control
     // Modes, in display order — must line up with the OptionButton items added in _Ready.
     private static readonly (LobbyMode Mode, string Label)[] Modes =
     {
-        (LobbyMode.Duel, "1v1"),
-        (LobbyMode.Teams, "2v2 (West vs East)"),
-        (LobbyMode.Ffa, "4-player free for all"),
+        (LobbyMode.OneVsOne, "1v1"),
+        (LobbyMode.TwoVsTwo, "2v2 (West vs East)"),
+        (LobbyMode.FreeForAll, "4-player free for all"),
     };
 
     private ILobbySession _lobby;

@@ -294,13 +294,13 @@ public partial class Main : Node
             else if (arg == "--autostart") _autoStart = true;
             else if (arg == "--bot") _bot = true;
             else if (arg.StartsWith("--mode="))
-                _modeArg = arg[7..] switch { "2v2" => LobbyMode.Teams2v2, "ffa" => LobbyMode.FreeForAll, _ => LobbyMode.Duel };
+                _modeArg = arg[7..] switch { "2v2" => LobbyMode.TwoVsTwo, "ffa" => LobbyMode.FreeForAll, _ => LobbyMode.OneVsOne };
         }
     }
 
     private void ApplyDebugHooks()
     {
-        if (_session.Mode != SessionMode.HotSeat || !_session.HasMatch) return;
+        if (_session.Mode != GameSession.SessionMode.Local || !_session.HasMatch) return;
         // After the hooks fire, the camera focus is logged every 0.1 s. Since firing happens at
         // about 1 s, t is roughly the time since the simulated shift-scroll began.
         if (_debugShiftScroll != null && _debugApplied && _elapsed >= _nextScrollLog)
@@ -378,7 +378,7 @@ public partial class Main : Node
                 _pc.DebugMouse = rect.Position + cam.UnprojectPosition(new Godot.Vector3((float)anchor.X, 0, (float)anchor.Y));
                 return;
             }
-            if (w.Data.Units.TryGetValue(_debugPlace, out var unit) && unit.Role == InfraRole.Extractor)
+            if (w.Data.Units.TryGetValue(_debugPlace, out var unit) && unit.Role == InfraRole.Nodejack)
             {
                 // Extractors: aim at the free resource node nearest the local player's core.
                 var core = w.GetStructure(w.Players[_debugPlayer].CoreId);
@@ -397,7 +397,7 @@ public partial class Main : Node
                 }
             }
             // Otherwise click an empty spot near the local player's rightmost generator, or its core.
-            var home = w.Structures.Where(s => s.Owner == _debugPlayer && s.Def.Role == InfraRole.Generator)
+            var home = w.Structures.Where(s => s.Owner == _debugPlayer && s.Def.Role == InfraRole.Relay)
                            .OrderByDescending(s => s.Center.X).FirstOrDefault()
                          ?? w.GetStructure(w.Players[_debugPlayer].CoreId);
             if (home != null)
@@ -449,14 +449,14 @@ public partial class Main : Node
         if (_session.IsNetworked && !_botChatted && t > 3)
         {
             _botChatted = true;
-            _session.SendChat("hello from " + _session.LocalPlayer.Name);
+            _session.SendChat("hello from " + _session.LocalPlayer.Name, false);
         }
         // Each step runs once, when its time since match entry has passed. Steps advance in order,
         // one per frame at most.
         switch (_botStep)
         {
             case 0 when t > 1:
-                _session.Send(new ChooseElementCommand(me, Element.Wind));
+                _session.Send(new ChooseElementCommand(me, Element.Air));
                 _session.Send(new SetCommonSlotCommand(me, 0, "picket_turret"));
                 _botStep = 1;
                 break;

@@ -481,6 +481,35 @@ public partial class MapLab : Control
         }
     }
 
+    /// Paints the generated map into the preview, one pixel per tile, as the legend under it reads.
+    private void DrawPreview(World world, int initialCount)
+    {
+        var map = world.Map;
+        var img = Image.CreateEmpty(map.Width, map.Height, false, Image.Format.Rgba8);
+        void Square(int x0, int y0, int size, Color c)
+        {
+            for (var y = y0; y < y0 + size; y++)
+                for (var x = x0; x < x0 + size; x++)
+                    if (map.InBounds(x, y)) img.SetPixel(x, y, c);
+        }
+        for (var y = 0; y < map.Height; y++)
+            for (var x = 0; x < map.Width; x++)
+            {
+                // Four grey shades cycle with the island id, so neighbouring islands read apart.
+                var island = map.Island(x, y);
+                img.SetPixel(x, y, island < 0 ? Palette.Water1 : Palette.MetalMid.Lightened(0.12f * (island % 4)));
+            }
+        for (var i = 0; i < world.Nodes.Count; i++)
+        {
+            var n = world.Nodes[i];
+            if (n.Removed) continue;
+            Square(n.X, n.Y, n.Size, i < initialCount ? Palette.Crystal(Palette.CrystalTier(n, world.Data)) : new Color("ffb347"));
+        }
+        foreach (var p in world.Players)
+            if (world.GetStructure(p.CoreId) is { } core) Square(core.X, core.Y, core.Size, Palette.Player(p.ColorIndex));
+        _preview.Texture = ImageTexture.CreateFromImage(img);
+    }
+
     /// Unmirrored layouts: how this seed spreads land and starting crystals between the seats.
     private static string FairnessNote(World w, int initialNodes)
     {

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using Godot;
 using Seldera.Sim;
-using Seldera.Sim.Core;
-using Seldera.Sim.Data;
 using Seldera.Sim.Net;
 
 namespace Seldera.Client;
@@ -187,7 +185,7 @@ public partial class Minimap : Control {
             float sz = Mathf.Max(2f, s.Size * scale);
             Rect2 dot = new Rect2(ToMini(s.Center, r) - new Vector2(sz, sz) / 2f, new Vector2(sz, sz));
             // Core hit-pulse (task 114): the core marker pulses bright for CorePulseSeconds after any HP drop.
-            double ph = (s.Def.Category == StructureCategory.Core && _cores.TryGetValue(s.Id, out var seen)) ? now - seen.HitAt : double.PositiveInfinity;
+            double ph = (s.Def.Category == UnitCategory.Core && _cores.TryGetValue(s.Id, out var seen)) ? now - seen.HitAt : double.PositiveInfinity;
             if (ph >= 0 && ph < CorePulseSeconds) {
                 // Fade holds at 1 until the last 0.8 s. At ph 2.6 of 3 it is 0.4/0.8 = 0.5.
                 float fade = Mathf.Clamp((float)((CorePulseSeconds - ph) / 0.8), 0f, 1f);                // settle the last 0.8 s
@@ -203,7 +201,7 @@ public partial class Minimap : Control {
             // NodeJACK: the footprint is WHO owns the node and exists normally; the crystal square INSIDE is kind +
             // depletion. Dimmed while incomplete — the block stole an unbuilt shell — then normal once finished;
             // it vanishes with depletion.
-            if (s.Def.Role == InfraRole.NodeJack) {
+            if (s.Def.Role == InfraRole.Nodejack) {
                 ResourceNode stolen = w.GetNode(s.NodeId);
                 if (stolen != null && !stolen.Removed) {
                     int kind = Palette.CrystalTier(stolen, w.Data);

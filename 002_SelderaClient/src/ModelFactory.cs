@@ -24,7 +24,7 @@ public static class ModelFactory
     public static UnitModel CreateUnit(UnitDef def, Color team)
     {
         var model = Build(def, team);
-        if (def.Role == InfraRole.Transport)
+        if (def.Role == InfraRole.Nodejack)
             model.Root.Scale = Vector3.One * (def.Footprint / 2f);
         return model;
     }
@@ -48,7 +48,7 @@ public static class ModelFactory
         var root = b.Root;
 
         // Hubs are checked before Role, so a hub's role never selects a different shape.
-        if (def.Category == UnitCategory.Hub)
+        if (def.Category == UnitCategory.Core)
         {
             // Hub: plinth + 4 buttresses with glow bars + glowing core + two orbit rings + mast + Team cap and ring.
             b.Mesh(root, new CylinderMesh { TopRadius = footprint * 0.42f, BottomRadius = footprint * 0.48f, Height = 1f, RadialSegments = 8 }, new Vector3(0, 0.5f, 0), b.MetalDark);
@@ -79,7 +79,7 @@ public static class ModelFactory
 
         switch (def.Role)
         {
-            case InfraRole.Backup:    // backup node: plinth + pylon + glowing top + spinning arms.
+            case InfraRole.Relay:    // backup node: plinth + pylon + glowing top + spinning arms.
                 Base(b, width, 0.35f);
                 b.Mesh(root, new CylinderMesh { TopRadius = 0.16f, BottomRadius = 0.28f, Height = 1.9f }, new Vector3(0, 1.3f, 0), b.MetalMid);
                 b.Sphere(root, new Vector3(0, 2.35f, 0), 0.42f, b.Glow(3f));
@@ -94,7 +94,7 @@ public static class ModelFactory
                 }
                 break;
 
-            case InfraRole.Transport: // transport node (landing pad): 4 diagonal fins + pad + Team band + top launch light.
+            case InfraRole.Nodejack: // transport node (landing pad): 4 diagonal fins + pad + Team band + top launch light.
                 for (var i = 0; i < 4; i++)
                 {
                     var fin = (Node3D)b.Box(root, Vector3.Zero, new Vector3(0.35f, 1.3f, 0.35f), b.MetalMid);
@@ -108,7 +108,7 @@ public static class ModelFactory
                 b.Mesh(root, new CylinderMesh { TopRadius = 0.22f, BottomRadius = 0.22f, Height = 0.5f }, new Vector3(0, 1.85f, 0), b.Glow(2.2f));
                 break;
 
-            case InfraRole.HighTower: // high tower: plinth + 4 braces + tall mast with a spinning Team band and a top light.
+            case InfraRole.Beacon: // high tower: plinth + 4 braces + tall mast with a spinning Team band and a top light.
                 Base(b, width, 0.4f);
                 for (var i = 0; i < 4; i++)
                 {
@@ -243,7 +243,7 @@ public static class ModelFactory
         // Any other behaviour returns just the empty root.
         switch (def.Behavior)
         {
-            case FlyerBehavior.Ward:
+            case FlyerBehavior.Skimmer:
                 b.Sphere(b.Root, new Vector3(0, 0, 0), 0.22f, b.MetalMid);
                 b.Box(b.Root, new Vector3(0, -0.15f, 0), new Vector3(0.08f, 0.25f, 0.08f), b.MetalDark);
                 var spin = b.Spin(b.Root, new Vector3(0, 0.2f, 0), 1f);
@@ -252,13 +252,13 @@ public static class ModelFactory
                 b.Sphere(b.Root, new Vector3(0, -0.05f, -0.2f), 0.08f, b.Glow(2f));
                 b.Box(b.Root, new Vector3(0, 0.05f, 0.25f), new Vector3(0.3f, 0.05f, 0.1f), b.Team);
                 break;
-            case FlyerBehavior.Strafe:
+            case FlyerBehavior.Stormray:
                 b.Scaled(b.Root, new SphereMesh { Radius = 0.5f, Height = 1f }, Vector3.Zero, new Vector3(2.2f, 0.18f, 1.1f), b.MetalLight);
                 b.Box(b.Root, new Vector3(0, 0.06f, 0), new Vector3(1.6f, 0.04f, 0.12f), b.Glow(2.5f));
                 b.Box(b.Root, new Vector3(0, 0.08f, 0.35f), new Vector3(0.5f, 0.05f, 0.25f), b.Team);
                 b.Box(b.Root, new Vector3(0, 0, 0.7f), new Vector3(0.08f, 0.05f, 0.6f), b.MetalMid);
                 break;
-            case FlyerBehavior.Strike:
+            case FlyerBehavior.Ashwing:
                 var wedge = new PrismMesh { Size = new Vector3(1.1f, 1.2f, 0.25f) };
                 ((Node3D)b.Mesh(b.Root, wedge, Vector3.Zero, b.MetalDark)).RotationDegrees = new Vector3(-90, 0, 0);
                 b.Box(b.Root, new Vector3(0, 0.05f, 0.45f), new Vector3(0.5f, 0.1f, 0.12f), b.Glow(3f));
@@ -476,7 +476,7 @@ public static class ModelFactory
         var root = b.Root;
         Base(b, w, 0.4f);
 
-        if (wd.Mode == WeaponMode.Missile)                                  // launch rail + loader block + glow
+        if (wd.Mode == WeaponMode.Launcher)                                  // launch rail + loader block + glow
         {
             // ashdrop_rack tilts its rail 14°; every other missile weapon tilts 6°.
             b.Box(root, new Vector3(0, 0.75f, -0.25f), new Vector3(0.55f, 0.14f, 2.3f), b.MetalLight).RotationDegrees = new Vector3(def.Id == "ashdrop_rack" ? 14 : 6, 0, 0);

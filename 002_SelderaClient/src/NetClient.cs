@@ -101,7 +101,7 @@ public partial class NetClient : Node, INetSession, ILobbySession
     public void SetAi(int seat, string spec) => Send(w => { w.Write((byte)Msg.SetAi); w.Write((byte)seat); w.Write(spec); });
 
     public void Configure(LobbyMode mode, string seed, float speed)
-        => Send(w => { w.Write((byte)Msg.Configure); w.Write((byte)mode); w.Write(seed); w.Write(speed); });
+        => Send(w => { w.Write((byte)Msg.LobbyConfig); w.Write((byte)mode); w.Write(seed); w.Write(speed); });
     public void StartMatch() => Send(w => w.Write((byte)Msg.Start));
     public void RequestPause(bool pause) => Send(w => { w.Write((byte)Msg.Pause); w.Write(pause); });
     public void DropWaiting() => Send(w => w.Write((byte)Msg.Drop));
@@ -169,7 +169,7 @@ public partial class NetClient : Node, INetSession, ILobbySession
                 Phase = ClientPhase.Lobby;
                 Welcomed?.Invoke();
                 break;
-            case Msg.Rejected:
+            case Msg.Reject:
                 Close(r.ReadString());
                 break;
             case Msg.Lobby:
@@ -199,7 +199,7 @@ public partial class NetClient : Node, INetSession, ILobbySession
                 Phase = ClientPhase.Starting;
                 break;
             }
-            case Msg.Snapshot:
+            case Msg.Tick:
             {
                 // The first snapshot after MatchStart seeds the mirror built from the match data.
                 // Only after that does the session start. Later snapshots go to the session as
@@ -235,7 +235,7 @@ public partial class NetClient : Node, INetSession, ILobbySession
             case Msg.ChatLine when Phase == ClientPhase.InMatch:
                 _session.AddChat(ChatLine.Decode(r));
                 break;
-            case Msg.MarkerPlaced when Phase == ClientPhase.InMatch:
+            case Msg.MarkerShown when Phase == ClientPhase.InMatch:
                 _session.AddMarker(Marker.Decode(r));
                 break;
         }

@@ -70,7 +70,7 @@ public partial class NetHost : Node, INetSession, ILobbySession
 	public NetStatus Status => _control?.Status ?? new NetStatus();
 	public int PingMs => 0;
 
-	public Error Start(GameSession session, int port, string hostName, bool dedicated)
+	public Error Start(GameSession session, int port, string hostName, bool dedicated = false)
 	{
 		_session = session;
 		_dedicated = dedicated;
@@ -206,13 +206,13 @@ public partial class NetHost : Node, INetSession, ILobbySession
 				case Msg.Hello:
 					OnHello(peer, reader.ReadInt32(), reader.ReadString());
 					break;
-				case Msg.SeatRequest:
+				case Msg.TakeSeat:
 					if (!InMatch && Lobby.Seat(peer.Id, peer.Name, reader.ReadByte())) BroadcastLobby();
 					break;
-				case Msg.AiRequest:
+				case Msg.SetAi:
 					if (!InMatch && Lobby.LeaderPeer == peer.Id) ApplyAi(reader.ReadByte(), reader.ReadString());
 					break;
-				case Msg.Configure:
+				case Msg.LobbyConfig:
 					if (!InMatch && Lobby.LeaderPeer == peer.Id)
 					{
 						var mode = (LobbyMode) reader.ReadByte();
@@ -220,7 +220,7 @@ public partial class NetHost : Node, INetSession, ILobbySession
 						ApplyConfig(mode, reader.ReadString(), reader.ReadSingle());
 					}
 					break;
-				case Msg.StartRequest:
+				case Msg.Start:
 					if (!InMatch && Lobby.LeaderPeer == peer.Id)
 					{
 						string? problem = Lobby.StartProblem();
@@ -228,13 +228,13 @@ public partial class NetHost : Node, INetSession, ILobbySession
 						else BeginMatch();
 					}
 					break;
-				case Msg.Commands:
+				case Msg.Command:
 					// Commands from dropped players or beyond the burst limit are discarded
 					// silently.
 					if (_control != null && peer.Player >= 0 && !_control.Status.Dropped[peer.Player] && peer.Commands.Allow(Now))
 						_session.EnqueueRemote(CommandCodec.Decode(reader.ReadBytes(data.Length - 1), peer.Player));
 					break;
-				case Msg.PauseRequest:
+				case Msg.Pause:
 					if (_control != null && peer.Player >= 0)
 					{
 						string? refused = _control.Request(peer.Player, reader.ReadBoolean());
@@ -242,15 +242,15 @@ public partial class NetHost : Node, INetSession, ILobbySession
 						else BroadcastStatus();
 					}
 					break;
-				case Msg.ChatMessage:
+				case Msg.Chat:
 					if (_control != null && peer.Player >= 0 && peer.Chat.Allow(Now))
 						Relay(peer.Player, reader.ReadBoolean(), reader.ReadString());
 					break;
-				case Msg.Mark:
+				case Msg.Marker:
 					if (_control != null && peer.Player >= 0)
 						RelayMarker(peer.Player, reader.ReadInt16(), reader.ReadInt16());
 					break;
-				case Msg.DropRequest:
+				case Msg.Drop:
 					if (_control != null && Lobby.LeaderPeer == peer.Id) DropWaiting();
 					break;
 				case Msg.Ping:
@@ -272,8 +272,8 @@ public partial class NetHost : Node, INetSession, ILobbySession
 
 	void OnHello(Peer peer, int version, string name)
 	{
-		if (version != Protocol.Version)
-			{ Reject(peer.Id, $"Version mismatch (host {Protocol.Version}, you {version})"); return; }
+		if (version != NetProtocol.Version)
+			{ Reject(peer.Id, $"Version mismatch (host {NetProtocol.Version}, you {version})"); return; }
 		if (InMatch) { Reject(peer.Id, "A match is already running"); return; }
 		name = ChatLine.Clean(name);
 		// Cleaning comes before the cap, so the 20 characters count cleaned text; TrimEnd drops a
@@ -429,7 +429,7 @@ public partial class NetHost : Node, INetSession, ILobbySession
 				byte[] snapshot = peer.Replicator.NextDelta(world, events);
 				// The packet is the type byte followed by the snapshot bytes.
 				var packet = new byte[snapshot.Length + 1];
-				packet[0] = (byte) Msg.SnapshotMsg;
+				packet[0] = (byte) Msg.Tick;
 				snapshot.CopyTo(packet, 1);
 				_link.Send(peer.Id, packet);
 			}

@@ -166,7 +166,7 @@ public partial class OverlayRenderer : Node3D
     {
         var c = Influence.FootprintCenter(x, y, def.Footprint);
         // Units that cannot rotate always draw their shield and weapon facing north.
-        if (!def.Rotatable) facing = Facing.N;
+        if (!def.Rotatable) facing = Facing.North;
         var fill = new Color(tint, 0.10f); var edge = new Color(tint, 0.85f);
 
         // Supported terrain: a faint plate the unit stands on.
@@ -200,26 +200,26 @@ public partial class OverlayRenderer : Node3D
         {
             var fill0 = new Color(Palette.Air, 0.07f); var edge0 = new Color(Palette.Air, 0.8f);
             // The ring covers only range to airRange, so the main disc's area is not tinted twice.
-            if (w.Geometry == Geometry.CircularAt) { Ring(c, range, airRange, fill0); Circle(c, airRange, 0.12f, edge0, 96, true); }
-            else if (w.Geometry == Geometry.ForwardSector) Sector(c, facing.Dir(), w.ArcDegrees * 0.5, range, airRange, fill0, edge0, 0.08f);
+            if (w.Geometry == Geometry.Omni) { Ring(c, range, airRange, fill0); Circle(c, airRange, 0.12f, edge0, 96, true); }
+            else if (w.Geometry == Geometry.Arc) Sector(c, facing.Dir(), w.ArcDegrees * 0.5, range, airRange, fill0, edge0, 0.08f);
         }
 
         switch (w.Geometry)
         {
-            case Geometry.CircularAt:
+            case Geometry.Omni:
                 Disc(c, range, fill); Circle(c, range, 0.12f, edge);
                 break;
-            case Geometry.ForwardSector:
+            case Geometry.Arc:
                 Sector(c, facing.Dir(), w.ArcDegrees * 0.5, minRange, range, fill, edge);
                 break;
-            case Geometry.LinearFront:
+            case Geometry.Line:
                 Strip(c, facing, range, fill, edge);
                 break;
-            case Geometry.Four_Way_Linear:
+            case Geometry.Cross:
                 // Four strips, one for each Facing value 0 through 3.
                 for (int i = 0; i < 4; i++) Strip(c, (Facing)i, range, fill, edge);
                 break;
-            case Geometry.FanCone:
+            case Geometry.Fan:
                 Sector(c, facing.Dir(), w.ArcDegrees * 0.5, 0, range, new Color(tint, 0.05f), new Color(tint, 0.35f), Y);
                 foreach (double ang in w.FanAngles)
                     Line(c, c + facing.Dir().Rotated(ang) * range, 0.12f, edge);

@@ -107,7 +107,7 @@ public partial class PlayerController : Node
 		StateChanged?.Invoke();
 	}
 
-	public bool CommitPlacement(bool keep)
+	public bool CommitPlacement(bool keep = false)
 	{
 		if (Locked || CurrentMode != Mode.Placing || PlacingUnitId == null || GhostTile == null) return false;
 		var def = _session.Data.Units[PlacingUnitId];
@@ -386,7 +386,7 @@ public partial class PlayerController : Node
 			int gx = Mathf.FloorToInt(g.X - fp * 0.5f + 0.5f);
 			int gy = Mathf.FloorToInt(g.Z - fp * 0.5f + 0.5f);
 			// A resource-node build snaps onto the node under the cursor.
-			if (def.Role == InfraRole.ResourceNode)
+			if (def.Role == InfraRole.Nodejack)
 			{
 				var node = w.NodeAtTile(tx, ty);
 				if (node != null) { gx = node.X; gy = node.Y; }
@@ -445,7 +445,7 @@ public partial class PlayerController : Node
 		var c = Influence.FootprintCenter(gx, gy, def.Footprint);
 		_ghostRoot.Position = new Vector3((float)c.X, 0.02f, (float)c.Y);
 		// Non-rotatable units always show facing north.
-		_ghostModel.Root.Rotation = new Vector3(0, EntityLayer.FacingYaw(def.Rotatable ? PlacingFacing : Facing.N), 0);
+		_ghostModel.Root.Rotation = new Vector3(0, EntityLayer.FacingYaw(def.Rotatable ? PlacingFacing : Facing.North), 0);
 		var tintNow = Validation?.Ok == true
 			? Palette.Player(_session.LocalPlayer.ColorIndex).Lightened(0.20f)
 			: Palette.Invalid;
@@ -466,7 +466,7 @@ public partial class PlayerController : Node
 				var point = marker.Definition.Point;
 				var colour = marker.Definition.Warning ? Palette.Invalid : Palette.Flux;
 				o.Disc(point.Center, marker.Definition.Radius, new Color(colour, 0.08f));
-				o.Circle(point.Center, marker.Definition.Radius, 0.16f, new Color(colour, 0.85f), solid: !marker.Definition.Warning);
+				o.Circle(point.Center, marker.Definition.Radius, 0.16f, new Color(colour, 0.85f), dashed: marker.Definition.Warning);
 			}
 
 		Lanes.Clear();
@@ -484,10 +484,10 @@ public partial class PlayerController : Node
 						var c = Palette.InfluenceColor(st);
 						double rd = w.Data.Tiles(s.Def.InfluenceRange);
 						o.Disc(s.Center, rd, new Color(c, 0.012f));
-						o.Circle(s.Center, rd, 0.12f, new Color(c, 0.45f), solid: false);
+						o.Circle(s.Center, rd, 0.12f, new Color(c, 0.45f), dashed: true);
 					}
 
-			if (def.Role == InfraRole.ResourceNode)
+			if (def.Role == InfraRole.Nodejack)
 				foreach (var node in w.Nodes)
 					if (!node.Removed && node.NodejackId == 0) o.RectOutline(node.Rect, 0.12f, new Color(Palette.Flux, 0.8f));
 
@@ -516,7 +516,7 @@ public partial class PlayerController : Node
 				// for a non-allied selection (below).
 				placingExtra = new ShotLines.Target(-1, r);
 
-				if (def.Role == InfraRole.Core)
+				if (def.Category == UnitCategory.Core)
 				{
 					var c = Influence.FootprintCenter(tx, ty, def.Footprint);
 					o.IslandOutline(w.Map, w.Map.Island((int)c.X, (int)c.Y), new Color(playerColor, 0.9f));
@@ -535,11 +535,11 @@ public partial class PlayerController : Node
 				ShotLines.TargetsFor(w, sel.Team, sel.Id, w.AreAllies(sel.Owner, player.Id) ? null : placingExtra), tint: c.Lightened(0.60f)));
 
 			// A selected Core shows the outline of its island.
-			if (sel.Def.Role == InfraRole.Core)
+			if (sel.Def.Category == UnitCategory.Core)
 				o.IslandOutline(w.Map, w.Map.Island((int)sel.Center.X, (int)sel.Center.Y), new Color(c, 0.85f));
 
 			// Line to what the selected structure is currently targeting.
-			if (!sel.Target.IsNone && sel.Def.Weapon?.Geometry != Geometry.Radius)
+			if (!sel.Target.IsNone && sel.Def.Weapon?.Geometry != Geometry.Omni)
 			{
 				V2? at = sel.Target.IsFlyer
 					? w.GetFlyer(sel.Target.Id) is { } fl ? fl.Pos : null

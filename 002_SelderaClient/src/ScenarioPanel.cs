@@ -40,7 +40,7 @@ public partial class ScenarioPanel : PanelContainer
         // Live progress (such as remaining enemies) must refresh even when no
         // scenario event advanced the revision counter.
         string live = string.Join(",", mission.Stage.Objectives.ConvertAll(c =>
-            c.Kind == ScenarioConditionKind.DestroyTeam
+            c.Kind == ScenarioConditionKind.ClearIsland
                 ? mission.EnemiesRemaining(c.Player, c.Point).ToString()
                 : (mission.IsSatisfied(c) ? "1" : "0")));
         // The panel rebuilds only when this changes, e.g. revision 4, hint level 1, three enemies

@@ -17,10 +17,10 @@ public static class ShotLines
     {
         var lanes = new List<Lane>();
         if (def.Weapon is not { } wd) return lanes;
-        if (!def.Rotatable) facing = Facing.S; // fixed muzzle
+        if (!def.Rotatable) facing = Facing.South; // fixed muzzle
         double range = data.Tiles(wd.Range);
         // Only beams pierce; every other mode stops at the nearest target on each lane.
-        bool pierce = wd.Mode == WeaponMode.Beam;
+        bool pierce = wd.Mode == WeaponMode.Pierce;
 
         void Line(Facing f)
         {
@@ -42,7 +42,7 @@ public static class ShotLines
         {
             case Geometry.Line: Line(facing); break;
             // FourWay always casts all four cardinals, whatever the current facing.
-            case Geometry.FourWay: for (int i = 0; i < 4; i++) Line((Facing)i); break;
+            case Geometry.Cross: for (int i = 0; i < 4; i++) Line((Facing)i); break;
             case Geometry.Fan: foreach (double da in wd.FanAngles) Fan(facing.Dir().Rotated(da)); break;
             // An unhandled geometry previews no lanes.
             default: return lanes;

@@ -307,14 +307,14 @@ public partial class SidePanel : PanelContainer
         // relay, slot and second-element sections.
         if (policy != null && policy.OverrideUnits && policy.Player == me.Id)
         {
-            foreach (var category in new[] { UnitCategory.Infrastructure, UnitCategory.CombatUtility, UnitCategory.UnitUtility })
+            foreach (var category in new[] { UnitCategory.Infrastructure, UnitCategory.Common, UnitCategory.Elemental })
             {
                 var units = data.UnitList.Where(u => u.Category == category && policy.AllowedUnits.Contains(u.Id)).ToList();
                 if (units.Count == 0)
                 {
                     continue;
                 }
-                _paletteBox.AddChild(Ui.Header(category == UnitCategory.Infrastructure ? "Infrastructure" : category == UnitCategory.CombatUtility ? "Workshop" : "Mission units"));
+                _paletteBox.AddChild(Ui.Header(category == UnitCategory.Infrastructure ? "Infrastructure" : category == UnitCategory.Common ? "Workshop" : "Mission units"));
                 var mission = Grid();
                 foreach (var def in units)
                 {
@@ -332,7 +332,7 @@ public partial class SidePanel : PanelContainer
         var grid = Grid();
         // Element relays are excluded here and added below per known element, so relays for
         // elements the player lacks never appear.
-        foreach (var def in data.UnitList.Where(u => u.Category == UnitCategory.Infrastructure && u.Role != InfraRole.ElementRelay))
+        foreach (var def in data.UnitList.Where(u => u.Category == UnitCategory.Infrastructure && u.Role != InfraRole.Relay))
         {
             grid.AddChild(UnitSlot(def, team));
         }
@@ -752,7 +752,7 @@ public partial class SidePanel : PanelContainer
 
         ProgressBar? crystalBar = null;
         Label? crystal = null;
-        if (def.Role == InfraRole.NodeJack)
+        if (def.Role == InfraRole.Nodejack)
         {
             crystalBar = new ProgressBar { CustomMinimumSize = new Vector2(0, 8), ShowPercentage = false, MaxValue = 1, MouseFilter = MouseFilterEnum.Ignore };
             crystalBar.AddThemeStyleboxOverride("fill", new StyleBoxFlat { BgColor = Palette.Flux });
@@ -768,16 +768,16 @@ public partial class SidePanel : PanelContainer
             target = Ui.Label("", 12, Palette.TextDim, true);
             string arc = w.Geometry switch
             {
-                Geometry.FullCircle => "360°",
+                Geometry.Omni => "360°",
                 Geometry.Arc => $"{w.ArcDegrees:0}° arc",
-                Geometry.Beam => "straight line",
+                Geometry.Line => "straight line",
                 Geometry.Cross => "4 cardinal lines",
                 Geometry.Fan => $"{w.FanAngles.Count}-line fan",
                 _ => "",
             };
             // A minimum range shows as a band, for example 2–6 tiles.
             string range = w.MinRange > 0 ? $"{data.Tiles(w.MinRange):0}–{data.Tiles(w.Range):0}" : $"{data.Tiles(w.Range):0}";
-            if (w.Mode == WeaponMode.LaunchFlyers && w.Flyer != null && data.Flyers.TryGetValue(w.Flyer, out var fly))
+            if (w.Mode == WeaponMode.Launcher && w.Flyer != null && data.Flyers.TryGetValue(w.Flyer, out var fly))
             {
                 stats.Add($"Launches {fly.Name}s · {arc} · range {range} tiles · {data.DamagePerSecond(fly.Dps):0} DPS");
             }
@@ -875,13 +875,13 @@ public partial class SidePanel : PanelContainer
             }
             state.Text = cur.State switch
             {
-                StructureState.UnderConstruction => $"Constructing… {cur.BuildProgress * 100:0}%  ({cur.BuildTotal - cur.BuildElapsed:0.0}s left)",
+                StructureState.Constructing => $"Constructing… {cur.BuildProgress * 100:0}%  ({cur.BuildTotal - cur.BuildElapsed:0.0}s left)",
                 StructureState.SpinUp => $"Spinning up… {cur.SpinUpLeft:0.0}s",
                 _ => cur.Def.Weapon == null ? "Operational" : "Active",
             };
             if (target is not null)
             {
-                if (cur.Def.Weapon is { Mode: WeaponMode.LaunchFlyers })
+                if (cur.Def.Weapon is { Mode: WeaponMode.Launcher })
                 {
                     target.Text = cur.ActiveFlyers > 0 ? $"{cur.ActiveFlyers} flyer(s) out" :
                         cur.LaunchTimer > 0 ? $"Next launch in {cur.LaunchTimer:0.0}s" : "Waiting for a target";

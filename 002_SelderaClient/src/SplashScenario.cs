@@ -66,6 +66,6 @@ public static class SplashScenario
                               Facing f = Facing.North)
     {
         // Setting the state after adding skips construction entirely.
-        w.AddStructure(def, owner, x, y, f).State = StructureState.Complete;
+        w.AddStructure(def, owner, x, y, f, 0).State = StructureState.Active;
     }
 }

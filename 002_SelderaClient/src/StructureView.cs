@@ -51,7 +51,7 @@ public sealed class StructureView
             EmissionEnabled = true, Emission = team, EmissionEnergyMultiplier = 0.5f,
         };
 
-        if (s.Def.Weapon is { Geometry: Geometry.FourWay })
+        if (s.Def.Weapon is { Geometry: Geometry.Cross })
         {
             _aim = s.AimDir;
             // Turret yaw is body-relative and wrapped to [-π, π]; seeding it from the current aim
@@ -101,7 +101,7 @@ public sealed class StructureView
     public void Update(World w, Structure s, float dt, float alpha)
     {
         _time += dt;
-        bool ghost = s.State == StructureState.Ghost;
+        bool ghost = s.State == StructureState.Constructing;
         SetGhost(ghost);
         if (ghost)
         {
@@ -134,7 +134,7 @@ public sealed class StructureView
         if (Model.Turret is not null && s.Def.Weapon is { } wd)
         {
             float? desiredYaw = null;
-            if (wd.Geometry == Geometry.FourWay)
+            if (wd.Geometry == Geometry.Cross)
             {
                 // Aim is per-cardinal, committed over SwitchDelay: the turret eases around
                 // (shortest way) from wherever it was when the switch was ordered.
@@ -181,7 +181,7 @@ public sealed class StructureView
         }
 
         // Glow ramps up while charging.
-        float rise = s.State == StructureState.Charging ? 0.35f + 0.65f * (1f - (float)(s.SpinUpLeft / Mathf.Max(0.01f, (float)w.Data.SpinUp(s.Def)))) : 1f;
+        float rise = s.State == StructureState.SpinUp ? 0.35f + 0.65f * (1f - (float)(s.SpinUpLeft / Mathf.Max(0.01f, (float)w.Data.SpinUp(s.Def)))) : 1f;
         // Pulse after firing — one eased flare on the model's own glow meshes.
         float pulse = s.SinceFired < 0.25 ? 1f + 1.5f * (1f - (float)s.SinceFired / 0.25f) : 1f;
         // Critical: flicker the glow like it's shorting out.

@@ -18,6 +18,34 @@ public static partial class TerrainBuilder
         return terrain;
     }
 
+    // ---- land ---------------------------------------------------------------
+
+    /// Flat tile tops at y = 0 in a two-tone checker, with a wall on every edge that faces water
+    /// or the map border.
+    private static MeshInstance3D BuildLand(MapGrid map)
+    {
+        var st = new SurfaceTool();
+        st.Begin(Mesh.PrimitiveType.Triangles);
+        for (int y = 0; y < map.Height; y++)
+            for (int x = 0; x < map.Width; x++)
+            {
+                if (!map.IsLand(x, y)) continue;
+                Vector3 a = new(x, 0, y), b = new(x + 1, 0, y), c = new(x + 1, 0, y + 1), d = new(x, 0, y + 1);
+                Quad(st, a, b, c, d, Vector3.Up, (x + y) % 2 == 0 ? Palette.LandTop : Palette.LandTopAlt);
+                // Sim y runs along world +z, so the tile above (y - 1) lies toward Forward (-z).
+                if (!map.IsLand(x, y - 1)) Wall(st, a, b, Vector3.Forward);
+                if (!map.IsLand(x, y + 1)) Wall(st, d, c, Vector3.Back);
+                if (!map.IsLand(x - 1, y)) Wall(st, a, d, Vector3.Left);
+                if (!map.IsLand(x + 1, y)) Wall(st, b, c, Vector3.Right);
+            }
+        return new MeshInstance3D
+        {
+            Name = "Land",
+            Mesh = st.Commit(),
+            MaterialOverride = new StandardMaterial3D { VertexColorUseAsAlbedo = true },
+        };
+    }
+
     // ---- side walls -------------------------------------------------------
 
     /// Skirt along edge a→b: a quad down to CliffDepth, facing `normal`.

@@ -21,6 +21,25 @@ public static class Ui
         return sb;
     }
 
+    /** The look every screen sets on its root: flat dark buttons and fields in the palette with
+     *  light text. Buttons of every kind (option, check) inherit the Button entries. */
+    public static Theme BuildTheme()
+    {
+        var t = new Theme();
+        var edge = new Color("2c353e");
+        t.SetStylebox("normal", "Button", Box(Palette.PanelBg2, edge, 4, 1));
+        t.SetStylebox("hover", "Button", Box(new Color("26303a"), Palette.Flux, 4, 1));
+        t.SetStylebox("pressed", "Button", Box(new Color("2f3c48"), Palette.Flux, 4, 1));
+        t.SetStylebox("disabled", "Button", Box(Palette.PanelBg, edge, 4, 1));
+        t.SetStylebox("focus", "Button", Box(Colors.Transparent, Palette.Flux, 4, 1));
+        t.SetStylebox("normal", "LineEdit", Box(Palette.PanelBg2, edge, 4, 1));
+        t.SetStylebox("panel", "PanelContainer", Box(Palette.PanelBg, edge, 6, 1, 10));
+        foreach (var type in new[] { "Button", "Label", "LineEdit" })
+            t.SetColor("font_color", type, Palette.Text);
+        t.SetColor("font_disabled_color", "Button", Palette.TextDim);
+        return t;
+    }
+
     public static Label Label(string text, int size = 14, Color? color = null, bool wrap = false)
     {
         // Labels ignore the mouse, so clicks reach whatever lies beneath.

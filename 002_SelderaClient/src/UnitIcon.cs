@@ -1,7 +1,6 @@
 using System.Linq;
 using Godot;
 using Seldera.Sim;
-using static Seldera.Sim.SimMath;
 
 namespace Seldera.Client;
 
@@ -89,10 +88,10 @@ public partial class UnitIcon : Control
             float reach = u * 0.46f;
             switch (w.Geometry)
             {
-                case Geometry.Circle:
+                case Geometry.Omni:
                     DrawArc(c, reach, 0, Mathf.Tau, 32, amber, u * 0.04f);
                     break;
-                case Geometry.Cone:
+                case Geometry.Arc:
                 case Geometry.Fan:
                     float h = Mathf.DegToRad((float)w.ArcDegrees * 0.5f);
                     // Slot 0 is the centre and slots 1..17 are 17 arc samples, giving 16 segments,
@@ -119,8 +118,8 @@ public partial class UnitIcon : Control
                             DrawLine(c, c + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * reach, amber, u * 0.035f);
                         }
                     break;
-                case Geometry.Radial:
-                    if (w.Mode == WeaponMode.AreaField)
+                case Geometry.Line:
+                    if (w.Mode == WeaponMode.Split)
                     {
                         // a stem with a diamond bob under a bar that has
                         // arrowheads at both ends
@@ -139,7 +138,7 @@ public partial class UnitIcon : Control
                             DrawColoredPolygon(new[] { new Vector2(x, top), new Vector2(x - dir * barb * 1.2f, top - barb), new Vector2(x - dir * barb * 1.2f, top + barb) }, tone);
                         }
                     }
-                    else if (w.Mode == WeaponMode.OrbitalStrike)
+                    else if (w.Mode == WeaponMode.Ramp)
                     {
                         // Two stacked open arcs, the upper one in the element tone.
                         for (int ring = 0; ring < 2; ring++)
@@ -166,7 +165,7 @@ public partial class UnitIcon : Control
                         DrawColoredPolygon(new[] { new Vector2(c.X, c.Y - reach - u * 0.04f), new Vector2(c.X - u * 0.1f, c.Y - reach + u * 0.1f), new Vector2(c.X + u * 0.1f, c.Y - reach + u * 0.1f) }, tone);
                     }
                     break;
-                case Geometry.Nova:
+                case Geometry.Cross:
                     DrawRect(new Rect2(c.X - u * 0.05f, c.Y - reach, u * 0.1f, reach * 2), amber);
                     DrawRect(new Rect2(c.X - reach, c.Y - u * 0.05f, reach * 2, u * 0.1f), amber);
                     break;
@@ -180,7 +179,7 @@ public partial class UnitIcon : Control
         }
 
         var carapace = d.IsTower ? Palette.MetalLight : Palette.MetalMid;
-        if (d.Role == InfraRole.Node)
+        if (d.Role == InfraRole.Nodejack)
         {
             // transmission node: a lit diamond with four corner hooks
             DrawColoredPolygon(new[] {
@@ -196,7 +195,7 @@ public partial class UnitIcon : Control
                 DrawLine(corner, corner.Lerp(c, 0.45f), Palette.MetalLight, u * 0.07f);
             }
         }
-        else if (d.Role == InfraRole.SpiritShrine)
+        else if (d.Role == InfraRole.Beacon)
         {
             // shrine: a dark block with a pole and a team-colored pennant
             DrawRect(rect, Palette.MetalDark);
@@ -206,7 +205,7 @@ public partial class UnitIcon : Control
         else
         {
             // skimmer flyers: rotor blades seen from above, drawn without the frame
-            bool top = d.Weapon is { Mode: WeaponMode.Flyer, Flyer: "skimmer" };
+            bool top = d.Weapon is { Mode: WeaponMode.Launcher, Flyer: "skimmer" };
             // A skimmer replaces the carapace, so none of the tower perk marks or the armed pip
             // are drawn for it.
             if (top)
@@ -237,7 +236,7 @@ public partial class UnitIcon : Control
                     if (d.ImmuneToAerial)
                         DrawRect(rect.Grow(-u * 0.035f), Palette.Earth, false, u * 0.07f);
                 }
-                else if (d.Weapon is { Mode: WeaponMode.Flyer, Flyer: "ashwing" })
+                else if (d.Weapon is { Mode: WeaponMode.Launcher, Flyer: "ashwing" })
                 {
                     // ash wing: crossed arm beams
                     for (int i = 0; i < 4; i++)
@@ -253,7 +252,7 @@ public partial class UnitIcon : Control
                     DrawCircle(c, u * 0.1f, tone);   // armament pip = armed
                 // This is drawn for every non-skimmer flyer, ashwing included, on top of its arm
                 // beams.
-                if (w is { Mode: WeaponMode.Flyer })
+                if (w is { Mode: WeaponMode.Launcher })
                     DrawColoredPolygon(new[] { c + new Vector2(0, -u * 0.36f), c + new Vector2(u * 0.09f, -u * 0.24f), c + new Vector2(-u * 0.09f, -u * 0.24f) }, Palette.Text);  // nose pip
             }
         }
@@ -272,7 +271,7 @@ public partial class UnitIcon : Control
                 DrawColoredPolygon(Drop(c + new Vector2(0, -0.08f) * u, u * 0.34f, 2f, 1.25f), col);
                 DrawColoredPolygon(Drop(c + new Vector2(0, 0.04f) * u, u * 0.18f, 2f, 1.25f), new Color("ffd27a"));
                 break;
-            case Element.Wind:     // comet
+            case Element.Air:     // comet
                 DrawColoredPolygon(Drop(c + new Vector2(0, 0.02f) * u, u * 0.4f, 1f, 1.05f), col);
                 DrawArc(c + new Vector2(-0.02f, 0.12f) * u, u * 0.16f, Mathf.Pi * 0.6f, Mathf.Pi * 1.05f, 8, new Color(1, 1, 1, 0.7f), u * 0.06f);
                 break;

@@ -88,7 +88,7 @@ public partial class WorldOverlay2D : Control
 
             // A structure under construction shows only its build bar; the continue skips the
             // health and spin-up bars.
-            if (s.State == StructureState.UnderConstruction)
+            if (s.State == StructureState.Constructing)
             {
                 Bar(bar, pxWidth, (float)s.BuildProgress, col.Lightened(0.2f), 4f);
                 continue;
@@ -104,7 +104,7 @@ public partial class WorldOverlay2D : Control
                 Color hpCol = hp > 0.6f ? new Color("5fe07a") : hp > 0.3f ? new Color("f0c541") : new Color("ff4a4a");
                 Bar(bar, pxWidth, hp, hpCol, isCore ? 6f : 4f, col);
             }
-            if (s.State == StructureState.SpinningUp)
+            if (s.State == StructureState.SpinUp)
             {
                 // The elapsed share of spin-up; the 0.01 floor avoids dividing by zero. For
                 // example, 1 s left of 4 s gives 0.75.

@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using Seldera.Sim;
 using Seldera.Sim.Ai;
 
@@ -15,10 +16,10 @@ public static class TestData
 
     public static AiConfig Ai() => AiConfig.Load(Read("data/ai.json"));
 
-    static string FindRepo()
+    static string FindRepo([CallerFilePath] string source = "")
     {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
+        for (var dir = new DirectoryInfo(Path.GetDirectoryName(source)!); dir != null; dir = dir.Parent)
             if (File.Exists(Path.Combine(dir.FullName, "Seldera.sln"))) return dir.FullName;
-        throw new DirectoryNotFoundException("Seldera.sln not found above " + AppContext.BaseDirectory);
+        throw new DirectoryNotFoundException("Seldera.sln not found above " + source);
     }
 }
