@@ -45,7 +45,7 @@ public static class CandidateGenerator
         return list;
     }
 
-    static double Worth(Candidate c) => c.TargetValue + c.OpenCoreValue + c.Menace + c.Benefit + c.Opens + c.TowardCore;
+    static double Worth(Candidate c) => c.TargetValue + c.OpenValue + c.OpenCoreValue + c.Menace + c.Benefit + c.Opens + c.TowardCore;
 
     /// <summary>Choosing an element, and filling empty common and element slots (free).</summary>
     static void Tech(World w, Player me, List<Candidate> list)
@@ -81,6 +81,7 @@ public static class CandidateGenerator
         readonly Dictionary<int, ThreatField.Gun> _guns;
         readonly Dictionary<int, (double Value, List<Structure> Hits)> _menace = new();
         List<ResourceNode>? _free;
+        bool[]? _reach;
         AirDefense? _air;
 
         public Grader(World w, Player me, AiConfig cfg, Personality p)
@@ -105,9 +106,7 @@ public static class CandidateGenerator
         /// <summary>A legal spot, with what every kind shares: price, build time, distances, the fire on it.</summary>
         Candidate? Spot(CandidateKind kind, UnitDef def, int x, int y, Facing facing)
         {
-            AiProfile.Count("tmp.legalcheck", 1);
             if (!Placement.LegalIgnoringFlux(_w, _me.Id, def, x, y, _board)) return null;
-            AiProfile.Count("tmp.legal", 1);
             double cost = _data.CostOf(def);
             var rect = new RectD(x, y, x + def.Footprint, y + def.Footprint);
             var core = _w.GetStructure(_me.CoreId);
@@ -150,7 +149,20 @@ public static class CandidateGenerator
             return Math.Min(n.Amount, eco.NodejackYieldPerPulse * seconds / eco.PulseSeconds);
         }
 
-        bool Covered(V2 p) => _ours.Any(s => V2.Distance(s.At, p) <= s.Reach);
+        /// <summary>Whether the tile under <paramref name="p"/> is in our reach, from a grid made on first use.</summary>
+        bool Covered(V2 p)
+        {
+            var map = _w.Map;
+            if (_reach == null)
+            {
+                _reach = new bool[map.Width * map.Height];
+                foreach (var (at, r) in _ours)
+                    for (int y = Math.Max(0, (int)(at.Y - r)); y <= Math.Min(map.Height - 1, (int)(at.Y + r)); y++)
+                        for (int x = Math.Max(0, (int)(at.X - r)); x <= Math.Min(map.Width - 1, (int)(at.X + r)); x++)
+                            if (V2.Distance(at, new V2(x + 0.5, y + 0.5)) <= r) _reach[map.Index(x, y)] = true;
+            }
+            return map.InBounds((int)p.X, (int)p.Y) && _reach[map.Index((int)p.X, (int)p.Y)];
+        }
 
         List<ResourceNode> FreeNodes() => _free ??= _w.Nodes.Where(n => !n.Removed && (n.NodejackId == 0 || _w.GetStructure(n.NodejackId) == null)).ToList();
 
@@ -170,16 +182,29 @@ public static class CandidateGenerator
             var seen = new HashSet<(int, int, Facing)>();
             var kind = def.Role == InfraRole.Relay ? CandidateKind.Relay : CandidateKind.Beacon;
             foreach (var (at, reach) in _ours)
-                foreach (var p in Ring(at, reach * 0.9).Concat(Ring(at, reach * 0.6)))
+                foreach (var p in Ring(at, reach * 0.9, 3).Concat(Ring(at, reach * 0.6, 3)))
                     if (Spot(kind, def, p, Facing.North, seen) is { } c && (kind == CandidateKind.Relay ? Relay(def, c) : Beacon(c)) is { } graded)
                         found.Add(graded);
             return found;
         }
 
-        /// <summary>Points round a circle, at least Angles of them and no more than about 3 tiles apart.</summary>
-        IEnumerable<V2> Ring(V2 center, double radius)
+        /// <summary>Centres of land tiles in our reach lying between <paramref name="inner"/> and <paramref name="outer"/> of <paramref name="rect"/>.</summary>
+        IEnumerable<V2> Band(RectD rect, double outer, double inner)
         {
-            int n = Math.Max(_cfg.Candidates.Angles, (int)Math.Ceiling(2 * Math.PI * radius / 3));
+            var map = _w.Map;
+            for (int y = Math.Max(0, (int)(rect.Y0 - outer)); y <= Math.Min(map.Height - 1, (int)(rect.Y1 + outer)); y++)
+                for (int x = Math.Max(0, (int)(rect.X0 - outer)); x <= Math.Min(map.Width - 1, (int)(rect.X1 + outer)); x++)
+                {
+                    var p = new V2(x + 0.5, y + 0.5);
+                    double d = rect.DistanceTo(p);
+                    if (d <= outer && d > inner && map.IsLand(x, y) && Covered(p)) yield return p;
+                }
+        }
+
+        /// <summary>Points round a circle, at least Angles of them and no more than <paramref name="spacing"/> tiles apart.</summary>
+        IEnumerable<V2> Ring(V2 center, double radius, double spacing)
+        {
+            int n = Math.Max(_cfg.Candidates.Angles, (int)Math.Ceiling(2 * Math.PI * radius / spacing));
             for (int a = 0; a < n; a++) yield return center + new V2(1, 0).Rotated(360.0 * a / n) * radius;
         }
 
@@ -260,55 +285,64 @@ public static class CandidateGenerator
                 aims.AddRange(_threat.Guns.Where(g => g.Aerial).SelectMany(g => Menace(g).Hits).Distinct().Take(_cfg.Candidates.DefendConsidered));
             var found = new List<Candidate>();
             var seen = new HashSet<(int, int, Facing)>();
-            // Rings a few tiles apart, from the edge of range inward, inside our reach.
+            // Bands of tiles from the edge of range inward, on land in our reach, until MaxPerUnit spots per aim are found.
             foreach (var aim in aims)
-                for (double r = range - 0.5; r > _data.Tiles(wd.MinRange) && r > range - 9; r -= 2.5)
-                    foreach (var at in Ring(aim.Center, aim.Size * 0.5 + r).Where(Covered))
+            {
+                int kept = 0;
+                for (double outer = range; outer > _data.Tiles(wd.MinRange) && outer > range - 9 && kept < _cfg.Candidates.MaxPerUnit; outer -= 3)
+                    foreach (var at in Band(aim.Rect, outer, outer - 3))
                     {
-                        if (Spot(CandidateKind.Attack, def, at, Toward(at, aim.Center), seen) is not { } c) continue;
+                        if (kept >= _cfg.Candidates.MaxPerUnit || Spot(CandidateKind.Attack, def, at, Toward(at, aim.Center), seen) is not { } c) continue;
                         var cmd = (PlaceCommand)c.Command;
                         // Launchers keep their standoff from every enemy structure.
                         if (launcher && _foes.Any(t => t.Rect.DistanceTo(c.Center) < _cfg.Candidates.LauncherStandoff * range)) continue;
-                        if (Fire(def, c, cmd.Facing) is { } graded) found.Add(graded);
+                        if (Fire(def, c, cmd.Facing) is { } graded) { found.Add(graded); kept++; }
                     }
+            }
             return found;
         }
 
+        /// <summary>The gun picks the nearest structure in its reach, blocked or not; what lies
+        /// behind enemy towers counts as opened once the damage gets through them.</summary>
         Candidate? Fire(UnitDef def, Candidate c, Facing facing)
         {
-            using var ph = AiProfile.Phase("tmp.fire");
             var wd = def.Weapon!;
             double range = _data.Tiles(wd.Range), min = _data.Tiles(wd.MinRange);
             bool launcher = wd.Mode == WeaponMode.Launcher;
             double window = Window(def, c);
-            var hits = _foes.Where(t => t.Rect.DistanceTo(c.Center) <= range
-                    && ShotModel.Damages(_w, _me.Team, c.Center, facing, wd, range, min, t, plan: true))
+            var reach = _foes.Where(t => t.Rect.DistanceTo(c.Center) <= range
+                    && ShotModel.ShotDir(c.Center, facing, wd, range, min, t.Rect) is { } dir
+                    && (launcher ? !t.Def.ImmuneToAerial : !ShotModel.Shielded(t, c.Center, dir)))
                 .OrderBy(t => t.Rect.DistanceTo(c.Center)).ToList();
+            var open = reach.Where(t => !ShotModel.Damages(_w, _me.Team, c.Center, facing, wd, range, min, t, plan: true)).ToHashSet();
             double dps = launcher ? AirDefense.LauncherDps(_data, wd, _cfg.Candidates.LauncherDuty) : _data.DamagePerSecond(wd.Dps);
             double damage = dps * window;
-            if (launcher && hits.Count > 0)
+            if (launcher && reach.Count > 0)
             {
                 // What still lands through enemy anti-air: along the flight, or a flat cut where it covers the target.
                 _air ??= new AirDefense(_w, s => s.Team != _me.Team, _horizon);
-                var first = hits[0].Center;
+                var first = reach[0].Center;
                 damage *= _cfg.Utility.LauncherFlight ? _air.Share(wd, c.Center, first)
                     : _air.Guns.Any(g => V2.Distance(g.Center, first) <= g.Range) ? _cfg.Utility.LauncherVsAntiAir : 1;
             }
-            double core = Spend(hits, damage, t => t.Def.Category == UnitCategory.Core ? _coreWorth : 0);
-            double value = Spend(hits, damage, t => t.Def.Category == UnitCategory.Core ? 0 : Worth(t));
-            double menace = Spend(hits, damage, t => _guns.TryGetValue(t.Id, out var g) ? _cfg.Candidates.MenaceShare * Menace(g).Value : 0);
+            bool IsCore(Structure t) => t.Def.Category == UnitCategory.Core;
+            double core = Spend(reach, damage, t => IsCore(t) ? _coreWorth : 0);
+            double value = Spend(reach, damage, t => IsCore(t) || open.Contains(t) ? 0 : Worth(t));
+            double opened = Spend(reach, damage, t => IsCore(t) || !open.Contains(t) ? 0 : Worth(t));
+            double menace = Spend(reach, damage, t => _guns.TryGetValue(t.Id, out var g) ? _cfg.Candidates.MenaceShare * Menace(g).Value : 0);
             // Anti-air: the launchers whose flyers come within its air reach, at what their flyers break per hit point.
             double air = 0;
             if (wd.AntiAir)
                 foreach (var g in _threat.Guns.Where(g => g.Aerial && V2.Distance(g.Center, c.Center) <= g.Range + _data.Tiles(wd.RangeVsAir)))
                     air += Math.Min(g.Dps, _data.DamagePerSecond(wd.DpsVsAir)) * window * Menace(g).Value / Math.Max(1e-9, g.Dps * _horizon);
-            if (core + value + menace + air <= 0) return null;
+            if (core + value + opened + menace + air <= 0) return null;
+            var hits = reach.Where(t => !open.Contains(t)).ToList();
             return c with
             {
                 Kind = menace > 0 || air > 0 ? CandidateKind.Defend : CandidateKind.Attack,
-                Targets = hits.Select(t => t.Id).ToList(), TargetCount = hits.Count,
-                TargetValue = value, TargetHp = hits.Sum(t => t.Hp), HitsCore = core > 0,
-                OpenCoreValue = core, OpenCoreHp = core > 0 ? hits.Where(t => t.Def.Category == UnitCategory.Core).Sum(t => t.Hp) : 0,
+                Targets = reach.Select(t => t.Id).ToList(), TargetCount = hits.Count,
+                TargetValue = value, TargetHp = hits.Sum(t => t.Hp), HitsCore = hits.Any(IsCore),
+                OpenValue = opened, OpenHp = open.Sum(t => t.Hp), OpenCoreValue = core, OpenCoreHp = reach.Where(IsCore).Sum(t => t.Hp),
                 Menace = menace, Benefit = air,
             };
         }
