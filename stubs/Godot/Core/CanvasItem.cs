@@ -63,16 +63,9 @@ public partial class CanvasItem : Node
         SceneTree.Defer(() =>
         {
             _redrawPending = false;
-            if (!IsInstanceValid(this) || !IsVisibleInTree()) return;
-            IsDrawing = true;
-            try { _Draw(); }
-            catch (Exception e) { GD.PrintErr(e.ToString()); }
-            finally { IsDrawing = false; }
+            if (IsInstanceValid(this) && IsVisibleInTree()) SafeCall(_Draw);
         });
     }
-
-    // True while _Draw runs; the Draw* stand-ins may check it.
-    internal bool IsDrawing { get; private set; }
 
     internal override void _EnteredTree() => QueueRedraw();
 

@@ -36,6 +36,13 @@ public static partial class Input
     public static bool IsKeyPressed(Key keycode) => _keys.Contains(keycode);
     public static bool IsMouseButtonPressed(MouseButton button) => _buttons.Contains(button);
 
+    internal static void Reset()
+    {
+        _buffered.Clear();
+        _keys.Clear();
+        _buttons.Clear();
+    }
+
     internal static void FlushBufferedEvents(Viewport root)
     {
         while (_buffered.Count > 0)

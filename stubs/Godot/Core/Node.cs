@@ -49,7 +49,6 @@ public partial class Node : GodotObject
     public virtual void _Process(double delta) { }
     public virtual void _PhysicsProcess(double delta) { }
     public virtual void _Input(InputEvent @event) { }
-    public virtual void _ShortcutInput(InputEvent @event) { }
     public virtual void _UnhandledInput(InputEvent @event) { }
     public virtual void _UnhandledKeyInput(InputEvent @event) { }
 
@@ -78,7 +77,6 @@ public partial class Node : GodotObject
             node.PropagateEnterTree(Tree);
             if (_readyNotified) node.PropagateReady();
         }
-        _ChildAdded(node);
     }
 
     public void RemoveChild(Node node)
@@ -91,12 +89,7 @@ public partial class Node : GodotObject
         if (node.Tree != null) node.PropagateExitTree();
         _children.Remove(node);
         node.Parent = null;
-        _ChildRemoved(node);
     }
-
-    // Hooks for subclasses of the stand-in (containers, viewports), not part of the engine API.
-    internal virtual void _ChildAdded(Node child) { }
-    internal virtual void _ChildRemoved(Node child) { }
 
     public void MoveChild(Node childNode, int toIndex)
     {
@@ -119,13 +112,6 @@ public partial class Node : GodotObject
 
     public int GetChildCount(bool includeInternal = false) =>
         includeInternal ? _children.Count : _children.Count(c => c._internal == InternalMode.Disabled);
-
-    public Node GetChild(int idx, bool includeInternal = false)
-    {
-        var list = includeInternal ? _children : _children.Where(c => c._internal == InternalMode.Disabled).ToList();
-        if (idx < 0) idx += list.Count;
-        return idx >= 0 && idx < list.Count ? list[idx] : null;
-    }
 
     internal IReadOnlyList<Node> AllChildren => _children;
 

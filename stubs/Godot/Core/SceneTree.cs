@@ -131,6 +131,7 @@ public partial class SceneTree : MainLoop
         return QuitRequested;
     }
 
+    // What is still queued at exit is dropped, so a later tree in the same process starts clean.
     internal void Finish()
     {
         FlushDeleteQueue();
@@ -138,6 +139,8 @@ public partial class SceneTree : MainLoop
         if (Root.IsInsideTree()) Root.PropagateExitTree();
         Root.Free();
         FlushDeleteQueue();
+        _deferred.Clear();
+        Input.Reset();
     }
 
     private static bool Call(Func<bool> step)

@@ -58,7 +58,6 @@ public partial class Viewport : Node
         Dispatch(nodes, n => n.InputEnabled, n => n._Input(@event));
         if (!InputHandled && !GuiDisableInput) GuiInputEvent(@event);
         if (InputHandled) return;
-        if (@event is InputEventKey) Dispatch(nodes, n => true, n => n._ShortcutInput(@event));
         Dispatch(nodes, n => n.UnhandledInputEnabled, n => n._UnhandledInput(@event));
         if (@event is InputEventKey) Dispatch(nodes, n => n.UnhandledKeyInputEnabled, n => n._UnhandledKeyInput(@event));
     }
@@ -147,7 +146,8 @@ public partial class Viewport : Node
         }
     }
 
-    // Mouse events carry positions local to each control they reach; keys are passed as they are.
+    // Mouse events carry positions local to each control they reach (windows have their own
+    // origin); keys are passed as they are.
     private static void CallGuiInput(Control control, InputEvent @event, bool mouse)
     {
         for (var c = control; c != null; c = c.TopLevel ? null : c.GetParent() as Control)
@@ -158,7 +158,8 @@ public partial class Viewport : Node
             if (mouse && @event is InputEventMouse m)
             {
                 var copy = (InputEventMouse)m.Duplicate();
-                copy.Position = m.Position - c.GetGlobalRect().Position;
+                var window = c.GetViewport() as Window is { IsRoot: false } w ? new Vector2(w.Position.X, w.Position.Y) : Vector2.Zero;
+                copy.Position = m.Position - window - c.GetGlobalRect().Position;
                 local = copy;
             }
             try { c.CallGuiInput(local); }
