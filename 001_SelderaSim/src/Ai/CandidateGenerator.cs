@@ -45,7 +45,7 @@ public static class CandidateGenerator
         return list;
     }
 
-    static double Worth(Candidate c) => c.TargetValue + c.OpenValue + c.OpenCoreValue + c.Menace + c.Benefit + c.Opens + c.TowardCore;
+    static double Worth(Candidate c) => c.TargetValue + c.OpenValue + c.OpenCoreValue + c.Menace + c.Benefit + c.Ground + c.Opens + c.TowardCore;
 
     /// <summary>Choosing an element, and filling empty common and element slots (free).</summary>
     static void Tech(World w, Player me, List<Candidate> list)
@@ -83,6 +83,7 @@ public static class CandidateGenerator
         List<ResourceNode>? _free;
         bool[]? _reach;
         AirDefense? _air;
+        GroundMap? _ground;
 
         public Grader(World w, Player me, AiConfig cfg, Personality p)
         {
@@ -278,9 +279,10 @@ public static class CandidateGenerator
             var wd = def.Weapon!;
             double range = _data.Tiles(wd.Range);
             bool launcher = wd.Mode == WeaponMode.Launcher;
-            var aims = _foes.Where(t => _ours.Any(s => V2.Distance(s.At, t.Center) <= s.Reach + range + t.Size))
-                .OrderBy(t => _ours.Min(s => V2.Distance(s.At, t.Center))).Take(_cfg.Candidates.TargetsConsidered)
-                .Union(_enemyCores.Where(t => _ours.Any(s => V2.Distance(s.At, t.Center) <= s.Reach + range + t.Size))).ToList();
+            // The enemy structures nearest our reach, and always their Cores (and, with a crystal stake, their Nodejacks).
+            var near = _foes.Where(t => _ours.Any(s => V2.Distance(s.At, t.Center) <= s.Reach + range + t.Size)).ToList();
+            var aims = near.OrderBy(t => _ours.Min(s => V2.Distance(s.At, t.Center))).Take(_cfg.Candidates.TargetsConsidered)
+                .Union(near.Where(t => t.Def.Category == UnitCategory.Core || _stake > 0 && t.Def.Role == InfraRole.Nodejack)).ToList();
             if (wd.AntiAir)
                 aims.AddRange(_threat.Guns.Where(g => g.Aerial).SelectMany(g => Menace(g).Hits).Distinct().Take(_cfg.Candidates.DefendConsidered));
             var found = new List<Candidate>();
@@ -320,10 +322,9 @@ public static class CandidateGenerator
             if (launcher && reach.Count > 0)
             {
                 // What still lands through enemy anti-air: along the flight, or a flat cut where it covers the target.
-                _air ??= new AirDefense(_w, s => s.Team != _me.Team, _horizon);
                 var first = reach[0].Center;
-                damage *= _cfg.Utility.LauncherFlight ? _air.Share(wd, c.Center, first)
-                    : _air.Guns.Any(g => V2.Distance(g.Center, first) <= g.Range) ? _cfg.Utility.LauncherVsAntiAir : 1;
+                damage *= _cfg.Utility.LauncherFlight ? Air().Share(wd, c.Center, first)
+                    : Air().Guns.Any(g => V2.Distance(g.Center, first) <= g.Range) ? _cfg.Utility.LauncherVsAntiAir : 1;
             }
             bool IsCore(Structure t) => t.Def.Category == UnitCategory.Core;
             double core = Spend(reach, damage, t => IsCore(t) ? _coreWorth : 0);
@@ -335,7 +336,15 @@ public static class CandidateGenerator
             if (wd.AntiAir)
                 foreach (var g in _threat.Guns.Where(g => g.Aerial && V2.Distance(g.Center, c.Center) <= g.Range + _data.Tiles(wd.RangeVsAir)))
                     air += Math.Min(g.Dps, _data.DamagePerSecond(wd.DpsVsAir)) * window * Menace(g).Value / Math.Max(1e-9, g.Dps * _horizon);
-            if (core + value + opened + menace + air <= 0) return null;
+            // Enemy ground its fire denies, for as long as it stands.
+            double ground = 0;
+            if (_cfg.Candidates.GroundValue > 0)
+            {
+                _ground ??= new GroundMap(_w, _me, _cfg, new ThreatField(_w, -1, _cfg.Candidates.LauncherDuty, _me.Team), OwnWorth,
+                    Air().Guns.Select(g => (g.Center, g.Range)).ToList());
+                ground = _cfg.Candidates.GroundValue * _ground.Worth(c.Center, facing, wd, range, min, dps, launcher) * window / Math.Max(1e-9, _horizon);
+            }
+            if (core + value + opened + menace + air + ground <= 0) return null;
             var hits = reach.Where(t => !open.Contains(t)).ToList();
             return c with
             {
@@ -343,9 +352,11 @@ public static class CandidateGenerator
                 Targets = reach.Select(t => t.Id).ToList(), TargetCount = hits.Count,
                 TargetValue = value, TargetHp = hits.Sum(t => t.Hp), HitsCore = hits.Any(IsCore),
                 OpenValue = opened, OpenHp = open.Sum(t => t.Hp), OpenCoreValue = core, OpenCoreHp = reach.Where(IsCore).Sum(t => t.Hp),
-                Menace = menace, Benefit = air,
+                Menace = menace, Benefit = air, Ground = ground,
             };
         }
+
+        AirDefense Air() => _air ??= new AirDefense(_w, s => s.Team != _me.Team, _horizon);
 
         /// <summary>Towers on the paths of enemy shots at our structures, graded by the damage they keep off.</summary>
         public List<Candidate> Towers(UnitDef def)

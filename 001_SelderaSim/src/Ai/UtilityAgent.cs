@@ -132,10 +132,10 @@ public sealed class UtilityAgent : IAgent
                 int beacons = w.Structures.Count(s => !s.Dead && s.Owner == me.Id && s.Def.Role == InfraRole.Beacon);
                 return beacons < 1 + Math.Floor(Math.Max(0, _p.Beacons - 1)) ? _p.Economy * _p.Beacons * cc.RelayOpenValue * c.Opens : 0;
             case CandidateKind.Tower: return _p.Defense * _p.Towers * u.TowerWorth * c.Benefit;
-            case CandidateKind.Defend: return _p.Defense * (c.TargetValue + c.OpenValue + c.OpenCoreValue + _p.Menace * c.Menace) + _p.AntiAir * c.Benefit;
+            case CandidateKind.Defend: return _p.Defense * (c.TargetValue + c.OpenValue + c.OpenCoreValue + _p.Menace * c.Menace) + _p.AntiAir * c.Benefit + _p.Ground * c.Ground;
             default:
                 bool launcher = w.Data.Units[c.UnitId!].Weapon?.Mode == WeaponMode.Launcher;
-                return (launcher ? _p.Aerial : _p.Aggression) * (c.TargetValue + c.OpenValue + c.OpenCoreValue);
+                return (launcher ? _p.Aerial : _p.Aggression) * (c.TargetValue + c.OpenValue + c.OpenCoreValue) + _p.Ground * c.Ground;
         }
     }
 

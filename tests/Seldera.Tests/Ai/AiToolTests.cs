@@ -1,0 +1,66 @@
+using Seldera.Sim;
+using Seldera.Sim.Ai;
+
+namespace Seldera.Tests.Ai;
+
+public class AiToolTests
+{
+    static readonly GameData Data = TestData.Game();
+    static readonly AiConfig Config = TestData.Ai();
+
+    static Simulation NewMatch()
+    {
+        var setup = new MatchSetup { Seed = 4 };
+        setup.Players.Add(new PlayerSetup { Name = "Computer", Team = 0 });
+        setup.Players.Add(new PlayerSetup { Name = "Idle", Team = 1, ColorIndex = 1 });
+        return new Simulation(Data, setup);
+    }
+
+    [Fact]
+    public void SearchDecidesThroughItsRollouts()
+    {
+        var sim = NewMatch();
+        var search = (SearchAgent)Agents.Create("search", new AgentOptions { Seed = 3, Config = Config });
+        var chosen = new List<Command>();
+        while (search.LastOptions.Count == 0 && sim.World.Time < 60)
+        {
+            chosen = search.Decide(sim.World, 0).ToList();
+            foreach (var c in chosen) sim.Enqueue(c);
+            sim.Step();
+        }
+        Assert.True(search.LastOptions.Count >= 2);
+        Assert.Equal(search.LastOptions.MaxBy(o => o.Score).Plan, chosen);
+    }
+
+    [Fact]
+    public void ProbeReportsABuyNowAndASaveForPlan()
+    {
+        var sim = NewMatch();
+        var agent = (UtilityAgent)Agents.Create("utility:balanced:hard", new AgentOptions { Seed = 3, Config = Config });
+        var driver = new AgentDriver(agent, 0);
+        while (sim.World.Time < 1) { driver.Update(sim); sim.Step(); }
+        var world = sim.World;
+        var seats = new[] { new SeatSpec { Agent = "utility:balanced:hard" }, new SeatSpec { Agent = "idle", Team = 1 } };
+
+        var now = agent.Explain(world, 0).First(a => a.Act.Kind == ActKind.Place && a.Act.Affordable).Act;
+        var bought = DecisionProbe.Run(world, 0, seats, Config, new ProbePlan("buy now", [now.Command!]), 30);
+        Assert.Equal("none", bought.ReservationOutcome);
+        Assert.Equal(0, bought.RejectedCommands);
+        Assert.True(bought.Placed[now.Candidate!.UnitId!] >= 1);
+
+        // Broke, it must wait for income before the goal is bought.
+        var goal = CandidateGenerator.Generate(world, 0, Config).Where(c => c.Kind != CandidateKind.Tech).MinBy(c => c.Cost)!;
+        var broke = world.Clone();
+        broke.PlayerById(0).Flux = 0;
+        var saved = DecisionProbe.Run(broke, 0, seats, Config, new ProbePlan("save for", [], goal), 120, maxWaitSeconds: 100);
+        Assert.Equal("purchased", saved.ReservationOutcome);
+        Assert.True(saved.PurchasedAfterSeconds > 0);
+    }
+
+    [Fact]
+    public void WarmupPlaysItsMatch()
+    {
+        AiWarmup.Run(Data, Config);
+        Assert.True(AiWarmup.Started);
+    }
+}
