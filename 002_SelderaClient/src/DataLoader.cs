@@ -9,7 +9,7 @@ namespace Seldera.Client;
 
 public static class DataLoader
 {
-    private static string Dir
+    internal static string Dir
     {
         get
         {

@@ -20,7 +20,7 @@ public static class GameSettings
     public static List<string> Order(GameData data, string set)
     {
         List<string> defaults = data.DefaultOrder(set);
-        if (!_layout.TryGetValue(set, out List<string> saved)) return defaults;
+        if (!_layout.TryGetValue(set, out List<string> saved)) return defaults.ToList();
         // Keep saved ids that still exist, dropping duplicates; e.g. saved [c,a,x] with defaults
         // [a,b,c] gives [c,a].
         List<string> order = saved.Where(defaults.Contains).Distinct().ToList();

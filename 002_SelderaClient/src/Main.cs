@@ -444,6 +444,8 @@ public partial class Main : Node
         // _matchEnteredAt stays -1 until the first match view. EnterMatchView resets it and
         // _botStep, so the script restarts for each match.
         if (!_bot || !_session.HasMatch || _matchEnteredAt < 0) return;
+        // The script's clock starts when play does, after the countdown; orders before it are declined.
+        if (!_session.World.Started) _matchEnteredAt = _elapsed;
         double t = _elapsed - _matchEnteredAt;
         int me = _session.LocalPlayerId;
         if (_session.IsNetworked && !_botChatted && t > 3)
@@ -487,7 +489,8 @@ public partial class Main : Node
                 _botStep = 3;
                 break;
             case 3 when t > 10:
-                if (_session.IsNetworked) _session.TogglePause();
+                // A resume, not a toggle: another player may have resumed first.
+                _session.Net?.RequestPause(false);
                 GD.Print($"bot: resume; structures {_session.World.Structures.Count(s => s.Owner == me)}, flux {_session.LocalPlayer.Flux:0}");
                 _botStep = 4;
                 break;

@@ -535,7 +535,7 @@ public partial class MapLab : Control
     // ---- save / revert ------------------------------------------------------
     private void Save()
     {
-        var path = ProjectSettings.GlobalizePath("res://data/balance.json");
+        var path = ProjectSettings.GlobalizePath(DataLoader.Dir + "/balance.json");
         try
         {
             var text = File.ReadAllText(path);

@@ -241,7 +241,8 @@ public partial class Node : GodotObject
     public Tween CreateTween()
     {
         var tween = new Tween { BoundNode = this };
-        SceneTree.Current?.AddTween(tween);
+        // The node's own tree runs it; outside a tree, the current one (as the engine's singleton).
+        (Tree ?? SceneTree.Current)?.AddTween(tween);
         return tween;
     }
 

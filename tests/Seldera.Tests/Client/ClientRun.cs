@@ -45,6 +45,7 @@ public sealed class ClientRun : IDisposable
     /// <summary>Runs up to <paramref name="count"/> frames; false if the program ended first.</summary>
     public bool Frames(int count)
     {
+        Console.SetOut(_out);  // several runs in one test each keep what their own frames print
         for (int i = 0; i < count; i++)
             if (!Host.Step()) return false;
         return true;
@@ -53,6 +54,7 @@ public sealed class ClientRun : IDisposable
     /// <summary>Runs frames until <paramref name="done"/> holds; fails after <paramref name="max"/>.</summary>
     public void Until(Func<bool> done, int max = 3600)
     {
+        Console.SetOut(_out);
         for (int i = 0; i < max && !done(); i++)
             if (!Host.Step()) break;
         Assert.True(done(), "Not reached within " + max + " frames. Printed:\n" + Printed);

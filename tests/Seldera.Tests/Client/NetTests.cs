@@ -1,0 +1,69 @@
+using Godot;
+using Seldera.Client;
+
+namespace Seldera.Tests.Client;
+
+/// <summary>
+/// Host and joiners as separate Mains in one process, over loopback. The stand-in's input queue
+/// is process-wide, so a key goes to the run stepped next.
+/// </summary>
+[Collection("Client")]
+public class NetTests
+{
+    static void Step(Func<bool> done, params ClientRun[] runs)
+    {
+        for (int i = 0; i < 900 && !done(); i++)
+            foreach (var run in runs) run.Frames(1);
+        Assert.True(done(), string.Join("\n---\n", runs.Select(r => r.Printed)));
+    }
+
+    static IEnumerable<T> All<T>(ClientRun run) where T : Node => run.Tree.Root.FindChildren("*", "", true, false).OfType<T>();
+
+    static bool Shows(ClientRun run, string text) => All<Label>(run).Any(l => l.IsVisibleInTree() && l.Text == text);
+
+    [Fact]
+    public void JoinerPlaysTheHostsMatchItsOrdersChatAndPauseReachTheHost()
+    {
+        using var host = ClientRun.Start("--host=7791", "--name=Hana", "--seed-text=42", "--speed=2");
+        host.Frames(1);  // Main reads its flags before the next run replaces them
+        using var client = ClientRun.Start("--join=127.0.0.1:7791", "--name=Kit", "--bot");
+        client.Frames(1);
+        var net = client.Find<NetClient>("NetClient");
+        Step(() => net.Lobby?.Seats[1].Name == "Kit", host, client);
+        Assert.Equal(("42", 2f, "Hana"), (net.Lobby.Seed, net.Lobby.Speed, net.Lobby.Seats[0].Name));
+
+        host.Frames(0);  // what the press prints is the host's
+        All<Button>(host).First(b => b.Text == "Start match").EmitSignal(BaseButton.SignalName.Pressed);
+        Step(() => client.Session is { HasMatch: true }, host, client);
+        Assert.Contains("Match started: seed 42, OneVsOne, 2 players, speed 2×", host.Printed);
+
+        // The joiner's bot places a picket, says hello and pauses once play begins.
+        bool Picket(GameSession s) => s.World.Structures.Any(x => x.Owner == 1 && x.Def.Id == "picket_turret");
+        Step(() => Picket(host.Session) && Picket(client.Session), host, client);
+        Step(() => host.Session.Chat.Any(c => c.Player == 1 && c.Text == "hello from Kit"), host, client);
+        Step(() => host.Session.Net!.Status.PausedBy == 1 && client.Session.IsPaused, host, client);
+
+        // The host can't lift Kit's pause before the resume delay.
+        Input.ParseInputEvent(new InputEventKey { Keycode = Key.P, Pressed = true });
+        host.Frames(1);
+        Assert.True(Shows(host, "Can resume in 3s"), host.Printed);
+        Assert.Equal(1, host.Session.Net!.Status.PausedBy);
+    }
+
+    [Fact]
+    public void AJoinerSeesWhyItsConnectionClosed()
+    {
+        using var nobody = ClientRun.Start("--join=127.0.0.1:7793");
+        nobody.Until(() => Shows(nobody, "Couldn't reach 127.0.0.1:7793"), 120);
+
+        using var host = ClientRun.Start("--host=7792", "--name=Hana");
+        host.Frames(1);
+        using var kit = ClientRun.Start("--join=127.0.0.1:7792", "--name=Kit");
+        Step(() => kit.Find<NetClient>("NetClient") is { Lobby: not null }, host, kit);
+        using var late = ClientRun.Start("--join=localhost:7792", "--name=Late");
+        Step(() => Shows(late, "The lobby is full"), host, kit, late);
+
+        host.Dispose();
+        Step(() => Shows(kit, "The host closed the game"), kit);
+    }
+}
