@@ -141,7 +141,7 @@ public static class AiDials {
         Type type = Nullable.GetUnderlyingType(name.PropertyType) ?? name.PropertyType;
         // Math.Round sends halves to the even neighbour, so 2.5 sets 2 and 3.5 sets 4. A bool is
         // on from 0.5 up, so 0.49 is off.
-        object converted = type == typeof(bool) ? value >= .5 : type == typeof(int) ? (int)Math.Round(value) : value;
+        object converted = type == typeof(bool) ? value >= .5 : type == typeof(int) ? (object)(int)Math.Round(value) : value;
         name.SetValue(owner, converted);
     }
 

@@ -25,6 +25,8 @@ public sealed class UtilityAgent : IAgent
     private readonly Difficulty _d;
     private readonly Rng _rng;
     private double _next;
+    private double _lastEmergency = double.NegativeInfinity;
+    private AiConfig? _calm;
 
     public string Name => "utility";
 
@@ -59,7 +61,8 @@ public sealed class UtilityAgent : IAgent
         double flux = w.PlayerById(playerId).Flux;
         (Candidate C, double Score)? goal = null;
         int actions = 0;
-        foreach (var (act, score) in Explain(w, playerId))
+        var acts = Explain(w, playerId).ToList();
+        foreach (var (act, score) in acts)
         {
             if (act.Kind == ActKind.Tech) { picked.Add(act.Command!); continue; }
             if (act.Kind == ActKind.Idle || score <= 0 || actions >= _d.MaxActions) break;
@@ -76,7 +79,56 @@ public sealed class UtilityAgent : IAgent
             picked.Add(c.Command);
             actions++;
         }
-        return picked;
+        return Emergency(w, playerId, picked, acts);
+    }
+
+    /// <summary>When the guns on our Core would bring it down within EmergencySeconds, this plan and the best few moves against
+    /// those guns are played forward on copies of the game, and the one that keeps the Core standing longest is made.</summary>
+    private List<Command> Emergency(World w, int playerId, List<Command> picked, List<(Act Act, double Score)> acts)
+    {
+        var u = _o.Config.Utility;
+        var me = w.PlayerById(playerId);
+        if (u.EmergencySeconds <= 0 || w.GetStructure(me.CoreId) is not { Dead: false } core) return picked;
+        // While saving, at most every EmergencyEverySeconds; a placement is always checked.
+        if (!picked.Any(c => c is PlaceCommand) && w.Time < _lastEmergency + u.EmergencyEverySeconds) return picked;
+        var field = new ThreatField(w, me.Team, _o.Config.Candidates.LauncherDuty);
+        var guns = field.Guns.Where(g => (u.EmergencyBuilding || w.GetStructure(g.Id) is { Completed: true })
+            && (u.EmergencyInRange ? field.Covers(g, core.Rect) : field.Damages(g, core))).ToList();
+        double dps = guns.Sum(g => g.Dps);
+        if (dps <= 0 || core.Hp / dps > u.EmergencySeconds) return picked;
+        _lastEmergency = w.Time;
+        var ids = guns.Select(g => g.Id).ToHashSet();
+        var tech = picked.Where(c => c is not PlaceCommand).ToList();
+        var options = new List<List<Command>> { picked };
+        options.AddRange(acts.Where(a => a.Act is { Kind: ActKind.Place, Affordable: true, Candidate: { } c } && (c.Kind == CandidateKind.Tower || c.Targets.Any(ids.Contains)))
+            .Take(u.EmergencyOptions).Select(a => tech.Append(a.Act.Command!).ToList()));
+        // Ties keep the plan it had.
+        return options.Count == 1 ? picked : options.MaxBy(o => CoreStands(w, playerId, o))!;
+    }
+
+    /// <summary>Seconds our Core stands in a copy played forward EmergencyRolloutSeconds from these commands, plus its Hp share
+    /// if it outlasts the rollout. With EmergencyPlayOn every side keeps playing; otherwise nobody places anything more.</summary>
+    private double CoreStands(World w, int playerId, List<Command> plan)
+    {
+        var u = _o.Config.Utility;
+        var sim = Simulation.FromWorld(w);
+        var world = sim.World;
+        foreach (var c in plan) sim.Enqueue(c);
+        if (_calm == null) { _calm = AiDials.Clone(_o.Config); _calm.Utility.EmergencySeconds = 0; }
+        var ai = u.EmergencyPlayOn ? world.Players.Where(p => !p.Eliminated).Select(p => new AgentDriver(new UtilityAgent(new AgentOptions
+        {
+            Seed = Rng.Hash(_o.Seed, (ulong)p.Id), Config = _calm,
+            Elements = p.Id == playerId ? _o.Elements : new List<Element>(), MaxElements = p.Id == playerId ? _o.MaxElements : null,
+        }, "balanced", "advanced"), p.Id, 0.5, world.Time + 1)).ToList() : [];
+        double start = world.Time;
+        Structure? Core() => world.GetStructure(world.PlayerById(playerId).CoreId);
+        for (int i = 0; i < u.EmergencyRolloutSeconds / world.Dt && !world.GameOver && Core() is { Dead: false }; i++)
+        {
+            foreach (var d in ai) d.Update(sim);
+            sim.Step();
+            world.Events.Clear();
+        }
+        return world.Time - start + (Core() is { Dead: false } core ? core.Hp / core.MaxHp : 0);
     }
 
     /// <summary>Every option it sees this decision with its score, best first; Idle scores 0.</summary>
@@ -89,7 +141,7 @@ public sealed class UtilityAgent : IAgent
         acts.AddRange(Loadout(w, me, all).Select(c => (new Act(ActKind.Tech, c.Command, true, c), TechScore)));
         // Each option may be overlooked; the rest carry the difficulty's noise.
         var seen = all.Where(c => c.Kind != CandidateKind.Tech && _rng.NextDouble() >= _d.Overlook)
-            .Select(c => (C: c, Raw: Raw(w, me, c) * (1 + _d.Noise * (2 * _rng.NextDouble() - 1)))).Where(x => x.Raw > 0).ToList();
+            .Select(c => (C: c, Raw: Raw(w, me, c) * Mix(w, me, c) * (1 + _d.Noise * (2 * _rng.NextDouble() - 1)))).Where(x => x.Raw > 0).ToList();
         // Flux is charged at a share of the best worth per Flux in reach.
         double best = seen.Where(x => x.C.TotalCost > 0).Select(x => x.Raw / x.C.TotalCost).DefaultIfEmpty(0).Max();
         var eco = w.Data.Balance.Economy;
@@ -137,6 +189,14 @@ public sealed class UtilityAgent : IAgent
                 bool launcher = w.Data.Units[c.UnitId!].Weapon?.Mode == WeaponMode.Launcher;
                 return (launcher ? _p.Aerial : _p.Aggression) * (c.TargetValue + c.OpenValue + c.OpenCoreValue) + _p.Ground * c.Ground;
         }
+    }
+
+    /// <summary>With two elements, SecondElementShare of the weight on element units goes to the second (0.5 = even).</summary>
+    private double Mix(World w, Player me, Candidate c)
+    {
+        if (me.Tech.Elements.Count < 2 || c.UnitId == null || w.Data.Units[c.UnitId].Element is not { } e) return 1;
+        double share = _p.SecondElementShare ?? _o.Config.Utility.SecondElementShare;
+        return me.Tech.Elements[0].Element == e ? 2 * (1 - share) : me.Tech.Elements[1].Element == e ? 2 * share : 1;
     }
 
     /// <summary>With onePerJob, one move per target each decision; one Relay and one Beacon each decision.</summary>

@@ -74,5 +74,10 @@ public class UtilityAgentTests
 
         AiDials.Set(custom, personality, economy, 1.5);
         Assert.Equal(1.5, AiDials.Get(custom, personality, economy));
+
+        // A whole-number setting takes the dial rounded.
+        var spots = AiDials.Find("candidates.lineSpots");
+        AiDials.Set(custom, personality, spots, 2.6);
+        Assert.Equal(3, AiDials.Get(custom, personality, spots));
     }
 }
