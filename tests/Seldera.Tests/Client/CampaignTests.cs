@@ -2,6 +2,7 @@ using System.Diagnostics;
 using Godot;
 using Seldera.Client;
 using Seldera.Sim;
+using static Seldera.Tests.Client.PlayTests;
 
 namespace Seldera.Tests.Client;
 
@@ -11,19 +12,11 @@ public class CampaignScreenTests
 {
     readonly string _profiles = Path.Combine(ClientRun.UserDir, "profiles-" + Guid.NewGuid());
 
-    static IEnumerable<T> All<T>(Node root) => root.FindChildren("*", "", true, false).OfType<T>();
-
     static Button Button(ClientRun run, string text) => All<Button>(run.Tree.Root).FirstOrDefault(b => b.Text == text && b.IsVisibleInTree())!;
 
     static void Press(ClientRun run, string text) => Button(run, text).EmitSignal(BaseButton.SignalName.Pressed);
 
     static bool Shows(ClientRun run, string text) => All<Label>(run.Tree.Root).Any(l => l.Text.Contains(text) && l.IsVisibleInTree());
-
-    static void Tap(Key key)
-    {
-        Input.ParseInputEvent(new InputEventKey { Keycode = key, Pressed = true });
-        Input.ParseInputEvent(new InputEventKey { Keycode = key });
-    }
 
     string Profile() => File.ReadAllText(Path.Combine(_profiles, "campaign_1.cfg"));
 

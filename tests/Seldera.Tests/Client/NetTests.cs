@@ -1,5 +1,6 @@
 using Godot;
 using Seldera.Client;
+using static Seldera.Tests.Client.PlayTests;
 
 namespace Seldera.Tests.Client;
 
@@ -17,10 +18,6 @@ public class NetTests
         Assert.True(done(), string.Join("\n---\n", runs.Select(r => r.Printed)));
     }
 
-    static IEnumerable<T> All<T>(ClientRun run) where T : Node => run.Tree.Root.FindChildren("*", "", true, false).OfType<T>();
-
-    static bool Shows(ClientRun run, string text) => All<Label>(run).Any(l => l.IsVisibleInTree() && l.Text == text);
-
     [Fact]
     public void JoinerPlaysTheHostsMatchItsOrdersChatAndPauseReachTheHost()
     {
@@ -33,7 +30,7 @@ public class NetTests
         Assert.Equal(("42", 2f, "Hana"), (net.Lobby.Seed, net.Lobby.Speed, net.Lobby.Seats[0].Name));
 
         host.Frames(0);  // what the press prints is the host's
-        All<Button>(host).First(b => b.Text == "Start match").EmitSignal(BaseButton.SignalName.Pressed);
+        All<Button>(host.Tree.Root).First(b => b.Text == "Start match").EmitSignal(BaseButton.SignalName.Pressed);
         Step(() => client.Session is { HasMatch: true }, host, client);
         Assert.Contains("Match started: seed 42, OneVsOne, 2 players, speed 2×", host.Printed);
 
@@ -46,7 +43,7 @@ public class NetTests
         // The host can't lift Kit's pause before the resume delay.
         Input.ParseInputEvent(new InputEventKey { Keycode = Key.P, Pressed = true });
         host.Frames(1);
-        Assert.True(Shows(host, "Can resume in 3s"), host.Printed);
+        Assert.True(Shows(host.Tree.Root, "Can resume in 3s"), host.Printed);
         Assert.Equal(1, host.Session.Net!.Status.PausedBy);
     }
 
@@ -54,16 +51,16 @@ public class NetTests
     public void AJoinerSeesWhyItsConnectionClosed()
     {
         using var nobody = ClientRun.Start("--join=127.0.0.1:7793");
-        nobody.Until(() => Shows(nobody, "Couldn't reach 127.0.0.1:7793"), 120);
+        nobody.Until(() => Shows(nobody.Tree.Root, "Couldn't reach 127.0.0.1:7793"), 120);
 
         using var host = ClientRun.Start("--host=7792", "--name=Hana");
         host.Frames(1);
         using var kit = ClientRun.Start("--join=127.0.0.1:7792", "--name=Kit");
         Step(() => kit.Find<NetClient>("NetClient") is { Lobby: not null }, host, kit);
         using var late = ClientRun.Start("--join=localhost:7792", "--name=Late");
-        Step(() => Shows(late, "The lobby is full"), host, kit, late);
+        Step(() => Shows(late.Tree.Root, "The lobby is full"), host, kit, late);
 
         host.Dispose();
-        Step(() => Shows(kit, "The host closed the game"), kit);
+        Step(() => Shows(kit.Tree.Root, "The host closed the game"), kit);
     }
 }

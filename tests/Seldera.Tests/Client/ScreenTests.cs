@@ -3,6 +3,7 @@ using Godot;
 using Seldera.Client;
 using Seldera.Sim;
 using Seldera.Sim.Ai;
+using static Seldera.Tests.Client.PlayTests;
 
 namespace Seldera.Tests.Client;
 
@@ -11,8 +12,6 @@ namespace Seldera.Tests.Client;
 public class ScreenTests
 {
     static string UserFile(string name) => Path.Combine(ClientRun.UserDir, name);
-
-    static IEnumerable<T> All<T>(Node root) => root.FindChildren("*", "", true, false).OfType<T>();
 
     static void Press(Node root, string text) =>
         All<Button>(root).First(b => b.Text == text).EmitSignal(BaseButton.SignalName.Pressed);
