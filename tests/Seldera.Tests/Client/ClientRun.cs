@@ -51,12 +51,18 @@ public sealed class ClientRun : IDisposable
         return true;
     }
 
-    /// <summary>Runs frames until <paramref name="done"/> holds; fails after <paramref name="max"/>.</summary>
-    public void Until(Func<bool> done, int max = 3600)
+    /// <summary>
+    /// Runs frames until <paramref name="done"/> holds; fails after <paramref name="max"/>. A wait on the
+    /// network gives <paramref name="sleepMs"/>: real time passes between its frames, as a connect needs.
+    /// </summary>
+    public void Until(Func<bool> done, int max = 3600, int sleepMs = 0)
     {
         Console.SetOut(_out);
         for (int i = 0; i < max && !done(); i++)
+        {
             if (!Host.Step()) break;
+            Thread.Sleep(sleepMs);
+        }
         Assert.True(done(), "Not reached within " + max + " frames. Printed:\n" + Printed);
     }
 

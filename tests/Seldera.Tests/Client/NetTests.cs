@@ -6,7 +6,8 @@ namespace Seldera.Tests.Client;
 
 /// <summary>
 /// Host and joiners as separate Mains in one process, over loopback. The stand-in's input queue
-/// is process-wide, so a key goes to the run stepped next.
+/// is process-wide, so a key goes to the run stepped next. Packets and connects finish in real time,
+/// so each round of frames waits a little.
 /// </summary>
 [Collection("Client")]
 public class NetTests
@@ -14,7 +15,10 @@ public class NetTests
     static void Step(Func<bool> done, params ClientRun[] runs)
     {
         for (int i = 0; i < 900 && !done(); i++)
+        {
             foreach (var run in runs) run.Frames(1);
+            Thread.Sleep(5);
+        }
         Assert.True(done(), string.Join("\n---\n", runs.Select(r => r.Printed)));
     }
 
@@ -51,7 +55,7 @@ public class NetTests
     public void AJoinerSeesWhyItsConnectionClosed()
     {
         using var nobody = ClientRun.Start("--join=127.0.0.1:7793");
-        nobody.Until(() => Shows(nobody.Tree.Root, "Couldn't reach 127.0.0.1:7793"), 120);
+        nobody.Until(() => Shows(nobody.Tree.Root, "Couldn't reach 127.0.0.1:7793"), 300, sleepMs: 20);
 
         using var host = ClientRun.Start("--host=7792", "--name=Hana");
         host.Frames(1);
