@@ -721,12 +721,18 @@ public partial class Main : Node
         client.Closed += reason => LeaveToMenu(reason);
         client.Welcomed += () =>
         {
-            // Options are applied only after the welcome, and only by the lobby leader. Seed text
+            // Options are applied only after the welcome, and only by the lobby leader, once the
+            // first lobby (which the host sends after the welcome) shows who leads. Seed text
             // alone does not trigger them here.
             if (_modeArg != null || _speedArg != null)
             {
-                if (client.IsLeader)
-                    client.Configure(_modeArg ?? client.Lobby.Mode, _lobbySeedArg, _speedArg ?? client.Lobby.Speed);
+                void Apply()
+                {
+                    client.LobbyChanged -= Apply;
+                    if (client.IsLeader)
+                        client.Configure(_modeArg ?? client.Lobby.Mode, _lobbySeedArg, _speedArg ?? client.Lobby.Speed);
+                }
+                client.LobbyChanged += Apply;
             }
         };
         _menu.Visible = false;

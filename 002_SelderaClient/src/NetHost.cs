@@ -325,7 +325,10 @@ public partial class NetHost : Node, INetSession, ILobbySession
 		Notice?.Invoke($"{peer.Name} disconnected");
 		if (!_dedicated) return;
 		if (Lobby.LeaderPeer == id)
+		{
 			Lobby.LeaderPeer = _peers.Values.FirstOrDefault(p => p.Phase == PeerPhase.Joined && p.Player >= 0)?.Id ?? 0;
+			BroadcastLobby();
+		}
 		// On a dedicated server, once every peer is Gone the match ends and the lobby is emptied,
 		// with no leader, ready for new joiners.
 		if (_peers.Values.All(p => p.Phase == PeerPhase.Gone))

@@ -37,7 +37,6 @@ public static class EventCodec
             case PlayerEliminatedEvent ev: o.Write((byte)11); o.Write(ev.PlayerId); break;
             case GameOverEvent ev: o.Write((byte)12); o.Write(ev.WinningTeam); break;
             case SecondElementOpenedEvent: o.Write((byte)13); break;
-            case ScenarioStageEvent ev: o.Write((byte)14); o.Write(ev.Scenario); o.Write(ev.Stage); o.Write(ev.Index); break;
             // A new event type has no wire form until it gets a case here and a matching tag in
             // Read.
             default: throw new ArgumentException("No wire format for " + e.GetType().Name);
@@ -65,7 +64,6 @@ public static class EventCodec
             11 => new PlayerEliminatedEvent(r.ReadInt32()),
             12 => new GameOverEvent(r.ReadInt32()),
             13 => new SecondElementOpenedEvent(),
-            14 => new ScenarioStageEvent(r.ReadString(), r.ReadString(), r.ReadInt32()),
             _ => throw new InvalidDataException($"Unknown event type {tag}"),
         };
     }

@@ -68,6 +68,7 @@ public partial class ENetMultiplayerPeer : MultiplayerPeer
     public Error CreateServer(int port, int maxClients = 32, int maxChannels = 0, int inBandwidth = 0, int outBandwidth = 0)
     {
         if (_status != ConnectionStatus.Disconnected) { GD.PushError("The multiplayer instance is already active."); return Error.AlreadyInUse; }
+        if (port is < 0 or > 65535) { GD.PushError("The port number must be set between 0 and 65535 (inclusive)."); return Error.CantCreate; }
         try
         {
             _listener = new TcpListener(IPAddress.IPv6Any, port);
@@ -90,6 +91,7 @@ public partial class ENetMultiplayerPeer : MultiplayerPeer
     public Error CreateClient(string address, int port, int channelCount = 0, int inBandwidth = 0, int outBandwidth = 0, int localPort = 0)
     {
         if (_status != ConnectionStatus.Disconnected) { GD.PushError("The multiplayer instance is already active."); return Error.AlreadyInUse; }
+        if (port is < 0 or > 65535) { GD.PushError("The port number must be set between 0 and 65535 (inclusive)."); return Error.CantCreate; }
         _server = false;
         _dialling = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
         _connecting = _dialling.ConnectAsync(address, port);

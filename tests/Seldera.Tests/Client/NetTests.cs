@@ -67,4 +67,24 @@ public class NetTests
         host.Dispose();
         Step(() => Shows(kit.Tree.Root, "The host closed the game"), kit);
     }
+
+    [Fact]
+    public void ALeadingJoinerSetsTheOptionsAndTheNextLeaderCanDropTheOneWhoLeft()
+    {
+        using var server = ClientRun.Start("--server=7794", "--autostart");
+        server.Frames(1);
+        using var ana = ClientRun.Start("--join=127.0.0.1:7794", "--name=Ana", "--speed=2");
+        ana.Frames(1);
+        var anaNet = ana.Find<NetClient>("NetClient");
+        Step(() => anaNet.Lobby is { Speed: 2f }, server, ana);
+
+        using var bo = ClientRun.Start("--join=127.0.0.1:7794", "--name=Bo");
+        Step(() => bo.Session is { HasMatch: true }, server, ana, bo);
+        Assert.Contains("Match started: seed", server.Printed);
+        Assert.Contains("OneVsOne, 2 players, speed 2×", server.Printed);
+
+        // The leader leaves mid-match: Bo is told it leads now, and may drop Ana.
+        ana.Dispose();
+        Step(() => bo.Find<NetClient>("NetClient").IsLeader && All<Button>(bo.Tree.Root).Any(b => b.Text == "Drop now" && b.IsVisibleInTree()), server, bo);
+    }
 }

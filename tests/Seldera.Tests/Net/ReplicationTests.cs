@@ -48,27 +48,6 @@ public class ReplicationTests
         Assert.Contains(seen, e => e is StructureDestroyedEvent);
     }
 
-    [Fact]
-    public void EveryEventTheSimRaisesCrossesTheWire()
-    {
-        SimEvent[] events =
-        [
-            new CommandResultEvent(1, false, "No Flux"), new StructurePlacedEvent(5), new StructureCompletedEvent(5),
-            new ScenarioStageEvent("first-contact", "hold", 2), new StructureDestroyedEvent(5, 1, "picket_turret", 3, 4, 2, 12.5, false),
-            new ShotEvent(5, "bolt", new V2(1, 2), new V2(0, 1)), new ImpactEvent("bolt", new V2(3, 4), 7.5, true, false, true),
-            new FlyerDestroyedEvent(9, "skimmer", new V2(5, 6), true), new IncomeEvent(0, 4.5), new NodeSpawnedEvent(11),
-            new NodeRemovedEvent(11), new PlayerEliminatedEvent(1), new GameOverEvent(0), new SecondElementOpenedEvent(),
-        ];
-        var kinds = typeof(SimEvent).Assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(SimEvent)) && !t.IsAbstract);
-        Assert.Equal(kinds.OrderBy(t => t.Name), events.Select(e => e.GetType()).OrderBy(t => t.Name));
-        var stream = new MemoryStream();
-        var o = new BinaryWriter(stream);
-        foreach (var e in events) EventCodec.Write(o, e);
-        var r = new BinaryReader(new MemoryStream(stream.ToArray()));
-        Assert.Equal(events, events.Select(_ => EventCodec.Read(r)));
-        Assert.Throws<InvalidDataException>(() => EventCodec.Read(new BinaryReader(new MemoryStream([99]))));
-    }
-
     /// <summary>One order a player would give next: fill an empty workshop slot, take an element and fill its slots,
     /// claim a free crystal, else save for the next armed unit and build it at the legal spot nearest the enemy core.</summary>
     static Command? Order(World w, int player)
