@@ -101,6 +101,7 @@ public class DebugFlagTests
         using var run = Match("--sfx-test", "--sfx-log");
         run.Frames(70);
         Assert.StartsWith("sfx-test: picket_fire", run.Printed.Split('\n')[1]);
+        Assert.Contains("sfx picket_fire gain ", run.Printed);
     }
 
     [Fact]
