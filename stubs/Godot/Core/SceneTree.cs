@@ -1,5 +1,5 @@
 // Stand-in for the Godot engine API (not the engine): MainLoop, SceneTree and SceneTreeTimer, with one
-// frame run in the engine's order: input, physics steps, MainLoop._Process, deferred calls, node
+// frame run in the engine's order: control layout, input, physics steps, MainLoop._Process, deferred calls, node
 // _Process in tree order, deferred calls, timers, tweens, queued frees, then awaited continuations.
 using System;
 using System.Collections.Concurrent;
@@ -99,6 +99,7 @@ public partial class SceneTree : MainLoop
     // Runs one frame; true once Quit was called.
     internal bool Iteration(double delta)
     {
+        Control.LayoutTree(Root);
         Input.FlushBufferedEvents(Root);
 
         PhysicsDelta = 1.0 / PhysicsTicksPerSecond;

@@ -247,15 +247,28 @@ public partial class Window : Viewport
     public void Show() => Visible = true;
     public void Hide() => Visible = false;
 
-    // Centred in the viewport it is embedded in, at least minsize (or MinSize) large.
+    // Centred in the viewport it is embedded in, at least minsize and MinSize large, and as large as its controls need.
     public void PopupCentered(Vector2I? minsize = null)
     {
-        var min = minsize ?? MinSize;
-        Size = new Vector2I(Math.Max(Size.X, min.X), Math.Max(Size.Y, min.Y));
+        var min = minsize ?? default;
+        Size = Fitted(new Vector2I(Math.Max(min.X, MinSize.X), Math.Max(min.Y, MinSize.Y)));
         var parent = GetParent()?.GetViewport()?.ViewSize ?? Size;
         AboutToPopup?.Invoke();
         Position = new Vector2I((parent.X - Size.X) / 2, (parent.Y - Size.Y) / 2);
         Visible = true;
+    }
+
+    // The size grown to the largest minimum size among its controls.
+    internal Vector2I Fitted(Vector2I size)
+    {
+        var min = AllChildren.OfType<Control>().Where(c => c.Visible).Aggregate(Vector2.Zero, (m, c) => Control.Larger(m, c.GetCombinedMinimumSize()));
+        return new Vector2I(Math.Max(size.X, (int)MathF.Ceiling(min.X)), Math.Max(size.Y, (int)MathF.Ceiling(min.Y)));
+    }
+
+    // Popups and dialogs grow to fit their controls, as Godot's wrap_controls makes them.
+    internal void WrapControls()
+    {
+        if (this is Popup or AcceptDialog) Size = Fitted(Size);
     }
 }
 

@@ -1,5 +1,6 @@
 // Stand-in for the Godot engine API (not the engine): BaseButton, Button, CheckBox, CheckButton and OptionButton, the
-// members the Seldera client calls. A press is EmitSignal(BaseButton.SignalName.Pressed), as in Godot.
+// members the Seldera client calls. A left click on an enabled button presses it (toggling a toggle button first), as
+// does EmitSignal(BaseButton.SignalName.Pressed); a click on an OptionButton opens its item list.
 using System;
 using System.Collections.Generic;
 
@@ -19,8 +20,22 @@ public partial class BaseButton : Control
     }
 
     private bool _pressed;
+    private bool _pressing;
 
     public BaseButton() => FocusMode = FocusModeEnum.All;
+
+    /// <summary>As Godot's default action mode: pressed when the left button, pressed on it, is released over it.</summary>
+    public override void _GuiInput(InputEvent @event)
+    {
+        if (Disabled || @event is not InputEventMouseButton { ButtonIndex: MouseButton.Left } mb) return;
+        bool click = !mb.Pressed && _pressing && new Rect2(Vector2.Zero, Size).HasPoint(mb.Position);
+        _pressing = mb.Pressed;
+        if (!click) return;
+        ButtonPressed = !ButtonPressed;
+        OnPressed();
+    }
+
+    internal virtual void OnPressed() => Pressed?.Invoke();
 
     public bool Disabled { get; set; }
     public bool ToggleMode { get; set; }
@@ -47,6 +62,9 @@ public partial class Button : BaseButton
 {
     public string Text { get; set; } = "";
     public HorizontalAlignment Alignment { get; set; } = HorizontalAlignment.Center;
+
+    // Its text within its style box.
+    internal override Vector2 OwnMinimumSize() => (Text.Length > 0 ? TextSize(Text) : Vector2.Zero) + new Vector2(12, 8);
 }
 
 public partial class CheckBox : Button
@@ -72,6 +90,7 @@ public partial class OptionButton : Button
 
     private readonly List<(string Label, int Id)> _items = new();
     private int _selected = -1;
+    private PopupPanel _list;
 
     public OptionButton() => Alignment = HorizontalAlignment.Left;
 
@@ -91,5 +110,34 @@ public partial class OptionButton : Button
         if (idx < 0 || idx >= _items.Count) return;
         _selected = idx;
         Text = _items[idx].Label;
+    }
+
+    // Pressed, it opens its item list below itself; a click on an item closes the list and, if the item is another,
+    // selects it and emits ItemSelected.
+    internal override void OnPressed()
+    {
+        base.OnPressed();
+        if (_list == null) AddChild(_list = new PopupPanel(), false, InternalMode.Back);
+        foreach (var old in _list.GetChildren()) { _list.RemoveChild(old); old.QueueFree(); }
+        var box = new VBoxContainer();
+        box.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
+        _list.AddChild(box);
+        for (int i = 0; i < _items.Count; i++)
+        {
+            int idx = i;
+            var item = new Button { Text = _items[i].Label, Alignment = HorizontalAlignment.Left, FocusMode = FocusModeEnum.None };
+            item.Pressed += () =>
+            {
+                _list.Hide();
+                if (idx == _selected) return;
+                Select(idx);
+                ItemSelected?.Invoke(idx);
+            };
+            box.AddChild(item);
+        }
+        var rect = GetGlobalRect();
+        _list.Position = new Vector2I((int)rect.Position.X, (int)rect.End.Y);
+        _list.Size = _list.Fitted(new Vector2I((int)rect.Size.X, 0));
+        _list.Show();
     }
 }

@@ -1,6 +1,9 @@
 // Stand-in for the Godot engine API (not the engine): the Control members the Seldera client calls beyond the input and
-// focus core (Godot/Core): anchors, offsets, sizes, size flags and theme overrides are stored as given; there is no layout.
+// focus core (Godot/Core), and a plain layout: once a frame each visible control is placed in its parent's rect (or its
+// viewport's) by its anchors, offsets and grow directions, or by its container; text minimum sizes are estimated.
+using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Godot;
 
@@ -43,15 +46,13 @@ public partial class Control
     public float OffsetBottom { get; set; }
     public GrowDirection GrowHorizontal { get; set; } = GrowDirection.End;
     public GrowDirection GrowVertical { get; set; } = GrowDirection.End;
-    public Vector2 Position { get; set; }
-    private Vector2 _size;
+    private Vector2 _position, _size;
 
-    /// <summary>As in Godot, never smaller than the combined minimum size.</summary>
-    public Vector2 Size
-    {
-        get { var min = GetCombinedMinimumSize(); return new Vector2(Mathf.Max(_size.X, min.X), Mathf.Max(_size.Y, min.Y)); }
-        set => _size = value;
-    }
+    /// <summary>Where the layout put it in its parent; setting it moves the offsets there, as in Godot.</summary>
+    public Vector2 Position { get => _position; set => SetRect(value, _size); }
+
+    /// <summary>As in Godot, never smaller than the combined minimum size; setting it moves the offsets.</summary>
+    public Vector2 Size { get => _size; set => SetRect(_position, value); }
     public Vector2 CustomMinimumSize { get; set; }
     public SizeFlags SizeFlagsHorizontal { get; set; } = SizeFlags.Fill;
     public SizeFlags SizeFlagsVertical { get; set; } = SizeFlags.Fill;
@@ -71,18 +72,28 @@ public partial class Control
 
     public Font GetThemeDefaultFont() => ThemeDB.FallbackFont;
 
-    /// <summary>No layout: a control's own minimum size is zero, so only its custom minimum counts.</summary>
-    public Vector2 GetMinimumSize() => Vector2.Zero;
+    /// <summary>Its own minimum size: zero, but for text, buttons and containers.</summary>
+    public Vector2 GetMinimumSize() => OwnMinimumSize();
 
-    public Vector2 GetCombinedMinimumSize()
+    internal virtual Vector2 OwnMinimumSize() => Vector2.Zero;
+
+    public Vector2 GetCombinedMinimumSize() => Larger(GetMinimumSize(), CustomMinimumSize);
+
+    internal static Vector2 Larger(Vector2 a, Vector2 b) => new(Mathf.Max(a.X, b.X), Mathf.Max(a.Y, b.Y));
+
+    internal int ThemeConstant(string name, int fallback) => ThemeConstantOverrides.TryGetValue(name, out int value) ? value : fallback;
+
+    // A plain estimate of text at the font size (16 unless overridden): a character is 0.55 of it wide, a line 1.4 high.
+    internal Vector2 TextSize(string text)
     {
-        var min = GetMinimumSize();
-        return new Vector2(Mathf.Max(min.X, CustomMinimumSize.X), Mathf.Max(min.Y, CustomMinimumSize.Y));
+        int fontSize = ThemeFontSizeOverrides.TryGetValue("font_size", out int size) ? size : 16;
+        var lines = text.Split('\n');
+        return new Vector2(MathF.Ceiling(lines.Max(l => l.Length) * fontSize * 0.55f), lines.Length * MathF.Ceiling(fontSize * 1.4f));
     }
 
-    public void ResetSize() => _size = Vector2.Zero;
+    public void ResetSize() => Size = Vector2.Zero;
 
-    /// <summary>The stored position added up through the parent controls, with the stored size.</summary>
+    /// <summary>The position added up through the parent controls, with the size.</summary>
     public Rect2 GetGlobalRect()
     {
         var pos = Position;
@@ -90,6 +101,7 @@ public partial class Control
         return new Rect2(pos, Size);
     }
 
+    /// <summary>The anchors only; the offsets stay as they are.</summary>
     public void SetAnchorsPreset(LayoutPreset preset, bool keepOffsets = false)
     {
         (AnchorLeft, AnchorTop, AnchorRight, AnchorBottom) = preset switch
@@ -101,10 +113,67 @@ public partial class Control
         };
     }
 
+    /// <summary>As in Godot: the offsets put the minimum size (or the size kept) at the anchors, <paramref name="margin"/> in from the edges.</summary>
     public void SetAnchorsAndOffsetsPreset(LayoutPreset preset, LayoutPresetMode resizeMode = LayoutPresetMode.Minsize, int margin = 0)
     {
         SetAnchorsPreset(preset);
-        if (preset == LayoutPreset.FullRect) (OffsetLeft, OffsetTop, OffsetRight, OffsetBottom) = (margin, margin, -margin, -margin);
+        var size = resizeMode == LayoutPresetMode.KeepSize ? Size : GetCombinedMinimumSize();
+        (OffsetLeft, OffsetTop, OffsetRight, OffsetBottom) = preset switch
+        {
+            LayoutPreset.BottomLeft => (margin, -size.Y - margin, size.X + margin, -margin),
+            LayoutPreset.CenterTop => (-size.X / 2, margin, size.X / 2, size.Y + margin),
+            LayoutPreset.Center => (-size.X / 2, -size.Y / 2, size.X / 2, size.Y / 2),
+            _ => (margin, margin, -margin, -margin),
+        };
+        Place();
+    }
+
+    // ---------------------------------------------------------------- layout
+
+    // The rect the anchors refer to: the parent control's, else the viewport's.
+    private Vector2 AnchorArea() =>
+        !TopLevel && GetParent() is Control parent ? parent.Size
+        : GetViewport() is { } viewport ? new Vector2(viewport.ViewSize.X, viewport.ViewSize.Y) : Vector2.Zero;
+
+    // As Godot's set_position and set_size: the offsets become those that give this rect.
+    internal void SetRect(Vector2 position, Vector2 size)
+    {
+        size = Larger(size, GetCombinedMinimumSize());
+        var area = AnchorArea();
+        (OffsetLeft, OffsetTop) = (position.X - AnchorLeft * area.X, position.Y - AnchorTop * area.Y);
+        (OffsetRight, OffsetBottom) = (position.X + size.X - AnchorRight * area.X, position.Y + size.Y - AnchorBottom * area.Y);
+        Place();
+    }
+
+    // The rect the anchors and offsets give, grown to the minimum size in the grow directions.
+    internal void Place()
+    {
+        var area = AnchorArea();
+        var min = GetCombinedMinimumSize();
+        var (x, width) = Grow(OffsetLeft + AnchorLeft * area.X, OffsetRight + AnchorRight * area.X, min.X, GrowHorizontal);
+        var (y, height) = Grow(OffsetTop + AnchorTop * area.Y, OffsetBottom + AnchorBottom * area.Y, min.Y, GrowVertical);
+        _position = new Vector2(x, y);
+        _size = new Vector2(width, height);
+    }
+
+    private static (float, float) Grow(float begin, float end, float min, GrowDirection grow)
+    {
+        if (end - begin >= min) return (begin, end - begin);
+        return (grow switch { GrowDirection.Begin => end - min, GrowDirection.Both => (begin + end - min) / 2, _ => begin }, min);
+    }
+
+    // Once a frame, before input, top down through what is shown: each control placed by its anchors (or by the
+    // container it is in), then its own children. Windows lay out their controls in their own rect.
+    internal static void LayoutTree(Node node)
+    {
+        foreach (var child in node.AllChildren.ToList())
+        {
+            if (child is CanvasItem { Visible: false } or CanvasLayer { Visible: false } or Window { Visible: false }) continue;
+            if (child is Control control && (node is not Container || control.TopLevel)) control.Place();
+            if (child is Container container) container.SortChildren();
+            if (child is Window window) window.WrapControls();
+            LayoutTree(child);
+        }
     }
 
     public virtual Variant _GetDragData(Vector2 atPosition) => default;

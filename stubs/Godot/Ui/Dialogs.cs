@@ -1,5 +1,6 @@
 // Stand-in for the Godot engine API (not the engine): the popups and dialogs the Seldera client opens. They start
-// hidden, as Godot's popups do; confirming is EmitSignal(AcceptDialog.SignalName.Confirmed), as in Godot.
+// hidden, as Godot's popups do. A dialog's OK button sits at its bottom centre: a click on it hides the dialog and
+// emits Confirmed, as in Godot (EmitSignal(AcceptDialog.SignalName.Confirmed) confirms without hiding).
 using System;
 
 namespace Godot;
@@ -22,11 +23,22 @@ public partial class AcceptDialog : Window
         public static readonly StringName Confirmed = "confirmed";
     }
 
-    public AcceptDialog() => Visible = false;
+    private readonly Button _ok = new()
+    {
+        Text = "OK", AnchorLeft = 0.5f, AnchorRight = 0.5f, AnchorTop = 1, AnchorBottom = 1, OffsetTop = -8, OffsetBottom = -8,
+        GrowHorizontal = Control.GrowDirection.Both, GrowVertical = Control.GrowDirection.Begin,
+    };
+
+    public AcceptDialog()
+    {
+        Visible = false;
+        _ok.Pressed += () => { Hide(); Confirmed?.Invoke(); };
+        AddChild(_ok, false, InternalMode.Back);
+    }
 
     public string DialogText { get; set; } = "";
     public bool DialogAutowrap { get; set; }
-    public string OkButtonText { get; set; } = "OK";
+    public string OkButtonText { get => _ok.Text; set => _ok.Text = value; }
 }
 
 public partial class ConfirmationDialog : AcceptDialog

@@ -1,5 +1,8 @@
 // Stand-in for the Godot engine API (not the engine): Label, LineEdit and RichTextLabel, the members the Seldera client
-// calls. Text is kept as given (a focused LineEdit also takes typed keys); nothing is measured or drawn.
+// calls. Text is kept as given (a focused LineEdit also takes typed keys); Label and LineEdit estimate their minimum
+// size from it and the font size; nothing is drawn.
+using System;
+using System.Linq;
 using System.Text;
 
 namespace Godot;
@@ -18,6 +21,17 @@ public partial class Label : Control
     public TextServer.AutowrapMode AutowrapMode { get; set; }
     public bool ClipText { get; set; }
     public int VisibleCharacters { get; set; } = -1;
+
+    // Wrapped or clipped, it asks for no width; wrapped, each line takes as many lines as its width needs.
+    internal override Vector2 OwnMinimumSize()
+    {
+        var size = TextSize(Text);
+        if (AutowrapMode == TextServer.AutowrapMode.Off && !ClipText) return size;
+        var lines = Text.Split('\n');
+        float wrapped = AutowrapMode == TextServer.AutowrapMode.Off || Size.X <= 0 ? lines.Length
+            : lines.Sum(line => Math.Max(1, MathF.Ceiling(TextSize(line).X / Size.X)));
+        return new Vector2(0, size.Y / lines.Length * wrapped);
+    }
 }
 
 public partial class LineEdit : Control
@@ -37,6 +51,9 @@ public partial class LineEdit : Control
     public string PlaceholderText { get; set; } = "";
     public int MaxLength { get; set; }
     public bool Editable { get; set; } = true;
+
+    // Room for a few characters, within its style box.
+    internal override Vector2 OwnMinimumSize() => TextSize("MMMM") + new Vector2(12, 8);
 
     /// <summary>When focused, as in Godot: Enter submits, a key with a character types it; both are accepted.</summary>
     public override void _GuiInput(InputEvent @event)
