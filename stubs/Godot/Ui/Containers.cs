@@ -257,8 +257,8 @@ public partial class TabContainer : Container
                 title.Pressed += () => Show(tab);
                 _titles.AddChild(title);
             }
-            Show(Math.Min(_current, Math.Max(0, tabs.Count - 1)));
         }
+        Show(Math.Min(_current, Math.Max(0, tabs.Count - 1)));
         float bar = _titles.GetCombinedMinimumSize().Y;
         _titles.SetRect(Vector2.Zero, new Vector2(Size.X, bar));
         if (tabs.ElementAtOrDefault(_current) is { } current) Fit(current, new Rect2(0, bar, Size.X, Size.Y - bar));

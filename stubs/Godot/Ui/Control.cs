@@ -166,8 +166,10 @@ public partial class Control
     // container it is in), then its own children. Windows lay out their controls in their own rect.
     internal static void LayoutTree(Node node)
     {
-        foreach (var child in node.AllChildren.ToList())
+        var children = node.AllChildren;
+        for (int i = 0; i < children.Count; i++)
         {
+            var child = children[i];
             if (child is CanvasItem { Visible: false } or CanvasLayer { Visible: false } or Window { Visible: false }) continue;
             if (child is Control control && (node is not Container || control.TopLevel)) control.Place();
             if (child is Container container) container.SortChildren();

@@ -14,7 +14,7 @@ public class CampaignScreenTests
 
     static Button Button(ClientRun run, string text) => All<Button>(run.Tree.Root).FirstOrDefault(b => b.Text == text && b.IsVisibleInTree())!;
 
-    static void Press(ClientRun run, string text) => Button(run, text).EmitSignal(BaseButton.SignalName.Pressed);
+    static void Press(ClientRun run, string text) => Click(run, Button(run, text));
 
     static bool Shows(ClientRun run, string text) => All<Label>(run.Tree.Root).Any(l => l.Text.Contains(text) && l.IsVisibleInTree());
 
@@ -35,7 +35,7 @@ public class CampaignScreenTests
         Press(run, "New campaign");
         run.Frames(1);
         All<LineEdit>(run.Tree.Root).First(e => e.IsVisibleInTree()).Text = "Tester";
-        All<CheckButton>(run.Tree.Root).First(c => c.IsVisibleInTree()).ButtonPressed = true;
+        Click(run, All<CheckButton>(run.Tree.Root).First(c => c.IsVisibleInTree()));
         Press(run, "Start");
         Press(run, "Close");
         Assert.NotNull(Button(run, "Profile: Tester (Veteran)  ▾"));
@@ -88,6 +88,8 @@ public class CampaignScreenTests
         run.Frames(2);
         Assert.Equal(1, markers);
         Assert.True(run.Find<Control>("CommsLog").Visible && Shows(run, "Mara Venn · Radio"));
+        // The open log lies over the objective tracker and its Help button.
+        Press(run, "Close [L / Esc]");
         Press(run, "Help");
         run.Frames(2);
         Assert.True(Shows(run, "A Nodejack goes exactly on a crystal."));
@@ -113,8 +115,8 @@ public class CampaignScreenTests
         All<LineEdit>(run.Tree.Root).First(e => e.IsVisibleInTree()).Text = "  Ace Two  ";
         Press(run, "Save");
         Assert.Contains("name=\"Ace Two\"", File.ReadAllText(Path.Combine(root, "campaign_1.cfg")));
-        All<Button>(run.Tree.Root).Last(b => b.Text == "Delete").EmitSignal(BaseButton.SignalName.Pressed);
-        All<ConfirmationDialog>(run.Tree.Root).First(d => d.Visible).EmitSignal(AcceptDialog.SignalName.Confirmed);
+        Click(run, All<Button>(run.Tree.Root).Last(b => b.Text == "Delete" && b.IsVisibleInTree()));
+        Confirm(run, "Delete profile");
         Assert.False(File.Exists(Path.Combine(root, "campaign_2.cfg")));
         Assert.NotNull(Button(run, "Profile: Ace Two  ▾"));
     }

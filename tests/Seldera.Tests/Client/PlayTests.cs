@@ -8,16 +8,33 @@ namespace Seldera.Tests.Client;
 [Collection("Client")]
 public class PlayTests
 {
-    internal static IEnumerable<T> All<T>(Node root) => root.FindChildren("*", "", true, false).OfType<T>();
+    /// <summary>Every node below <paramref name="root"/>, with the engine's own parts of a control (a dialog's OK button, tab titles, an item list).</summary>
+    internal static IEnumerable<T> All<T>(Node root) => root.GetChildren(true).SelectMany(c => All<Node>(c).Prepend(c)).OfType<T>();
 
     internal static Button Button(Node root, string text) => All<Button>(root).First(b => b.Text == text && b.IsVisibleInTree());
 
-    internal static void Press(Node root, string text) => Button(root, text).EmitSignal(BaseButton.SignalName.Pressed);
+    /// <summary>A frame lays the screen out, then a left click on the middle of the control, which the next frame takes.</summary>
+    internal static void Click(ClientRun run, Control control)
+    {
+        run.Frames(1);
+        var at = control.GetGlobalRect().GetCenter();
+        if (control.GetWindow() is { } window && window != run.Tree.Root) at += new Vector2(window.Position.X, window.Position.Y);
+        Mouse(at, MouseButton.Left);
+        run.Frames(1);
+    }
+
+    /// <summary>A click on the visible button reading <paramref name="text"/> once a frame has shown it.</summary>
+    internal static void Press(ClientRun run, Node root, string text)
+    {
+        run.Frames(1);
+        Click(run, Button(root, text));
+    }
 
     internal static bool Shows(Node root, string text) => All<Label>(root).Any(l => l.Text == text && l.IsVisibleInTree());
 
-    internal static void Confirm(Node root, string title) =>
-        All<AcceptDialog>(root).First(d => d.Title == title && d.Visible).EmitSignal(AcceptDialog.SignalName.Confirmed);
+    /// <summary>A click on the OK button of the dialog with that title.</summary>
+    internal static void Confirm(ClientRun run, string title) =>
+        Click(run, All<Button>(All<AcceptDialog>(run.Tree.Root).First(d => d.Title == title && d.Visible)).Single());
 
     internal static void Tap(Key key, bool shift = false)
     {
@@ -25,14 +42,11 @@ public class PlayTests
         Input.ParseInputEvent(new InputEventKey { Keycode = key, Pressed = false, ShiftPressed = shift });
     }
 
-    static void Choose(OptionButton picker, string label)
+    /// <summary>Opens the picker's item list and clicks the item.</summary>
+    internal static void Choose(ClientRun run, OptionButton picker, string label)
     {
-        for (int i = 0; picker.Text != label; i++)
-        {
-            Assert.True(i < 50, "No item " + label);
-            picker.Select(i);
-        }
-        picker.EmitSignal(OptionButton.SignalName.ItemSelected, picker.Selected);
+        Click(run, picker);
+        Click(run, Button(picker, label));
     }
 
     static ClientRun Menu()
@@ -46,7 +60,7 @@ public class PlayTests
     public void MenuHotSeatStartsATwoPlayerMatchWithTheCountdown()
     {
         using var run = Menu();
-        Press(run.Tree.Root, "Hot-seat 1v1");
+        Press(run, run.Tree.Root, "Hot-seat 1v1");
         run.Frames(2);
         Assert.False(run.Find<MainMenu>("Menu").Visible);
         Assert.Equal(["Player 1", "Player 2"], run.Session.World.Players.Select(p => p.Name));
@@ -60,10 +74,10 @@ public class PlayTests
     {
         using var run = Menu();
         var menu = run.Find<MainMenu>("Menu");
-        Choose(All<OptionButton>(menu).Single(o => o.TooltipText == "How the computer plays"), "balanced");
-        Choose(All<OptionButton>(menu).First(o => o.TooltipText == "How well it plays"), "1 · novice");
-        Choose(All<OptionButton>(menu).Single(o => o.TooltipText.StartsWith("Which elements the computer takes")), "Fire only");
-        Press(menu, "Play vs computer");
+        Choose(run, All<OptionButton>(menu).Single(o => o.TooltipText == "How the computer plays"), "balanced");
+        Choose(run, All<OptionButton>(menu).First(o => o.TooltipText == "How well it plays"), "1 · novice");
+        Choose(run, All<OptionButton>(menu).Single(o => o.TooltipText.StartsWith("Which elements the computer takes")), "Fire only");
+        Press(run, menu, "Play vs computer");
         run.Frames(2);
         Assert.Equal("Computer (balanced, novice, Fire)", run.Session.World.Players[1].Name);
         Assert.True(run.Session.IsComputer(1) && !run.Session.IsComputer(0));
@@ -80,36 +94,30 @@ public class PlayTests
         var menu = run.Find<MainMenu>("Menu");
         foreach (var (tip, label) in new[] { ("How this computer plays", "balanced"), ("How well it plays", "5 · hard"), ("Which elements it takes (a single element never adds a second)", "Random elements") })
             foreach (var picker in All<OptionButton>(menu).Where(o => o.TooltipText == tip))
-                Choose(picker, label);
-        Press(menu, "Watch");
+                Choose(run, picker, label);
+        Press(run, menu, "Watch");
         run.Frames(2);
         Assert.True(run.Session.Spectating);
         Assert.Equal(["Computer (balanced, hard) #1", "Computer (balanced, hard) #2"], run.Session.World.Players.Select(p => p.Name));
         Assert.True(Shows(run.Tree.Root, "Watching Computer (balanced, hard) #1"));
-        Press(run.Find<Hud>("Hud"), "Menu");
-        Confirm(run.Tree.Root, "Leave match");
+        Press(run, run.Find<Hud>("Hud"), "Menu");
+        Confirm(run, "Leave match");
         run.Frames(2);
-        Press(run.Find<MainMenu>("Menu"), "Quit");
+        Press(run, run.Find<MainMenu>("Menu"), "Quit");
         Assert.False(run.Frames(5));
     }
 
     // ------------------------------------------------------------------ inside a match
 
-    /// <summary>The button whose text, or the label inside it, reads <paramref name="text"/>.</summary>
-    internal static void PressLabelled(Node root, string text) =>
-        All<Button>(root).First(b => b.IsVisibleInTree() && All<Label>(b).Any(l => l.Text.StartsWith(text)))
-            .EmitSignal(BaseButton.SignalName.Pressed);
+    /// <summary>A click on the button whose label inside it starts with <paramref name="text"/>.</summary>
+    internal static void PressLabelled(ClientRun run, Node root, string text) =>
+        Click(run, All<Button>(root).First(b => b.IsVisibleInTree() && All<Label>(b).Any(l => l.Text.StartsWith(text))));
 
-    /// <summary>A run with its match on screen, the battle view sized as Godot's layout sizes it.</summary>
+    /// <summary>A run with its match on screen.</summary>
     internal static ClientRun Match(params string[] flags)
     {
         var run = ClientRun.Start(flags);
         run.Until(() => run.Session is { HasMatch: true } && run.Session.World.Tick > 2, 60);
-        // The stand-in has no layout: the battle view gets the size the window less the side
-        // panel gives it, and its stretched SubViewport the same.
-        var hud = run.Find<Hud>("Hud");
-        hud.BattleContainer.Size = new Vector2(800, 648);
-        ((SubViewport)hud.Battlefield.GetParent()).Size = new Vector2I(800, 648);
         return run;
     }
 
@@ -123,7 +131,7 @@ public class PlayTests
             + hud.Battlefield.Rig.Camera.UnprojectPosition(new Vector3((float)at.X, 0, (float)at.Y));
     }
 
-    static void Mouse(Vector2 at, MouseButton button = MouseButton.None, bool shift = false)
+    internal static void Mouse(Vector2 at, MouseButton button = MouseButton.None, bool shift = false)
     {
         Input.ParseInputEvent(new InputEventMouseMotion { Position = at, GlobalPosition = at });
         if (button == MouseButton.None) return;
@@ -142,17 +150,17 @@ public class PlayTests
         using var run = HotSeat();
         var hud = run.Find<Hud>("Hud");
         var me = run.Session.World.Players[0];
-        PressLabelled(hud, "FIRE");
+        PressLabelled(run, hud, "FIRE");
         run.Until(() => me.Tech.HasElement(Element.Fire), 10);
         Assert.True(Shows(hud, "Fire technology activated"));
 
-        PressLabelled(hud, "Empty slot");
+        PressLabelled(run, hud, "Empty slot");
         run.Frames(1);
-        PressLabelled(Picker(run), "Picket Turret");
+        PressLabelled(run, Picker(run), "Picket Turret");
         run.Until(() => me.Tech.CommonSlots[0] == "picket_turret", 10);
 
-        Press(hud, "Unlock 3rd · 60");
-        Confirm(hud, "Unlock third Fire slot");
+        Press(run, hud, "Unlock 3rd · 60");
+        Confirm(run, "Unlock third Fire slot");
         run.Until(() => me.Tech.Get(Element.Fire)!.ThirdUnlocked, 10);
         Assert.Equal(40, me.Flux, 3);
 
@@ -160,9 +168,9 @@ public class PlayTests
         string[] units = ["Crossrail", "Picket Turret"];
         for (int i = 0; i < 5; i++)
         {
-            Press(hud, "⇄");
+            Press(run, hud, "⇄");
             run.Frames(1);
-            PressLabelled(Picker(run), units[i % 2]);
+            PressLabelled(run, Picker(run), units[i % 2]);
             run.Frames(6);
         }
         Assert.Equal("picket_turret", me.Tech.CommonSlots[0]);
@@ -178,9 +186,9 @@ public class PlayTests
         var w = run.Session.World;
         var core = w.GetStructure(w.Players[0].CoreId);
         var def = w.Data.Units["picket_turret"];
-        PressLabelled(hud, "Empty slot");
+        PressLabelled(run, hud, "Empty slot");
         run.Frames(1);
-        PressLabelled(Picker(run), "Picket Turret");
+        PressLabelled(run, Picker(run), "Picket Turret");
         run.Until(() => w.Players[0].Tech.CommonSlots[0] == "picket_turret", 10);
         // Two free spots near the Core, far enough apart that the first does not block the second.
         var spots = Enumerable.Range(-10, 21).SelectMany(dy => Enumerable.Range(-10, 21).Select(dx => (x: core.X + dx, y: core.Y + dy)))
@@ -189,7 +197,7 @@ public class PlayTests
         var second = spots.First(p => Math.Abs(p.x - first.x) + Math.Abs(p.y - first.y) > 6);
         V2 Centre((int x, int y) p) => new(p.x + def.Footprint / 2.0, p.y + def.Footprint / 2.0);
 
-        PressLabelled(hud, "Picket Turret");
+        PressLabelled(run, hud, "Picket Turret");
         Tap(Key.Home);
         run.Frames(2);
         Assert.Equal(PlayerController.Mode.Placing, pc.CurrentMode);
@@ -214,7 +222,7 @@ public class PlayTests
         Assert.All(w.Structures.Where(s => s.Def == def), s => Assert.Equal(facing.RotateCw(), s.Facing));
         Assert.Equal([first, second], w.Structures.Where(s => s.Def == def).Select(s => (s.X, s.Y)));
 
-        PressLabelled(hud, "Picket Turret");
+        PressLabelled(run, hud, "Picket Turret");
         Mouse(Screen(run, core.Center), MouseButton.Left);
         run.Frames(2);
         Assert.Equal(refusal, Tip(run));
@@ -302,7 +310,7 @@ public class PlayTests
     {
         using var run = HotSeat();
         var stats = All<StatsPanel>(run.Tree.Root).Single();
-        Press(run.Find<Hud>("Hud"), "Stats");
+        Press(run, run.Find<Hud>("Hud"), "Stats");
         run.Frames(2);
         Assert.True(stats.Visible);
         Assert.True(Shows(stats, "Flux gained") && Shows(stats, "Player 1") && Shows(stats, "Player 2"));
@@ -321,10 +329,10 @@ public class PlayTests
         // Only matches of 20 s or more keep a log: 4× speed gets there in about five seconds.
         for (int i = 0; i < 3; i++) Tap(Key.Equal);
         run.Until(() => run.Session.World.Time >= 20, 400);
-        Press(run.Find<Hud>("Hud"), "Menu");
+        Press(run, run.Find<Hud>("Hud"), "Menu");
         Assert.True(All<ConfirmationDialog>(run.Tree.Root).Single(d => d.Title == "Leave match").Visible);
         Assert.True(run.Session.HasMatch);
-        Confirm(run.Tree.Root, "Leave match");
+        Confirm(run, "Leave match");
         run.Frames(2);
         Assert.False(run.Session.HasMatch);
         Assert.True(run.Find<MainMenu>("Menu").Visible);

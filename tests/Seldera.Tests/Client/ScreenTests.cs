@@ -13,15 +13,6 @@ public class ScreenTests
 {
     static string UserFile(string name) => Path.Combine(ClientRun.UserDir, name);
 
-    static void Press(Node root, string text) =>
-        All<Button>(root).First(b => b.Text == text).EmitSignal(BaseButton.SignalName.Pressed);
-
-    static void Click(Control c)
-    {
-        c._GuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true });
-        c._GuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false });
-    }
-
     [Fact]
     public void SettingsAreSavedAsChangedAndReadBackAtTheNextStart()
     {
@@ -31,10 +22,10 @@ public class ScreenTests
             run.Until(() => run.Find<SettingsScreen>("Settings") is { Visible: true });
             var screen = run.Find<SettingsScreen>("Settings");
             All<HSlider>(screen).Single().Value = 35;
-            All<CheckBox>(screen).Single(c => c.Text == "Mute").ButtonPressed = true;
+            Click(run, All<CheckBox>(screen).Single(c => c.Text == "Mute"));
             var water = All<LayoutTile>(screen).Where(t => t.Set == "water").ToList();
-            Click(water[0]);
-            Click(water[2]);
+            Click(run, water[0]);
+            Click(run, water[2]);
             string cfg = File.ReadAllText(UserFile("settings.cfg"));
             Assert.Contains("sfx_muted=true", cfg);
             Assert.Contains("water=\"tidewatch_array,tideglass_ward,surge_driver\"", cfg);
@@ -49,7 +40,7 @@ public class ScreenTests
             Assert.Equal(35, All<HSlider>(screen).Single().Value);
             Assert.True(All<CheckBox>(screen).Single(c => c.Text == "Mute").ButtonPressed);
             Assert.Equal("Tidewatch Array", All<LayoutTile>(screen).First(t => t.Set == "water").TooltipText);
-            Press(screen, "Reset to defaults");
+            Press(run, screen, "Reset to defaults");
             Assert.DoesNotContain("[layout]", File.ReadAllText(UserFile("settings.cfg")));
             Assert.Equal("Surge Driver", All<LayoutTile>(screen).First(t => t.Set == "water").TooltipText);
         }
@@ -71,26 +62,27 @@ public class ScreenTests
         foreach (var key in new[] { "personality.economy", "personality.expansion", "personality.push" })
             Dial("custom1", key).Value = 0;
         var page2 = screen.FindChild("custom2", true, false);
+        Press(run, screen, "custom2");
         Dial("custom2", "personality.defense").Value = 3;
         Dial("custom2", "utility.horizonSeconds").Value = 60;
         Assert.Contains("personality.defense=3", File.ReadAllText(UserFile("custom_ai.cfg")));
-        Press(page2, "Copy weights");
+        Press(run, page2, "Copy weights");
         string cfg = File.ReadAllText(UserFile("custom_ai.cfg"));
         Assert.DoesNotContain("personality.defense", cfg);
         Assert.Contains("utility.horizonSeconds=60", cfg);
-        Press(page2, "Reset all to balanced");
+        Press(run, page2, "Reset all to balanced");
         cfg = File.ReadAllText(UserFile("custom_ai.cfg"));
         Assert.DoesNotContain("[custom2]", cfg);
         Assert.Contains("[custom1]\npersonality.economy=0.0\npersonality.expansion=0.0\npersonality.push=0.0\n", cfg.Replace("\n\n", "\n"));
 
-        Press(screen, "Back");
+        Press(run, screen, "Back");
         var menu = run.Find<MainMenu>("Menu");
         var pickers = All<OptionButton>(menu).Where(o => o.TooltipText.EndsWith("computer plays")).ToList();
         Assert.Equal(3, pickers.Count);
         // Watch custom1 against balanced on a mirrored map.
-        pickers[1].Select(Array.IndexOf(DataLoader.LoadAi().Utility.Personalities.Keys.ToArray(), "custom1"));
+        Choose(run, pickers[1], "custom1");
         Assert.Equal("custom1", pickers[1].Text);
-        Press(menu, "Watch");
+        Press(run, menu, "Watch");
         run.Until(() => run.Session is { HasMatch: true });
         int Built(int player) => run.Session.World.Structures.Count(st => st.Owner == player && st.Def.Category != UnitCategory.Core);
         run.Until(() => Built(1) > 0, 60 * 300);
@@ -118,7 +110,7 @@ public class ScreenTests
             var stats = All<Label>(lab).First(l => l.Text.StartsWith("Seed "));
             string Map() => Regex.Replace(stats.Text, @"^Seed \d+|\d+ ms", "");
             string seven = Map();
-            Press(lab, "▶");
+            Press(run, lab, "▶");
             Assert.StartsWith("Seed 8 ", stats.Text);
             Assert.NotEqual(seven, Map());
             Input.ParseInputEvent(new InputEventKey { Keycode = Key.Bracketleft, Pressed = true });
@@ -126,13 +118,11 @@ public class ScreenTests
             Assert.Equal(seven, Map());
             // Later maps are previewed at minute 1, which generates faster.
             All<HSlider>(lab).First(h => h.TooltipText.StartsWith("Lab only")).Value = 1;
-            Press(lab, "Random");
+            Press(run, lab, "Random");
             Assert.StartsWith($"Seed {All<LineEdit>(lab).First().Text} ", stats.Text);
 
-            var players = All<OptionButton>(lab).Single();
-            players.Select(1);
-            players.EmitSignal(OptionButton.SignalName.ItemSelected, 1);
-            All<CheckBox>(lab).Single(c => c.Text == "Mirrored terrain").ButtonPressed = false;
+            Choose(run, All<OptionButton>(lab).Single(), "4 players");
+            Click(run, All<CheckBox>(lab).Single(c => c.Text == "Mirrored terrain"));
             var cellArea = All<HSlider>(lab).First(h => h.TooltipText.StartsWith("Average tiles per Voronoi cell"));
             string before = Map();
             cellArea.Value = 300;
@@ -145,19 +135,22 @@ public class ScreenTests
             All<LineEdit>(lab).Single(e => e.PlaceholderText == "all as spawned").EmitSignal(LineEdit.SignalName.TextSubmitted, "50, none");
             var status = All<Label>(lab).First(l => l.Text.StartsWith("Flux per crystal:"));
             Assert.Equal("Flux per crystal: numbers above 0, separated by commas.", status.Text);
-            Press(lab, "Save to balance.json");
+            Press(run, lab, "Save to balance.json");
             Assert.StartsWith("Saved to data/balance.json", status.Text);
             // Only the changed values are rewritten, in place.
             string edited = Regex.Replace(shipped, @"(""cellArea"": )[0-9.]+", "${1}300").Replace("\"symmetric\": true", "\"symmetric\": false");
             Assert.Equal(edited, File.ReadAllText(Path.Combine(data, "balance.json")));
             Assert.Equal(shipped, TestData.Read("data/balance.json"));
 
+            // The lab regenerates shortly after the last change, before the next click.
+            string at300 = Map();
             cellArea.Value = 400;
-            Press(lab, "Revert");
+            run.Until(() => Map() != at300);
+            Press(run, lab, "Revert");
             Assert.Equal("Reverted to the values in data/balance.json.", status.Text);
             Assert.Equal(300, All<HSlider>(lab).First(h => h.TooltipText.StartsWith("Average tiles per Voronoi cell")).Value);
 
-            Press(lab, "Close (F6)");
+            Press(run, lab, "Close (F6)");
             Assert.False(lab.Visible);
             Input.ParseInputEvent(new InputEventKey { Keycode = Key.F6, Pressed = true });
             run.Frames(2);
@@ -179,9 +172,7 @@ public class ScreenTests
         using (var run = ClientRun.Start())
         {
             run.Until(() => run.Find<SplashScreen>("Splash") != null);
-            // The stand-in has no layout to route a click to the full-screen splash, so it gets the
-            // click as Godot hands it to the control under the mouse.
-            Click(run.Find<SplashScreen>("Splash"));
+            Click(run, run.Find<SplashScreen>("Splash"));
             run.Until(() => run.Find<MainMenu>("Menu") is { Visible: true }, 30);
         }
     }

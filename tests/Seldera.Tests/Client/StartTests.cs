@@ -52,13 +52,11 @@ public class StartTests
     {
         using var run = ClientRun.Start("--menu");
         run.Until(() => run.Find<MainMenu>("Menu") is { Visible: true }, 5);
-        Press(run.Tree.Root, "Map Lab");
+        Press(run, run.Tree.Root, "Map Lab");
         var lab = run.Find<MapLab>("MapLab");
         run.Until(() => lab.Visible, 5);
-        var players = All<OptionButton>(lab).Single(o => o.Text.StartsWith("1v1"));
-        players.Select(1);
-        players.EmitSignal(OptionButton.SignalName.ItemSelected, 1);
-        Press(lab, "Play this map");
+        Choose(run, All<OptionButton>(lab).Single(o => o.Text.StartsWith("1v1")), "4 players");
+        Press(run, lab, "Play this map");
         run.Frames(2);
         Assert.False(lab.Visible);
         Assert.Equal([0, 1, 2, 3], run.Session.World.Players.Select(p => p.Team));
