@@ -53,7 +53,7 @@ public sealed class ClientRun : IDisposable
 
     /// <summary>
     /// Runs frames until <paramref name="done"/> holds; fails after <paramref name="max"/>. A wait on the
-    /// network gives <paramref name="sleepMs"/>: real time passes between its frames, as a connect needs.
+    /// network or a real-time delay gives <paramref name="sleepMs"/>: real time passes between its frames.
     /// </summary>
     public void Until(Func<bool> done, int max = 3600, int sleepMs = 0)
     {

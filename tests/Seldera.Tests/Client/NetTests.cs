@@ -33,8 +33,7 @@ public class NetTests
         Step(() => net.Lobby?.Seats[1].Name == "Kit", host, client);
         Assert.Equal(("42", 2f, "Hana"), (net.Lobby.Seed, net.Lobby.Speed, net.Lobby.Seats[0].Name));
 
-        host.Frames(0);  // what the press prints is the host's
-        All<Button>(host.Tree.Root).First(b => b.Text == "Start match").EmitSignal(BaseButton.SignalName.Pressed);
+        Press(host, host.Tree.Root, "Start match");
         Step(() => client.Session is { HasMatch: true }, host, client);
         Assert.Contains("Match started: seed 42, OneVsOne, 2 players, speed 2×", host.Printed);
 

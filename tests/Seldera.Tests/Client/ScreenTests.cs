@@ -126,7 +126,7 @@ public class ScreenTests
             var cellArea = All<HSlider>(lab).First(h => h.TooltipText.StartsWith("Average tiles per Voronoi cell"));
             string before = Map();
             cellArea.Value = 300;
-            run.Until(() => Map() != before);
+            run.Until(() => Map() != before, 300, sleepMs: 5);
             Assert.Contains("150×150", stats.Text);
             Assert.Contains("land nearer each Core", stats.Text);
             Assert.Equal(new Vector2(150, 150), All<TextureRect>(lab).Single(t => t.Texture != null).Texture.GetSize());
@@ -145,7 +145,7 @@ public class ScreenTests
             // The lab regenerates shortly after the last change, before the next click.
             string at300 = Map();
             cellArea.Value = 400;
-            run.Until(() => Map() != at300);
+            run.Until(() => Map() != at300, 300, sleepMs: 5);
             Press(run, lab, "Revert");
             Assert.Equal("Reverted to the values in data/balance.json.", status.Text);
             Assert.Equal(300, All<HSlider>(lab).First(h => h.TooltipText.StartsWith("Average tiles per Voronoi cell")).Value);
