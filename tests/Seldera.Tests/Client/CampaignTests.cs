@@ -155,6 +155,7 @@ public class CampaignScreenTests
     [InlineData("CampaignFeaturesSmoke", "Campaign shared features smoke passed.", "--mission=first-contact")]
     [InlineData("CampaignPresentationSmoke", "CAMPAIGN PRESENTATION SMOKE PASSED", "--mission=first-contact")]
     [InlineData("CampaignPortraitSmoke", "Campaign portrait smoke passed", "--mission=first-contact", "--portrait=ilan")]
+    [InlineData("PausedDialogueInputSmoke", "Paused dialogue input smoke passed", "--mission=hardpoint")]
     public void SmokeClassPrintsItsPassLine(string smoke, string passed, params string[] flags)
     {
         // Each runs in its own host process, as Godot runs it: the features smoke changes the
