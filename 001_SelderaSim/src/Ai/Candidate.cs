@@ -14,6 +14,8 @@ public sealed record Candidate(CandidateKind Kind, Command Command, double Cost)
     public IReadOnlyList<int> Targets { get; init; } = Array.Empty<int>();
     public double TargetValue { get; init; }
     public double TargetHp { get; init; }
+    /// <summary>The damage a gun deals within the horizon, as graded.</summary>
+    public double Damage { get; init; }
     public double OpenValue { get; init; }
     public double OpenHp { get; init; }
     public double OpenCore { get; init; }

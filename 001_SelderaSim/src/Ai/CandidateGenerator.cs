@@ -538,7 +538,7 @@ public static class CandidateGenerator
             {
                 Kind = menace > 0 || air > 0 ? CandidateKind.Defend : CandidateKind.Attack, CoreBlockAfter = blockAfter,
                 Targets = reach.Select(t => t.Id).ToList(), TargetCount = hits.Count,
-                TargetValue = value, TargetHp = hits.Sum(t => t.Hp), HitsCore = hits.Any(IsCore),
+                TargetValue = value, TargetHp = hits.Sum(t => t.Hp), Damage = Math.Min(damage, reach.Sum(t => t.Hp)), HitsCore = hits.Any(IsCore),
                 OpenValue = opened, OpenHp = open.Sum(t => t.Hp), OpenCoreValue = core, OpenCoreHp = reach.Where(IsCore).Sum(t => t.Hp),
                 Menace = menace, Benefit = air, Ground = ground,
             };

@@ -27,6 +27,19 @@ public sealed class UtilityAgent : IAgent
     private double _next;
     private double _lastEmergency = double.NegativeInfinity;
     private AiConfig? _calm;
+    private readonly List<Lane> _lanes = [];
+
+    /// <summary>A gun we placed, its range, its targets and the damage it was graded to deal; its id once it stands, and once it
+    /// has died short of half that, the share it managed and until when that counts.</summary>
+    private sealed class Lane
+    {
+        public required PlaceCommand At;
+        public V2 Center;
+        public IReadOnlyList<int> Targets = [];
+        public double Range, Expected, Placed, Until;
+        public int Id;
+        public double? Share;
+    }
 
     public string Name => "utility";
 
@@ -61,6 +74,7 @@ public sealed class UtilityAgent : IAgent
         double flux = w.PlayerById(playerId).Flux;
         (Candidate C, double Score)? goal = null;
         int actions = 0;
+        if (u.FailedLaneSeconds > 0) Watch(w, w.PlayerById(playerId));
         var acts = Explain(w, playerId).ToList();
         foreach (var (act, score) in acts)
         {
@@ -79,8 +93,34 @@ public sealed class UtilityAgent : IAgent
             picked.Add(c.Command);
             actions++;
         }
-        return Emergency(w, playerId, picked, acts);
+        var made = Emergency(w, playerId, picked, acts);
+        if (u.FailedLaneSeconds > 0)
+            foreach (var c in acts.Select(a => a.Act.Candidate).OfType<Candidate>().Where(c => c.Kind is CandidateKind.Attack or CandidateKind.Defend && c.Damage > 0 && made.Contains(c.Command)))
+                _lanes.Add(new Lane { At = (PlaceCommand)c.Command, Center = c.Center, Range = w.Data.Tiles(w.Data.Units[c.UnitId!].Weapon!.Range),
+                    Targets = c.Targets, Expected = c.Damage, Placed = w.Time });
+        return made;
     }
+
+    /// <summary>Finds the guns we placed once they stand. One that died having dealt under half the damage it was graded for
+    /// marks its lane for FailedLaneSeconds; one that never stood is forgotten after the horizon.</summary>
+    private void Watch(World w, Player me)
+    {
+        var u = _o.Config.Utility;
+        foreach (var l in _lanes.Where(l => l.Id == 0))
+            l.Id = w.Structures.FirstOrDefault(s => !s.Dead && s.Owner == me.Id && s.X == l.At.X && s.Y == l.At.Y && s.Def.Id == l.At.UnitId)?.Id ?? 0;
+        foreach (var l in _lanes.Where(l => l.Id != 0 && l.Share == null && w.GetStructure(l.Id) == null))
+        {
+            double dealt = me.Stats.DamageByStructure.GetValueOrDefault(l.Id).Units;
+            (l.Share, l.Until) = (dealt / l.Expected, dealt < l.Expected / 2 ? w.Time + u.FailedLaneSeconds : 0);
+        }
+        _lanes.RemoveAll(l => l.Id == 0 ? w.Time > l.Placed + u.HorizonSeconds : l.Share != null && w.Time >= l.Until);
+    }
+
+    /// <summary>A gun within a failed one's range of it, first aiming at one of its targets, counts only the share that one managed.</summary>
+    private double Failed(Candidate c) =>
+        c.Kind is not (CandidateKind.Attack or CandidateKind.Defend) || c.Targets.Count == 0 ? 1
+        : _lanes.Where(l => l.Share != null && V2.Distance(l.Center, c.Center) <= l.Range && l.Targets.Contains(c.Targets[0]))
+            .Select(l => l.Share!.Value).DefaultIfEmpty(1).Min();
 
     /// <summary>When the guns on our Core would bring it down within EmergencySeconds, this plan and the best few moves against
     /// those guns are played forward on copies of the game, and the one that keeps the Core standing longest is made.</summary>
@@ -141,7 +181,7 @@ public sealed class UtilityAgent : IAgent
         acts.AddRange(Loadout(w, me, all).Select(c => (new Act(ActKind.Tech, c.Command, true, c), TechScore)));
         // Each option may be overlooked; the rest carry the difficulty's noise.
         var seen = all.Where(c => c.Kind != CandidateKind.Tech && _rng.NextDouble() >= _d.Overlook)
-            .Select(c => (C: c, Raw: Raw(w, me, c) * Mix(w, me, c) * (1 + _d.Noise * (2 * _rng.NextDouble() - 1)))).Where(x => x.Raw > 0).ToList();
+            .Select(c => (C: c, Raw: Raw(w, me, c) * Mix(w, me, c) * Failed(c) * (1 + _d.Noise * (2 * _rng.NextDouble() - 1)))).Where(x => x.Raw > 0).ToList();
         // Flux is charged at a share of the best worth per Flux in reach.
         double best = seen.Where(x => x.C.TotalCost > 0).Select(x => x.Raw / x.C.TotalCost).DefaultIfEmpty(0).Max();
         var eco = w.Data.Balance.Economy;

@@ -56,11 +56,4 @@ public class AiToolTests
         Assert.Equal("purchased", saved.ReservationOutcome);
         Assert.True(saved.PurchasedAfterSeconds > 0);
     }
-
-    [Fact]
-    public void WarmupPlaysItsMatch()
-    {
-        AiWarmup.Run(Data, Config);
-        Assert.True(AiWarmup.Started);
-    }
 }

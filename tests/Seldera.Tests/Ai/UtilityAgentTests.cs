@@ -49,6 +49,30 @@ public class UtilityAgentTests
         Assert.Equal(["Water"], result.Players[0].Elements);
     }
 
+    [Fact]
+    public void AGunThatDiesShortOfItsDamageCutsTheGunsOnItsLane()
+    {
+        var setup = new MatchSetup { Seed = 4 };
+        setup.Players.Add(new PlayerSetup { Name = "Computer", Team = 0 });
+        setup.Players.Add(new PlayerSetup { Name = "Idle", Team = 1, ColorIndex = 1 });
+        var sim = new Simulation(Data, setup);
+        var w = sim.World;
+        var custom = AiDials.Customized(Config, "custom1", new Dictionary<string, double> { ["utility.failedLaneSeconds"] = 600 });
+        var agent = (UtilityAgent)Agents.Create("utility:custom1:hard", new AgentOptions { Seed = 3, Config = custom });
+        var driver = new AgentDriver(agent, 0);
+        Structure? Gun() => w.Structures.FirstOrDefault(s => s.Owner == 0 && s.Def.Weapon != null && !s.Def.IsTower);
+        while (Gun() == null && w.Time < 900) { driver.Update(sim); sim.Step(); }
+        var gun = Gun()!;
+        for (double seen = w.Time + 5; w.Time < seen; sim.Step()) driver.Update(sim);
+
+        // Killed before it fires: the spots near it on the same target now count nothing.
+        Combat.DestroyStructure(w, gun, scavenge: true);
+        agent.Choose(w, 0);
+        bool OnItsLane(Candidate c) => c.Kind == CandidateKind.Attack && V2.Distance(c.Center, gun.Center) <= Data.Tiles(gun.Def.Weapon!.Range);
+        Assert.Contains(CandidateGenerator.Generate(w, 0, custom), OnItsLane);
+        Assert.DoesNotContain(agent.Explain(w, 0), a => a.Act.Candidate is { } c && OnItsLane(c));
+    }
+
     [Theory]
     [InlineData("wizard", "Unknown agent 'wizard'")]
     [InlineData("utility:balanced:hard:Fire+Plasma", "Unknown element 'plasma'")]
