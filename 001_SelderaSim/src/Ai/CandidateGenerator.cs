@@ -59,6 +59,9 @@ public static class CandidateGenerator
 
     static double Worth(Candidate c) => c.TargetValue + c.OpenValue + c.OpenCoreValue + c.Menace + c.Benefit + c.Ground + c.Opens + c.TowardCore;
 
+    /// <summary>A unit that fires along the ground: armed, not a launcher, not a tower, not infrastructure.</summary>
+    static bool GroundGun(UnitDef u) => u.Weapon is { } wd && wd.Mode != WeaponMode.Launcher && !u.IsTower && u.Category != UnitCategory.Infrastructure;
+
     /// <summary>Choosing an element, and filling empty common and element slots (free).</summary>
     static void Tech(World w, Player me, List<Candidate> list)
     {
@@ -304,8 +307,7 @@ public static class CandidateGenerator
             if (_routes != null) return _routes;
             _routes = [];
             var map = _w.Map;
-            double gun = _data.UnitList.Where(u => u.Weapon is { } wd && wd.Mode != WeaponMode.Launcher && !u.IsTower && u.Category != UnitCategory.Infrastructure
-                && Placement.IsAvailable(_w, _me, u)).Select(u => _data.Tiles(u.Weapon!.Range)).DefaultIfEmpty(0).Max();
+            double gun = _data.UnitList.Where(u => GroundGun(u) && Placement.IsAvailable(_w, _me, u)).Select(u => _data.Tiles(u.Weapon!.Range)).DefaultIfEmpty(0).Max();
             // Safe: land under no more enemy fire than RelayRouteThreat, measured on first visit.
             _safe ??= new sbyte[map.Width * map.Height];
             bool Safe(int x, int y) => map.IsLand(x, y) && (_safe[map.Index(x, y)] is var k && k != 0 ? k > 0
@@ -372,7 +374,7 @@ public static class CandidateGenerator
             double reach = _data.Tiles(t.Def.InfluenceRange), only = 0, nearCore = 0;
             var core = _w.GetStructure(_me.CoreId);
             // Land near our Core: what the longest ground gun could shoot it from.
-            double gun = _data.UnitList.Where(u => u.Weapon is { } wd && wd.Mode != WeaponMode.Launcher && !u.IsTower).Select(u => _data.Tiles(u.Weapon!.Range)).DefaultIfEmpty(0).Max();
+            double gun = _data.UnitList.Where(GroundGun).Select(u => _data.Tiles(u.Weapon!.Range)).DefaultIfEmpty(0).Max();
             for (double y = Math.Floor(t.Center.Y - reach); y <= t.Center.Y + reach; y++)
                 for (double x = Math.Floor(t.Center.X - reach); x <= t.Center.X + reach; x++)
                 {
@@ -611,8 +613,7 @@ public static class CandidateGenerator
             _attackers = _threat.Guns.ToList();
             double share = _p.AnticipatedThreat ?? _cfg.Candidates.AnticipatedThreat;
             var foe = _w.Players.FirstOrDefault(e => e.Team != _me.Team && !e.Eliminated);
-            if (share <= 0 || foe == null || _data.UnitList.Where(u => u.Weapon is { } wd && wd.Mode != WeaponMode.Launcher && !u.IsTower
-                    && u.Category != UnitCategory.Infrastructure && Placement.IsAvailable(_w, foe, u)).MaxBy(u => u.Weapon!.Range) is not { } gun) return _attackers;
+            if (share <= 0 || foe == null || _data.UnitList.Where(u => GroundGun(u) && Placement.IsAvailable(_w, foe, u)).MaxBy(u => u.Weapon!.Range) is not { } gun) return _attackers;
             var wd = gun.Weapon!;
             double range = _data.Tiles(wd.Range), min = _data.Tiles(wd.MinRange), dps = share * _data.DamagePerSecond(wd.Dps);
             foreach (var s in _mine)

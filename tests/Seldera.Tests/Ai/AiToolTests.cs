@@ -8,7 +8,7 @@ public class AiToolTests
     static readonly GameData Data = TestData.Game();
     static readonly AiConfig Config = TestData.Ai();
 
-    static Simulation NewMatch()
+    internal static Simulation NewMatch()
     {
         var setup = new MatchSetup { Seed = 4 };
         setup.Players.Add(new PlayerSetup { Name = "Computer", Team = 0 });

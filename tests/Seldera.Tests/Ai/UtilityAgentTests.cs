@@ -52,10 +52,7 @@ public class UtilityAgentTests
     [Fact]
     public void AGunThatDiesShortOfItsDamageCutsTheGunsOnItsLane()
     {
-        var setup = new MatchSetup { Seed = 4 };
-        setup.Players.Add(new PlayerSetup { Name = "Computer", Team = 0 });
-        setup.Players.Add(new PlayerSetup { Name = "Idle", Team = 1, ColorIndex = 1 });
-        var sim = new Simulation(Data, setup);
+        var sim = AiToolTests.NewMatch();
         var w = sim.World;
         var custom = AiDials.Customized(Config, "custom1", new Dictionary<string, double> { ["utility.failedLaneSeconds"] = 600 });
         var agent = (UtilityAgent)Agents.Create("utility:custom1:hard", new AgentOptions { Seed = 3, Config = custom });
