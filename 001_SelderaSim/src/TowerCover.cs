@@ -103,7 +103,7 @@ public static class TowerCover
     private static string Of(Structure s)
     {
         if (s.Def is not { } d) return "gun";
-        // First match wins, so a Command structure is "core" even if it is also a tower.
+        // First match wins, so a Core structure is "core" even if it is also a tower.
         if (d.Category == UnitCategory.Core) return "core";
         if (d.IsTower) return "tower";
         if (d.Category == UnitCategory.Infrastructure) return "infra";

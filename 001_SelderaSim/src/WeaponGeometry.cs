@@ -22,7 +22,7 @@ public static class WeaponGeometry
             out _);
 
     /// <summary>
-    /// The sim's weapon-reachability test. Arc, Cone and Fan are aim-point tests, not footprint
+    /// The sim's weapon-reachability test. Arc and Fan are aim-point tests, not footprint
     /// overlaps: whether a tile centre in the footprint falls in the forward cone, and how far to
     /// the nearest such point.
     /// </summary>
@@ -40,6 +40,7 @@ public static class WeaponGeometry
         if (d < minRange) return null;
         switch (wd.Geometry)
         {
+            case Geometry.Omni: return d;
             case Geometry.Line: return LineDistance(c, facing, range, t);
             case Geometry.Cross:
             {

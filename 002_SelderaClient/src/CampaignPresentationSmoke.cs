@@ -14,7 +14,8 @@ public partial class CampaignPresentationSmoke : SceneTree
 		{
 				if (!CaptureEnabled) return;
 				var image = Root.GetTexture().GetImage();
-				image.SavePng("res://screenshots/campaign/comms-" + name + ".png");
+				DirAccess.MakeDirRecursiveAbsolute(ProjectSettings.GlobalizePath("res://screenshots/campaign"));
+				Check(image.SavePng("res://screenshots/campaign/comms-" + name + ".png") == Error.Ok, "The comms screenshot " + name + " must be saved.");
 		}
 	public override void _Initialize() => Root.CallDeferred(Node.MethodName.AddChild, new Main { Name = "Main" });
 	/// <summary>

@@ -1056,6 +1056,8 @@ public partial class EntityLayer : Node3D
             // The rail draws streaks and no puffs, so it asks for no gap points. Other trails drop
             // one point per spacing, capped at 14. A pyrelance moving 1.0 in a frame gives 5.
             int gaps = rail ? 0 : Math.Min(14, (int)(gap / spacing));
+            // Until a whole spacing has been covered the last point stays where the trail left it.
+            if (!rail && gaps == 0) return;
             // LookingAt aims -Z, so the node's +Z points back along the path.
             var aft = node.Basis.Z.Normalized();
 

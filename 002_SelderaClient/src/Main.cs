@@ -748,7 +748,7 @@ public partial class Main : Node
         // A non-zero exit code signals that the server failed to start.
         if (err != Error.Ok) { GD.PrintErr($"Couldn't host on port {port}: {err}"); GetTree().Quit(1); return; }
         _host = host;
-        if (_modeArg != null || _speedArg != null)
+        if (_modeArg != null || _lobbySeedArg.Length > 0 || _speedArg != null)
             host.Configure(_modeArg.GetValueOrDefault(), _lobbySeedArg, _speedArg ?? host.Lobby.Speed);
         host.Notice += msg => GD.Print(msg);
         // _Process does nothing here because there is no HUD, so --autostart is checked whenever

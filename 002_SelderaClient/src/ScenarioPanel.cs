@@ -64,9 +64,15 @@ public partial class ScenarioPanel : PanelContainer
         _body.AddChild(Text(mission.Definition.Title, 17, Palette.Flux));
         _body.AddChild(Text(mission.Finished ? (mission.Complete ? "MISSION COMPLETE" : "MISSION FAILED")
             : (mission.StageIndex + 1) + "/" + mission.Definition.Stages.Count + " · " + mission.Stage.Title, 14));
-        // A finished mission shows only the title and result, without buttons.
+        var outcome = new HBoxContainer();
+        outcome.AddChild(Ui.Button("Restart", () => MissionRequested?.Invoke(mission.Definition.Id), 12));
+        outcome.AddChild(Ui.Button("Campaign", () => MenuRequested?.Invoke(), 12));
+        // A finished mission shows only the title, the result and these buttons.
         if (mission.Finished)
+        {
+            _body.AddChild(outcome);
             return;
+        }
         _body.AddChild(Text(mission.Stage.Briefing));
         if (mission.Message.Length > 0) _body.AddChild(Text(mission.Message, 13, Palette.Flux));
         foreach (var bonus in mission.Stage.Objectives.FindAll(c => c.Optional))
@@ -97,9 +103,6 @@ public partial class ScenarioPanel : PanelContainer
                 _body.AddChild(button);
             }
         }
-        var outcome = new HBoxContainer();
-        outcome.AddChild(Ui.Button("Restart", () => MissionRequested?.Invoke(mission.Definition.Id), 12));
-        outcome.AddChild(Ui.Button("Campaign", () => MenuRequested?.Invoke(), 12));
         _body.AddChild(outcome);
     }
 

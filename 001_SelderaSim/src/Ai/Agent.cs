@@ -65,7 +65,7 @@ public static class Agents
         // Specs that are not utility specs are shown verbatim.
         if (p[0] != "utility") return "Computer (" + spec + ")";
         string personality = p.Length > 1 && p[1] != "" ? p[1] : "balanced";
-        string difficulty = p.Length > 2 ? p[2] : "advanced";
+        string difficulty = p.Length > 2 && p[2] != "" ? p[2] : "advanced";
         var elements = p.Length > 3 ? ParseElements(p[3]) : null;
         return elements == null ? $"Computer ({personality}, {difficulty})"
             : $"Computer ({personality}, {difficulty}, {string.Join("+", elements)})";

@@ -61,7 +61,7 @@ public sealed class AirDefense {
         if (_guns.Count == 0 || launcher.Flyer == null) return 1;
         // Endpoints are rounded to quarter units, so paths within about 0.125 of each other share
         // a cached share.
-        var key = (launcher.Flyer, Q(from.X), Q(from.Y), Q(to.X), Q(to.Y));
+        var key = (launcher, Q(from.X), Q(from.Y), Q(to.X), Q(to.Y));
         if (_shares.TryGetValue(key, out var cached)) return cached;
         var meet = _guns.Where(g => Reaches(g, from, to)).ToList();
         // Busy guns join once their commitment ends: the horizon is split at those instants and each stretch is weighted by its length.
@@ -135,6 +135,8 @@ public sealed class AirDefense {
             // The path meets the circle in a span; a craft that ends inside stays under fire until its last shot.
             var into = System.Math.Max(0, -ol - System.Math.Sqrt(System.Math.Max(0, disc)));
             var out_ = System.Math.Min(length, -ol + System.Math.Sqrt(System.Math.Max(0, disc)));
+            // A line that meets the circle only behind the start or past the stop misses it too.
+            if (into > out_ && !within) continue;
             var (lo, hi) = disc >= 0 && into <= out_ ? (into / speed, within ? span : out_ / speed) : (arrival, span);
             // The gun opens fire after its reaction time, once per interval, and only inside its arc; a shot lands after its flight time.
             var fire = lo + _reaction;
@@ -170,5 +172,5 @@ public sealed class AirDefense {
     readonly GameData _data;
     readonly double _horizon, _reaction;
     readonly System.Collections.Generic.List<Gun> _guns = new();
-    readonly System.Collections.Generic.Dictionary<(string Flyer, int X, int Y, int Rx, int Ry), double> _shares = new();
+    readonly System.Collections.Generic.Dictionary<(WeaponDef Launcher, int X, int Y, int Rx, int Ry), double> _shares = new();
 }

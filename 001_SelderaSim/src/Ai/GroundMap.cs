@@ -266,7 +266,7 @@ public sealed class GroundMap {
                 // (that put the unit inside the wall, where nothing ever reports blocked).
                 if (wd.Mode != WeaponMode.Pierce) {
                     // Our building only blocks when the shot reaches it before the target (t < d).
-                    bool blocked = ours.Any(s => WeaponGeometry.Test(p, facing, wd, range, min, s.Rect, out _) is { } t && t < d);
+                    bool blocked = !flyers && ours.Any(s => WeaponGeometry.Test(p, facing, wd, range, min, s.Rect, out _) is { } t && t < d);
                     if (!flyers) blocked |= (ShotModel.ShotDir(p, facing, wd, range, min, rect) is { } ray
                         && ShotModel.Blocked(_w, _enemyTeam, p, ray, wd, rect));
                     // A blocked volley keeps a quarter of its pellets and a split keeps its split

@@ -33,6 +33,23 @@ public class AiToolTests
     }
 
     [Fact]
+    public void AFlightIsShotAtOnlyWhereItsPathMeetsAGunsRange()
+    {
+        var w = NewMatch().World;
+        // Three repeaters on one spot bring a stormray down inside their range.
+        for (int i = 0; i < 3; i++) w.AddStructure(Data.Units["gale_repeater"], w.Players[1], 30, 30, Facing.North, 0);
+        var air = new AirDefense(w, s => s.Team == 1, arcs: false);
+        var (at, range) = (air.Guns[0].Center, air.Guns[0].Range);
+        var stormrays = Data.Units["stormray_dock"].Weapon!;
+        var over = air.Fly(stormrays, at + new V2(-range - 2, 0), at + new V2(range + 2, 0));
+        Assert.True(over.Death < double.PositiveInfinity && over.Share < 1);
+        // Heading away from them: the line meets their circle only behind the start.
+        var away = air.Fly(stormrays, at + new V2(range + 2, 0), at + new V2(range + 20, 0));
+        Assert.Equal(double.PositiveInfinity, away.Death);
+        Assert.Equal(1, away.Share);
+    }
+
+    [Fact]
     public void ProbeReportsABuyNowAndASaveForPlan()
     {
         var sim = NewMatch();

@@ -65,12 +65,18 @@ public class CampaignScreenTests
         using var run = ClientRun.Start("--mission=first-contact", "--profiles=" + _profiles);
         run.Until(() => run.Session?.BriefingOpen == true, 10);
         Tap(Key.Enter);
+        run.Frames(2);
+        Press(run, "Help");
         for (int i = 0; i < 3; i++) { Tap(Key.Equal); run.Frames(1); }
         // Quarter-second frames at 4× reach the range's ten-minute close quickly.
-        while (!run.Session.Scenario!.Finished) run.Session._Process(0.25);
-        run.Until(() => Shows(run, "MISSION FAILED"), 20000);
-        Assert.True(Shows(run, "The range closed before the drill was done."));
+        var lost = run.Session.Scenario!;
+        while (!lost.Finished) run.Session._Process(0.25);
+        run.Until(() => Shows(run, "The range closed before the drill was done."), 20000);
+        Assert.True(Shows(run, "MISSION FAILED"));
         Assert.NotNull(Button(run, "Retry"));
+        // The mission help beside it keeps its own way back in.
+        Press(run, "Restart");
+        run.Until(() => run.Session.Scenario != lost && run.Session.BriefingOpen, 10);
     }
 
     [Fact]

@@ -54,6 +54,18 @@ public class DebugFlagTests
     }
 
     [Fact]
+    public void SplashScenePyrelanceShotsLayATrailAlongTheirFlight()
+    {
+        using var run = Match("--splash-scene", "--seed=7");
+        var layer = run.Find<EntityLayer>("Entities");
+        var seen = layer.GetChildren().ToHashSet();
+        // A trail puff is a new mesh beside a shot well past its muzzle.
+        bool trailed = false;
+        run.Until(() => trailed = trailed || layer.GetChildren().Where(seen.Add).OfType<MeshInstance3D>().ToList().Any(m => run.Session.World.Projectiles
+            .Any(p => p.Visual == "pyrelance" && p.Traveled > 3 && new Vector2(m.Position.X - (float)p.Pos.X, m.Position.Z - (float)p.Pos.Y).Length() < 1.2f)), 1800);
+    }
+
+    [Fact]
     public void AutomationFlagsActAsTheGivenPlayerAndAimAPlacementOffTheSelection()
     {
         using var run = Match("--seed=7", "--player=1", "--add-element=water", "--select=enemy:core", "--place=picket_turret", "--place-offset=-12,0");

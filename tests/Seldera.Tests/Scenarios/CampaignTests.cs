@@ -40,6 +40,10 @@ public class CampaignTests
         Assert.True(mission.Complete);
         Assert.Equal("turret", mission.Stage.Id);
         Assert.All(mission.Stage.Objectives.Where(o => !o.Optional), o => Assert.True(mission.IsSatisfied(o)));
+        var met = mission.Stage.Objectives.Where(o => !o.Optional).ToList();
+        Assert.True(mission.IsSatisfied(new ScenarioCondition { Kind = ScenarioConditionKind.AllOf, Conditions = met }));
+        Assert.False(mission.IsSatisfied(new ScenarioCondition { Kind = ScenarioConditionKind.AllOf,
+            Conditions = [.. met, new ScenarioCondition { Kind = ScenarioConditionKind.Eliminated }] }));
     }
 
     [Fact]

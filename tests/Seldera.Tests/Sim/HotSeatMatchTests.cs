@@ -76,6 +76,14 @@ public class HotSeatMatchTests
     }
 
     [Fact]
+    public void AnOmniWeaponReachesAGroundTargetOnAnySide()
+    {
+        var omni = new WeaponDef { Geometry = Geometry.Omni };
+        Assert.Equal(3, WeaponGeometry.Test(new V2(0, 0), Facing.North, omni, 5, 0, new RectD(-4, 0, -3, 1), out _));
+        Assert.Null(WeaponGeometry.Test(new V2(0, 0), Facing.North, omni, 5, 0, new RectD(6, 0, 7, 1), out _));
+    }
+
+    [Fact]
     public void InfluenceSourcesCoverAPointUpToTheRangeEdge()
     {
         var w = NewMatch().World;
