@@ -87,7 +87,7 @@ public sealed class World
 		foreach (var (id, n) in o._nodeById) if (!_nodeById.ContainsKey(id)) _nodeById[id] = n.Clone();
 	}
 
-	/// <summary>Deep copy for the AI search (doc 13 §B.3.2). The RNG is duplicated too, so branches are not
+	/// <summary>Deep copy for the AI search. The RNG is duplicated too, so branches are not
 	/// entangled.</summary>
 	public World Clone() => new(this);
 
@@ -126,7 +126,7 @@ public sealed class World
 		return w;
 	}
 
-	/// <summary>Starting amount per node. <c>economy.startingNodeAmounts</c> is draw order, the shuffle bag (doc 21 §C.2):
+	/// <summary>Starting amount per node. <c>economy.startingNodeAmounts</c> is draw order, the shuffle bag:
 	/// one shuffled slot bag, dealt to every player through their expansion-group labels. Amounts without group labels (scripted or
 	/// legacy layouts) keep the uniform <c>nodeAmount</c>, and so does an empty draw order.</summary>
 	public static List<double> StartingNodeAmounts(GameData data, MapLayout layout, ulong seed)
@@ -142,7 +142,7 @@ public sealed class World
 			throw new System.IO.InvalidDataException(
 				$"economy.startingNodeAmounts has {ordered.Count} amounts but map.nodesPerPlayer is {data.Balance.Map.NodesPerPlayer}");
 
-		// The one reserved draw site in an otherwise-scripted world (doc 21 §C.2): a single slot permutation from its
+		// The one reserved draw site in an otherwise-scripted world: a single slot permutation from its
 		// own context, so equal seeds deal every player the same spread.
 		var rng = new Rng(Rng.Hash(seed, 0x4E4F_4445UL, 0x01, 0));
 		var slots = Enumerable.Range(0, ordered.Count).ToArray();
@@ -224,8 +224,8 @@ public sealed class World
 
 	public bool AreAllies(int playerA, int playerB) => Players[playerA].Team == Players[playerB].Team;
 
-	/// <summary>Distinct owners of completed Command Structures or channels on this contiguous landmass (doc 21 §B.2.2 —
-	/// islands, never named regions). Empty when the location is off-map. Deterministic order not guaranteed; callers sort.</summary>
+	/// <summary>Distinct owners of completed Command Structures or channels on this contiguous landmass
+	/// (islands, never named regions). Empty when the location is off-map. Deterministic order not guaranteed; callers sort.</summary>
 	public HashSet<int> ControllersOf(int island)
 	{
 		var set = new HashSet<int>();
@@ -243,7 +243,7 @@ public sealed class World
 		return set;
 	}
 
-	/// <summary>Operator sets for every island with at least one Control source, in island-id order (sorted sets). Doc 26 §9.4 / doc 21 §B.2.2.</summary>
+	/// <summary>Operator sets for every island with at least one Control source, in island-id order (sorted sets).</summary>
 	public SortedDictionary<int, List<int>> IslandControllers()
 	{
 		var acc = new SortedDictionary<int, List<int>>();
@@ -304,7 +304,7 @@ public sealed class World
 				// survives.
 				if (Map.InBounds(tx, ty) && Occupancy[Map.Index(tx, ty)] == s.Id) Occupancy[Map.Index(tx, ty)] = 0;
 			}
-		// a Nodejack's node becomes plain again (its doc 21 §3.4 bonus goes with it)
+		// a Nodejack's node becomes plain again (its bonus goes with it)
 		if (s.NodeId != 0)
 		{
 			var nd = GetNode(s.NodeId);
