@@ -412,7 +412,7 @@ public static class Combat
                     if (MoveTo(f, target.Center, dt))
                     {
                         DropAerial(w, f, target, w.Data.DamagePerSecond(f.Def.Dps) * f.Def.ShotInterval,
-                            f.Def.SplashRadiusTiles, f.Def.SplashFraction, 1.0, bomb: true);
+                            f.Def.SplashRadiusTiles, f.Def.SplashFraction, BombFallSeconds, bomb: true);
                         EndFlyer(w, f, false);
                     }
                     break;

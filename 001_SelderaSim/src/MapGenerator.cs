@@ -320,7 +320,7 @@ public static class MapGenerator
             V2 p = new(x + 0.5, y + 0.5);
             // Tile centres of a core lie at most about 5.66 from its centre, so this radius keeps
             // the whole 9×9 start as land. This check runs before the edge margin and rivers.
-            foreach (V2 c in coreCenters) if (V2.Distance(p, c) < 7.5) return true;
+            foreach (V2 c in coreCenters) if (V2.Distance(p, c) < CoreClearRadius) return true;
             int margin = cfg.EdgeMargin;
             if (x < margin || y < margin || x >= w - margin || y >= h - margin) return false;
             int owner = -1;

@@ -162,7 +162,7 @@ namespace Seldera.Sim
 				{
 					case StructureState.Constructing:
 						s.BuildElapsed += dt;
-						if (s.BuildElapsed >= s.BuildTotal - 1e-6)
+						if (s.BuildElapsed >= s.BuildTotal - TickTimer.Epsilon)
 						{
 							// Armed structures may need to spin up before they become active.
 							var spin = s.Def.Weapon != null ? w.Data.SpinUp(s.Def) : 0;
@@ -188,7 +188,7 @@ namespace Seldera.Sim
 		{
 			var econ = w.Data.Balance.Economy;
 			w.PulseTimer -= w.Dt;
-			if (w.PulseTimer > 1e-6) return;
+			if (w.PulseTimer > TickTimer.Epsilon) return;
 			// Adding instead of resetting carries the overshoot forward. With a 5 s pulse, Dt 0.3
 			// and a timer at 0.2, the timer ends at 4.9. At most one pulse fires per tick.
 			w.PulseTimer += econ.PulseSeconds;

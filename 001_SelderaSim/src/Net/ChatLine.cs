@@ -14,7 +14,7 @@ public sealed record ChatLine(int Player, bool TeamOnly, double Time, string Tex
         var stream = new MemoryStream();
         using var w = new BinaryWriter(stream);
         // Decode does not read this tag; the caller reads it before calling Decode.
-        w.Write((byte)28);
+        w.Write((byte)Msg.ChatLine);
         w.Write(Player);
         w.Write(TeamOnly);
         w.Write(Time);

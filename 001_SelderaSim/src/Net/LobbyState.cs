@@ -159,8 +159,8 @@ public sealed class LobbyState
     {
         var ms = new MemoryStream();
         var o = new BinaryWriter(ms);
-        // Tag 22 is not read by Decode, so the caller consumes it first.
-        o.Write((byte)22);
+        // The tag is not read by Decode, so the caller consumes it first.
+        o.Write((byte)Msg.Lobby);
         o.Write((byte)Mode); o.Write(Seed); o.Write(Speed); o.Write(LeaderPeer);
         o.Write((byte)Seats.Count);
         foreach (var s in Seats) { o.Write(s.PeerId); o.Write(s.Name); o.Write(s.Ai); }

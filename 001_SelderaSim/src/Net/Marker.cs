@@ -12,9 +12,9 @@ public sealed record Marker(int Player, int X, int Y)
     {
         var ms = new MemoryStream();
         var o = new BinaryWriter(ms);
-        // Tag 29 is not read by Decode. The player fits in a byte and the coordinates fit in
+        // The tag is not read by Decode. The player fits in a byte and the coordinates fit in
         // shorts.
-        o.Write((byte)29);
+        o.Write((byte)Msg.MarkerShown);
         o.Write((byte)Player);
         o.Write((short)X); o.Write((short)Y);
         return ms.ToArray();

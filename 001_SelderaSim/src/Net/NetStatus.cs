@@ -29,8 +29,8 @@ public sealed class NetStatus
     {
         var ms = new MemoryStream();
         var o = new BinaryWriter(ms);
-        // Tag 25 is not read by Decode, so the caller consumes it first.
-        o.Write((byte)25);
+        // The tag is not read by Decode, so the caller consumes it first.
+        o.Write((byte)Msg.Status);
         o.Write(Paused); o.Write(PausedBy); o.Write(ResumeIn);
         // Counts are single bytes, which caps both lists at 255 entries.
         o.Write((byte)PausesLeft.Length);
