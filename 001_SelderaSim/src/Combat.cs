@@ -138,8 +138,7 @@ public static class Combat
             if (tgt == null) return;
             V2 dir;
             double lineEnd;
-            var geometry = wd.Geometry;
-            if (geometry is Geometry.Cross or Geometry.Line)
+            if (wd.Geometry is Geometry.Cross or Geometry.Line)
             {
                 // Fixed-arm geometry: a cross fires along its latched arm, the other along its facing.
                 dir = FacingExt.Dir(wd.Geometry == Geometry.Cross ? s.AimDir : s.Facing);

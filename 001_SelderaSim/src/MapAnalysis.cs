@@ -107,7 +107,7 @@ public sealed class MapAnalysis
                     if (dx * dx + dy * dy <= r * r) visit(island);
                 }
         }
-        int coreIsland = g.Island(sx + coreSize / 2, sy + coreSize / 2);
+        int homeIsland = g.Island(sx + coreSize / 2, sy + coreSize / 2);
         VisitDisc(coreCenter, coreRange, Visit);
         // Flood fill: every spot on a reached island extends reach by the relay range.
         var islandSpots = new List<int>[k];
@@ -123,7 +123,6 @@ public sealed class MapAnalysis
 
         // Home island: legal 3-spots clear of the core, and how many non-overlapping pieces they pack into.
         bool OverlapsCore(int x, int y) => x < sx + coreSize && x + 3 > sx && y < sy + coreSize && y + 3 > sy;
-        int homeIsland = coreIsland;
         int homeSpots = 0, homePieces = 0;
         if (homeIsland >= 0)
         {

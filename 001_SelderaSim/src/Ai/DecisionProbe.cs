@@ -89,10 +89,7 @@ public static class DecisionProbe
         // Buy-now orders are forked and stamped with the probed player's id before queuing, so
         // they act for that player whatever id they carried.
         foreach (var command in plan.BuyNow)
-        {
-            var c = command with { PlayerId = playerId };
-            sim.Enqueue(c);
-        }
+            sim.Enqueue(command with { PlayerId = playerId });
         // Only the probed player's results count. Any rejection raises RejectedCommands, and a
         // rejected reserved order also overrides "purchased".
         sim.CommandApplied += (command, ok, _) =>

@@ -73,7 +73,7 @@ public sealed class SearchAgent : IAgent
     private double Rollout(World w, int playerId, List<Command> first)
     {
         Simulation sim = Simulation.FromWorld(w); World world = sim.World;
-        foreach (var c in first) { var c2 = c with { PlayerId = playerId }; sim.Enqueue(c2); }
+        foreach (var c in first) sim.Enqueue(c with { PlayerId = playerId });
         // The seed depends only on the agent seed and the decision count, so every plan in one
         // decision rolls out under the same randomness.
         ulong seed = Rng.Hash(_o.Seed, (ulong)_decision, 991);

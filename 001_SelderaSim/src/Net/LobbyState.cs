@@ -71,7 +71,7 @@ public sealed class LobbyState
         for (int i = 0; i < sitting.Count; i++)
         {
             if (i < Seats.Count) (Seats[i].PeerId, Seats[i].Name, Seats[i].Ai) = sitting[i];
-            else if (sitting[i].Item1 != 0) displaced.Add(sitting[i].Item1);
+            else if (sitting[i].PeerId != 0) displaced.Add(sitting[i].PeerId);
         }
         return displaced;
     }

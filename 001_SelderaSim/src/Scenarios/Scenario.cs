@@ -25,10 +25,9 @@ public sealed class ScenarioMap
         if (Drawing is not null && Rows.Count > 0) throw new InvalidDataException("Use a drawing or rows, not both.");
         // The BOM is stripped, CR is dropped so CRLF files split the same as LF, and trailing
         // newlines are trimmed so no empty last row appears; "##\r\n#.\r\n" gives ["##", "#."].
-        IReadOnlyList<string> source = Drawing is null
+        IReadOnlyList<string> rows = Drawing is null
             ? Rows
             : Drawing.TrimStart('\uFEFF').Replace("\r", "").TrimEnd('\n').Split('\n');
-        var rows = source;
         // Width is the longest row, so shorter rows leave their missing cells as water; Width and
         // Height are used only when there are no rows.
         int width = rows.Count > 0 ? rows.Max(r => r.Length) : Width;

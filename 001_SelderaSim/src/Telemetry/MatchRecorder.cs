@@ -161,11 +161,11 @@ public sealed class MatchRecorder
                 ["infraValue"] = Round(mine.Where(s => s.Def.Category == UnitCategory.Infrastructure).Sum(s => data.CostOf(s.Def))),
                 ["structures"] = mine.Count, ["eliminated"] = p.Eliminated,
                 ["elements"] = p.Tech.Elements.Select(t => t.Element.ToString()).ToList(),
-                ["damage"] = p.Stats.DamageByUnit(data).ToDictionary(x => x.Key, x => new { total = Round(x.Value.Item1), layer = Round(x.Value.Item2) }),
+                ["damage"] = p.Stats.DamageByUnit(data).ToDictionary(x => x.Key, x => new { total = Round(x.Value.Dmg), layer = Round(x.Value.Flux) }),
                 ["coreDamage"] = p.Stats.CoreDamageByUnit(data).ToDictionary(x => x.Key, x => Round(x.Value)),
-                ["antiAir"] = p.Stats.AirDamageBy.OrderBy(x => x.Key).ToDictionary(x => x.Key, x => new { total = Round(x.Value.Item1), hits = x.Value.Item2 }),
-                ["negated"] = p.Stats.NegatedBy.OrderBy(x => x.Key).ToDictionary(x => x.Key, x => new { total = Round(x.Value.Item1), hits = Round(x.Value.Item2) }),
-                ["towers"] = p.Stats.TowerDamageBy.OrderBy(x => x.Key).ToDictionary(x => x.Key, x => new { invested = Round(x.Value.Item1), destroyed = Round(x.Value.Item2) }),
+                ["antiAir"] = p.Stats.AirDamageBy.OrderBy(x => x.Key).ToDictionary(x => x.Key, x => new { total = Round(x.Value.Hp), hits = x.Value.Downed }),
+                ["negated"] = p.Stats.NegatedBy.OrderBy(x => x.Key).ToDictionary(x => x.Key, x => new { total = Round(x.Value.Immune), hits = Round(x.Value.Shielded) }),
+                ["towers"] = p.Stats.TowerDamageBy.OrderBy(x => x.Key).ToDictionary(x => x.Key, x => new { invested = Round(x.Value.Taken), destroyed = Round(x.Value.Intercepted) }),
             };
         }).ToList();
         Add(entry);

@@ -72,8 +72,8 @@ public sealed class RecordingManifest
             Land = w.Map.Land.ToArray(),
             MapSeed = w.Layout.Seed,
             Symmetry = w.Layout.Symmetry,
-            CoreSpots = w.Layout.CoreSpots.Select(p => new[] { p.Item1, p.Item2 }).ToList(),
-            Nodes = w.Layout.Nodes.Select(p => new[] { p.Item1, p.Item2 }).ToList(),
+            CoreSpots = w.Layout.CoreSpots.Select(p => new[] { p.X, p.Y }).ToList(),
+            Nodes = w.Layout.Nodes.Select(p => new[] { p.X, p.Y }).ToList(),
             NodeGroups = w.Layout.NodeGroups.ToList()
         };
     }
