@@ -103,12 +103,12 @@ public static class Combat
         if (wd.Mode == WeaponMode.Ramp)
         {
             // Ramp up shot by shot while the target holds.
-            double dpsMin = wd.DpsMin > 0 ? wd.ShotInterval * wd.Dps / wd.DpsMin : wd.ShotInterval;
+            double slowInterval = wd.DpsMin > 0 ? wd.ShotInterval * wd.Dps / wd.DpsMin : wd.ShotInterval;
             // Progress is RampCount/RampShots, capped at 1, and the count is bumped after use.
             // With 4 ramp shots the example gives intervals 2.0, 1.625, 1.25, 0.875, then 0.5 from
             // then on. With no ramp shots it fires at full rate at once.
             double t = wd.RampShots <= 0 ? 1.0 : System.Math.Min(1.0, (double)s.RampCount / wd.RampShots);
-            interval = dpsMin + (wd.ShotInterval - dpsMin) * t;
+            interval = slowInterval + (wd.ShotInterval - slowInterval) * t;
             s.RampCount++;
         }
 
@@ -230,15 +230,15 @@ public static class Combat
     /// <summary>Launchers: free-flying aerial units.</summary>
     private static void UpdateLauncher(World w, Structure s, WeaponDef wd)
     {
-        FlyerDef pd = w.Data.Flyers[wd.Flyer];
-        if (pd.Behavior == FlyerBehavior.Stormray)
+        FlyerDef fd = w.Data.Flyers[wd.Flyer];
+        if (fd.Behavior == FlyerBehavior.Stormray)
         {
             // A stormray launcher picks a fresh target per launch without storing it. Its respawn
             // timer runs from each launch rather than from the flyer's end.
             if (s.ActiveFlyers >= wd.MaxFlyers || s.LaunchTimer > 0) return;
             TargetRef t = AcquireTarget(w, s, wd);
             if (t.IsNone) return;
-            Launch(w, s, pd, t.Id);
+            Launch(w, s, fd, t.Id);
             s.LaunchTimer = wd.RespawnSeconds;
         }
         else
@@ -249,7 +249,7 @@ public static class Combat
                 s.Target = AcquireTarget(w, s, wd);
             // Other launchers get their respawn timer when a flyer ends, in EndFlyer.
             if (s.Target.IsNone || s.ActiveFlyers >= wd.MaxFlyers || s.LaunchTimer > 0) return;
-            Launch(w, s, pd, s.Target.Id);
+            Launch(w, s, fd, s.Target.Id);
         }
     }
 
@@ -292,7 +292,7 @@ public static class Combat
                 && (t < best || (t == best && q.Id < bestId)))
             { best = t; bestId = q.Id; bestFacing = f; }
         }
-        if (bestFacing is { } fcg) return fcg;
+        if (bestFacing is { } facing) return facing;
 
         // Nothing covered: aim along the arm closest to the direction of the nearest hostile core.
         Structure? core = w.Structures
@@ -425,7 +425,7 @@ public static class Combat
     private static Structure? StormraySearch(World w, Flyer f)
     {
         double range = w.Data.Tiles(f.Def.SearchRange);
-        double halfCos = f.Def.SearchArcDegrees * 0.5;
+        double halfArc = f.Def.SearchArcDegrees * 0.5;
         Structure? best = null;
         double bestDist = double.MaxValue;
         foreach (Structure t in w.Structures)
@@ -434,8 +434,8 @@ public static class Combat
             V2 near = t.Rect.NearestPoint(f.Pos);
             double dist = V2.Distance(near, f.Pos);
             if (dist > range) continue;
-            if (!t.Rect.Contains(f.Pos) && !WeaponGeometry.InArc(f.Pos, f.Heading, halfCos, near)
-                && !WeaponGeometry.InArc(f.Pos, f.Heading, halfCos, t.Center)) continue;
+            if (!t.Rect.Contains(f.Pos) && !WeaponGeometry.InArc(f.Pos, f.Heading, halfArc, near)
+                && !WeaponGeometry.InArc(f.Pos, f.Heading, halfArc, t.Center)) continue;
             if (dist < bestDist || (dist == bestDist && best != null && t.Id < best.Id))
             { best = t; bestDist = dist; }
         }
@@ -625,10 +625,10 @@ public static class Combat
                     // Pellet damage runs linearly from the near value to the far value by the
                     // fraction of range travelled. Near 3, far 1, half range gives 2. A far value
                     // of zero means flat damage.
-                    double mid = p.MaxDistance <= 0
+                    double rangeFraction = p.MaxDistance <= 0
                         ? 0
                         : System.Math.Clamp(p.Traveled / p.MaxDistance, 0, 1.0);
-                    double dmg = p.DamageFar > 0 ? p.Damage + (p.DamageFar - p.Damage) * mid : p.Damage;
+                    double dmg = p.DamageFar > 0 ? p.Damage + (p.DamageFar - p.Damage) * rangeFraction : p.Damage;
                     Hit(w, p, s, at, dmg, false, blocked: false);
                     break;
                 case ProjectileKind.Pierce:
@@ -707,8 +707,8 @@ public static class Combat
                 // immunity accumulates in the first slot and directional shield blocks in the
                 // second.
                 double taken = System.Math.Min(damage, System.Math.Max(0, hpBefore));
-                var (dmg, cost) = owner.Stats.NegatedBy.GetValueOrDefault(s.Def.Id);
-                owner.Stats.NegatedBy[s.Def.Id] = aerial ? (dmg + taken, cost) : (dmg, cost + taken);
+                var (immune, shielded) = owner.Stats.NegatedBy.GetValueOrDefault(s.Def.Id);
+                owner.Stats.NegatedBy[s.Def.Id] = aerial ? (immune + taken, shielded) : (immune, shielded + taken);
             }
         }
         w.Events.Add(new ImpactEvent(p.Visual, at, dealt, blocked, negated, false));

@@ -97,7 +97,7 @@ public sealed class PlayerStats
     /// <summary>Damage dealt at cores, by the weapon that hit.</summary>
     public Dictionary<string, double> CoreDamageBy { get; } = new();
     /// <summary>Damage dealt to each structure by id.</summary>
-    public Dictionary<int, (double Units, double Storm)> DamageByStructure { get; } = new();
+    public Dictionary<int, (double Dmg, double Flux)> DamageByStructure { get; } = new();
 
     /// <summary>
     /// Folds flyer keys into the launching unit and sorts the result by unit id. For example, a

@@ -128,7 +128,7 @@ public sealed class MapAnalysis
         {
             // Marks tiles covered by placed pieces. Packing is first-fit in row-major order, so
             // the count depends on that order.
-            var trapped = new bool[w * h];
+            var covered = new bool[w * h];
             foreach (int z in islandSpots[homeIsland])
             {
                 int x = z % w, y = z / w;
@@ -137,12 +137,12 @@ public sealed class MapAnalysis
                 bool free = true;
                 for (int dy = 0; dy < 3 && free; dy++)
                     for (int dx = 0; dx < 3 && free; dx++)
-                        free = !trapped[(y + dy) * w + x + dx];
+                        free = !covered[(y + dy) * w + x + dx];
                 if (!free) continue;
                 homePieces++;
                 for (int dy = 0; dy < 3; dy++)
                     for (int dx = 0; dx < 3; dx++)
-                        trapped[(y + dy) * w + x + dx] = true;
+                        covered[(y + dy) * w + x + dx] = true;
             }
         }
 

@@ -122,12 +122,12 @@ public static class MapGenerator
             MapLayout layout = Build(cfg, playerCount, seed, scatter, evaluateEveryTile, homeClear, sizeKey);
             // Core / 2 is 4, the centre tile of the 9-tile square. The largest island under any
             // start is the one tested against the cap.
-            int core = layout.CoreSpots.Max(c => layout.Grid.IslandSizes[layout.Grid.Island(c.X + Core / 2, c.Y + Core / 2)]);
-            if (core <= cfg.MaxCoreIslandTiles) return layout;
-            if (core < bestSize) { bestSize = core; best = layout; }
+            int startIslandTiles = layout.CoreSpots.Max(c => layout.Grid.IslandSizes[layout.Grid.Island(c.X + Core / 2, c.Y + Core / 2)]);
+            if (startIslandTiles <= cfg.MaxCoreIslandTiles) return layout;
+            if (startIslandTiles < bestSize) { bestSize = startIslandTiles; best = layout; }
             // Example: cap 400 and a start island of 625 tiles scale the clearance by
             // sqrt(0.64)·0.97 ≈ 0.776. It never drops below gapRange.
-            homeClear = Math.Max(gapRange, homeClear * Math.Sqrt((double)cfg.MaxCoreIslandTiles / core) * 0.97);
+            homeClear = Math.Max(gapRange, homeClear * Math.Sqrt((double)cfg.MaxCoreIslandTiles / startIslandTiles) * 0.97);
         }
         return best!;
     }
@@ -177,7 +177,7 @@ public static class MapGenerator
         double y1 = sym && symmetry != 2 ? cy : h - clear;
         int interior = Math.Max(8 * (sym ? 1 : symmetry), (int)((x1 - x0) * (y1 - y0) / cfg.CellArea));
         double minSeedDist = cell * 0.7;
-        int interiorCount = sym ? 1 : symmetry;
+        int coreSeedCount = sym ? 1 : symmetry;
         List<V2> baseSeeds = sym ? [coreCenters[0]] : [.. coreCenters];
         for (int tries = 0; baseSeeds.Count < interior && tries < interior * 60; tries++)
         {
@@ -223,7 +223,7 @@ public static class MapGenerator
         // Seeds from seedCount on are the edge chains and corners, which are always water.
         // Interior cells are water by a per-index hash, so mirrors agree.
         for (int i = 0; i < n; i++) baseWater[i] = i >= seedCount || Rng.Hash01(seed, (ulong)i, 3) < cfg.WaterCellChance;
-        List<int> driftable = [.. Enumerable.Range(interiorCount, seedCount - interiorCount)];
+        List<int> driftable = [.. Enumerable.Range(coreSeedCount, seedCount - coreSeedCount)];
         int needed = cfg.MinWaterCells * (sym ? 1 : symmetry) - driftable.Count(i => baseWater[i]);
         // The lowest-hash land cells are turned to water until the minimum is met. MaxWaterCells
         // then keeps only that many water cells in the same hash order, and 0 means no cap.
@@ -248,7 +248,7 @@ public static class MapGenerator
         bool[] water = Enumerable.Range(0, seeds.Length).Select(i => baseWater[i % n]).ToArray();
         bool[] coreCell = new bool[seeds.Length];
         for (int g = 0; g < copies; g++)
-            for (int i = 0; i < interiorCount; i++)
+            for (int i = 0; i < coreSeedCount; i++)
             {
                 coreCell[g * n + i] = true;
                 // Core cells are land even when their hash said water, and they are excluded from
@@ -274,8 +274,8 @@ public static class MapGenerator
             return best;
         }
         int Find(int x) { while (parent[x] != x) { parent[x] = parent[parent[x]]; x = parent[x]; } return x; }
-        int[] kparent = new int[parent.Length];
-        int[] ksize = new int[size.Length];
+        int[] savedParent = new int[parent.Length];
+        int[] savedSize = new int[size.Length];
         foreach (ulong key in edges
             .Where(e => V2.Distance(e.P0, e.P1) >= MinMergeBorder && !water[e.A] && !water[e.B]
                         && !coreCell[e.A] && !coreCell[e.B])
@@ -287,7 +287,7 @@ public static class MapGenerator
             // The parent and size arrays are snapshotted so a merge can be rolled back whole. If
             // any mirror would exceed MaxIslandCells, none of the mirrors merge, and the copies
             // keep identical islands.
-            Array.Copy(parent, kparent, parent.Length); Array.Copy(size, ksize, size.Length);
+            Array.Copy(parent, savedParent, parent.Length); Array.Copy(size, savedSize, size.Length);
             bool fits = true;
             for (int g = 0; g < copies && fits; g++)
             {
@@ -301,7 +301,7 @@ public static class MapGenerator
                     fits = size[into] <= cfg.MaxIslandCells;
                 }
             }
-            if (!fits) { Array.Copy(kparent, parent, parent.Length); Array.Copy(ksize, size, size.Length); }
+            if (!fits) { Array.Copy(savedParent, parent, parent.Length); Array.Copy(savedSize, size, size.Length); }
         }
         int[] group = Enumerable.Range(0, seeds.Length).Select(Find).ToArray();
 
@@ -388,7 +388,7 @@ public static class MapGenerator
         }
         // Without symmetric terrain a mirrored spot may not fit; take the nearest spot
         // that does within the search radius.
-        (int x, int y)? MirroredCenter(int x, int y)
+        (int x, int y)? NearestFittingSpot(int x, int y)
         {
             (int x, int y)? found = null;
             int foundDist = int.MaxValue;
@@ -404,9 +404,9 @@ public static class MapGenerator
                 }
             return found;
         }
-        int target = cfg.NodesPerPlayer, spread = 0;
+        int target = cfg.NodesPerPlayer, groupsPlaced = 0;
         (int x, int y)? center = null;
-        for (int attempt = 0; spread < target && attempt < 4000; attempt++)
+        for (int attempt = 0; groupsPlaced < target && attempt < 4000; attempt++)
         {
             int mx, my;
             // When a clump centre is set, 80% of draws land near it.
@@ -432,7 +432,7 @@ public static class MapGenerator
                     (int x2, int y2) = MapLayout.MirrorTile(symmetry, w, h, mx, my, nodeSize, m);
                     // NodeFits checks spacing against nodes already in this group, so the mirrors
                     // also keep NodeMinSpacing from each other.
-                    if (MirroredCenter(x2, y2) is { } mirrored) nodes.Add(mirrored);
+                    if (NearestFittingSpot(x2, y2) is { } mirrored) nodes.Add(mirrored);
                 }
                 // A group is all or nothing. A partial group is removed before retrying.
                 if (nodes.Count < groupStart + symmetry)
@@ -441,8 +441,8 @@ public static class MapGenerator
                     continue;
                 }
             }
-            while (nodeGroups.Count < nodes.Count) nodeGroups.Add(spread);
-            spread++;
+            while (nodeGroups.Count < nodes.Count) nodeGroups.Add(groupsPlaced);
+            groupsPlaced++;
             // ClumpChance decides whether later draws cluster within a few tiles of this spot.
             center = rng.NextDouble() < cfg.ClumpChance ? (mx, my) : null;
         }

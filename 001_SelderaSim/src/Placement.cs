@@ -150,11 +150,11 @@ public static class Placement
         // gives 1 + 10 * 0.1 = 2x the build seconds.
         var cfg = w.Data.Balance.Construction;
         double mult = 1;
-        var base0 = w.GetStructure(p.CoreId);
+        var core = w.GetStructure(p.CoreId);
         // Without a Core the multiplier stays 1.
-        if (base0 != null)
+        if (core != null)
         {
-            double d = V2.Distance(base0.Center, Influence.FootprintCenter(x, y, def.Footprint));
+            double d = V2.Distance(core.Center, Influence.FootprintCenter(x, y, def.Footprint));
             mult = Math.Min(cfg.MaxDistanceMultiplier, 1 + Math.Max(0, d - cfg.DistanceFreeTiles) * cfg.DistanceFactorPerTile);
         }
         return def.BuildSeconds * mult;
@@ -175,9 +175,9 @@ public static class Placement
         var c = Influence.FootprintCenter(x, y, s);
         // For size 3 at (10,10) the center is 11.5, giving tile 11, the middle one. For size 2 the
         // center is 11, so 10.5 gives tile 10, the northwest of the four.
-        int healthyX = (int)Math.Floor(c.X - (s % 2 == 0 ? 0.5 : 0));
-        int healthyY = (int)Math.Floor(c.Y - (s % 2 == 0 ? 0.5 : 0));
-        if (!map.IsLand(healthyX, healthyY)) return false;
+        int centerTileX = (int)Math.Floor(c.X - (s % 2 == 0 ? 0.5 : 0));
+        int centerTileY = (int)Math.Floor(c.Y - (s % 2 == 0 ? 0.5 : 0));
+        if (!map.IsLand(centerTileX, centerTileY)) return false;
 
         // Water tiles the footprint may keep.
         int water = 0;
@@ -214,7 +214,7 @@ public static class Placement
 
         // Island control: buildable on unclaimed or self-controlled islands; an island held
         // by an enemy takes nothing, unless allies may build there.
-        int tileIsland = map.Island(healthyX, healthyY);
+        int tileIsland = map.Island(centerTileX, centerTileY);
         IReadOnlyCollection<int> ctrl;
         // A negative island id has no entry and counts as unclaimed.
         if (board != null)
@@ -270,10 +270,10 @@ public static class Placement
         // Only the tile under the footprint's center must be land: an odd footprint's own
         // middle tile, an even one's tile northwest of the center.
         // The rest may stand on water up to the balance allowance.
-        int healthyX = (int)Math.Floor(c.X - (s % 2 == 0 ? 0.5 : 0));
-        int healthyY = (int)Math.Floor(c.Y - (s % 2 == 0 ? 0.5 : 0));
+        int centerTileX = (int)Math.Floor(c.X - (s % 2 == 0 ? 0.5 : 0));
+        int centerTileY = (int)Math.Floor(c.Y - (s % 2 == 0 ? 0.5 : 0));
         // NotOnLand covers both a water center tile and too much water overall.
-        if (!map.IsLand(healthyX, healthyY) || water > w.Data.MaxGapTiles(s)) result.Errors.Add(PlaceError.NotOnLand);
+        if (!map.IsLand(centerTileX, centerTileY) || water > w.Data.MaxGapTiles(s)) result.Errors.Add(PlaceError.NotOnLand);
 
         if (def.Role == InfraRole.Nodejack)
         {
@@ -300,7 +300,7 @@ public static class Placement
         if (w.RubbleOverlaps(rect)) result.Errors.Add(PlaceError.Rubble);
 
         // Same center tile as LegalIgnoringFlux, so both paths judge control identically.
-        int island = map.Island(healthyX, healthyY);
+        int island = map.Island(centerTileX, centerTileY);
         var controllers = w.ControllersOf(island);
         if (controllers.Count > 0 && !controllers.Contains(playerId))
         {

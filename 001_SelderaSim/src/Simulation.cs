@@ -97,9 +97,9 @@ namespace Seldera.Sim
 			++w.Tick;
 			// Sampling before Time moves makes the event fire once, on the tick that crosses. With
 			// Dt 0.05 and an opening at 300, that is the step from 299.95 to 300.
-			bool opensNow = TechRules.SecondElementOpen(w);
+			bool wasOpen = TechRules.SecondElementOpen(w);
 			w.Time += w.Dt;
-			if (!opensNow && TechRules.SecondElementOpen(w))
+			if (!wasOpen && TechRules.SecondElementOpen(w))
 				w.Events.Add(new SecondElementOpenedEvent());
 		}
 

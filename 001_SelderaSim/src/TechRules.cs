@@ -162,15 +162,15 @@ public static class TechRules
     {
         var c = w.Data.Balance.Tech;
 
-        var commonItem = p.Tech.CommonSlots;
+        var commonSlots = p.Tech.CommonSlots;
         // Units already placed are left out of the queue, so a fill never duplicates one. Slots
         // stay null once the queue runs dry.
         var queue = new System.Collections.Generic.Queue<string>(
-            w.Data.DefaultOrder("common").Where(id => !commonItem.Contains(id)));
+            w.Data.DefaultOrder("common").Where(id => !commonSlots.Contains(id)));
         // Bounded by both the configured count and the array length, so neither can overrun the
         // other.
-        for (var i = 0; i < Math.Min(c.CommonSlots, commonItem.Length) && queue.Count > 0; i++)
-            if (commonItem[i] == null) commonItem[i] = queue.Dequeue();
+        for (var i = 0; i < Math.Min(c.CommonSlots, commonSlots.Length) && queue.Count > 0; i++)
+            if (commonSlots[i] == null) commonSlots[i] = queue.Dequeue();
 
         foreach (var et in p.Tech.Elements)
         {

@@ -110,16 +110,15 @@ public readonly record struct RectD(double X0, double Y0, double X1, double Y1)
         // give null.
         if (Contains(origin) || RayEnter(origin, dir) is not > 0) return null;
         // Ray parameter at each axis's near face; the later of the two is the face the ray enters through.
-        double north = dir.X > 0 ? (X0 - origin.X) / dir.X : dir.X < 0 ? (X1 - origin.X) / dir.X : double.NegativeInfinity;
-        // Go by the code: north holds the X-axis parameter and west the Y-axis one; a parallel
-        // axis is -inf and never wins.
-        double west = dir.Y > 0 ? (Y0 - origin.Y) / dir.Y : dir.Y < 0 ? (Y1 - origin.Y) / dir.Y : double.NegativeInfinity;
+        double enterX = dir.X > 0 ? (X0 - origin.X) / dir.X : dir.X < 0 ? (X1 - origin.X) / dir.X : double.NegativeInfinity;
+        // A parallel axis is -inf and never wins.
+        double enterY = dir.Y > 0 ? (Y0 - origin.Y) / dir.Y : dir.Y < 0 ? (Y1 - origin.Y) / dir.Y : double.NegativeInfinity;
         // Equal parameters mean the ray enters exactly through a corner, so no single face is
         // reported.
-        if (Math.Abs(north - west) < 1e-9) return null;
+        if (Math.Abs(enterX - enterY) < 1e-9) return null;
         // A later X crossing going right hits X0, the West face, or X1 (East) going left.
         // Otherwise, with Y down, going down hits Y0 (North) and going up hits Y1 (South).
-        return north > west ? (dir.X > 0 ? Facing.West : Facing.East) : (dir.Y > 0 ? Facing.North : Facing.South);
+        return enterX > enterY ? (dir.X > 0 ? Facing.West : Facing.East) : (dir.Y > 0 ? Facing.North : Facing.South);
     }
 
     // Standard slab clip: intersect the ray's [tMin,tMax] with one axis's band. tMin/tMax carry across axes.

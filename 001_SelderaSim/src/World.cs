@@ -252,9 +252,9 @@ public sealed class World
 			if (!s.Completed || s.Dead) continue;
 			if (s.Def.Category != UnitCategory.Core && s.Def.Role != InfraRole.Beacon) continue;
 			var c = s.Center;
-			int il = Map.Island((int)c.X, (int)c.Y);
-			if (il < 0) continue;
-			if (!acc.TryGetValue(il, out var list)) acc[il] = list = new List<int>();
+			int island = Map.Island((int)c.X, (int)c.Y);
+			if (island < 0) continue;
+			if (!acc.TryGetValue(island, out var list)) acc[island] = list = new List<int>();
 			// The Contains check keeps owners distinct. The sort below then gives a stable order.
 			if (!list.Contains(s.Owner)) list.Add(s.Owner);
 		}

@@ -110,7 +110,7 @@ public sealed class UtilityAgent : IAgent
             l.Id = w.Structures.FirstOrDefault(s => !s.Dead && s.Owner == me.Id && s.X == l.At.X && s.Y == l.At.Y && s.Def.Id == l.At.UnitId)?.Id ?? 0;
         foreach (var l in _lanes.Where(l => l.Id != 0 && l.Share == null && w.GetStructure(l.Id) == null))
         {
-            double dealt = me.Stats.DamageByStructure.GetValueOrDefault(l.Id).Units;
+            double dealt = me.Stats.DamageByStructure.GetValueOrDefault(l.Id).Dmg;
             (l.Share, l.Until) = (dealt / l.Expected, dealt < l.Expected / 2 ? w.Time + u.FailedLaneSeconds : 0);
         }
         _lanes.RemoveAll(l => l.Id == 0 ? w.Time > l.Placed + u.HorizonSeconds : l.Share != null && w.Time >= l.Until);
