@@ -31,8 +31,8 @@ public static class AiProfile {
                 return;
             var totals = Local.Value.ByPhase;
             long elapsed = Stopwatch.GetTimestamp() - _start;
-            (long seconds, long count) = totals.GetValueOrDefault(_phase);
-            totals[_phase] = (seconds + elapsed, count + 1);
+            (long ticks, long count) = totals.GetValueOrDefault(_phase);
+            totals[_phase] = (ticks + elapsed, count + 1);
             var bytes = Local.Value.Bytes;
             // Nested scopes add their time and bytes to every enclosing phase as well.
             bytes[_phase] = bytes.GetValueOrDefault(_phase) + GC.GetAllocatedBytesForCurrentThread() - _bytes;
@@ -51,8 +51,8 @@ public static class AiProfile {
         if (!Enabled)
             return;
         var totals = Local.Value.ByPhase;
-        (long seconds, long count) = totals.GetValueOrDefault(name);
-        totals[name] = (seconds, count + n);
+        (long ticks, long count) = totals.GetValueOrDefault(name);
+        totals[name] = (ticks, count + n);
     }
 
     /// <summary>Records why a candidate was dropped, so the report shows where the pipeline loses moves.</summary>
@@ -72,18 +72,18 @@ public static class AiProfile {
     public static List<double> DecisionTimes() => [.. Local.Values.SelectMany(t => t.Decisions)];
 
     /// <summary>Per-phase milliseconds and counts, summed over every thread that recorded any.</summary>
-    public static Dictionary<string, (double Seconds, long Count)> Snapshot() {
+    public static Dictionary<string, (double Milliseconds, long Count)> Snapshot() {
         var all = new Dictionary<string, (double, long)>();
         foreach (var local in Local.Values)
-            foreach ((string phase, (long seconds, long count)) in local.ByPhase) {
-                (double s, long c) = all.GetValueOrDefault(phase);
-                all[phase] = (s + seconds * 1000.0 / Stopwatch.Frequency, c + count);
+            foreach ((string phase, (long ticks, long count)) in local.ByPhase) {
+                (double ms, long c) = all.GetValueOrDefault(phase);
+                all[phase] = (ms + ticks * 1000.0 / Stopwatch.Frequency, c + count);
             }
         return all;
     }
 
     private sealed class Totals {
-        public readonly Dictionary<string, (long Seconds, long Count)> ByPhase = [];
+        public readonly Dictionary<string, (long Ticks, long Count)> ByPhase = [];
         public readonly Dictionary<string, long> Bytes = [];
         public readonly List<double> Decisions = [];
     }

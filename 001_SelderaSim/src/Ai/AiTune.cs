@@ -95,11 +95,11 @@ public static class AiDials {
     public static double Get(AiConfig cfg, Personality p, AiDial dial) {
         // Resolve throws ArgumentException for an unknown section or property, so a bad key fails
         // here rather than reading as a default.
-        var (owner, name) = Resolve(cfg, p, dial);
+        var (owner, property) = Resolve(cfg, p, dial);
         // A null value is an unset personality setting. The five keys listed read their shared
         // counterpart instead; for example, an unset personality.nodeStake reads
         // cfg.Candidates.NodeStake. Any other null reads as 0.
-        object raw = name.GetValue(owner) ?? dial.Key switch {
+        object raw = property.GetValue(owner) ?? dial.Key switch {
             "personality.nodeStake" => cfg.Candidates.NodeStake,
             "personality.anticipatedThreat" => cfg.Candidates.AnticipatedThreat,
             "personality.secondElementShare" => cfg.Utility.SecondElementShare,
@@ -122,31 +122,31 @@ public static class AiDials {
         // Exactly three parts, as in "candidates.menaceByDps.HE", address one entry of a table
         // setting. Two parts address a property directly.
         string[] parts = dial.Key.Split('.');
-        if (parts is [string section, string afterSection, string entry]) {
+        if (parts is [string section, string setting, string entry]) {
             // Resolve reads only the key of this temporary dial, so the range given here is never
             // used.
-            var (tableOwner, tableName) = Resolve(cfg, p, new AiDial(section + "." + afterSection, dial.Label, dial.Help, 0, 3, .1, false));
+            var (tableOwner, tableProperty) = Resolve(cfg, p, new AiDial(section + "." + setting, dial.Label, dial.Help, 0, 3, .1, false));
             // The setting must already be a Dictionary<string, double>. A null table or any other
             // type throws instead of a table being created.
-            Dictionary<string, double> table = tableName.GetValue(tableOwner) as Dictionary<string, double>
-                ?? throw new ArgumentException($"'{section}.{afterSection}' is not a per-unit table");
+            Dictionary<string, double> table = tableProperty.GetValue(tableOwner) as Dictionary<string, double>
+                ?? throw new ArgumentException($"'{section}.{setting}' is not a per-unit table");
             // The indexer adds the entry if the unit isn't in the table yet, and the value goes in
             // unrounded.
             table[entry] = value;
             return;
         }
-        (object owner, PropertyInfo name) = Resolve(cfg, p, dial);
+        (object owner, PropertyInfo property) = Resolve(cfg, p, dial);
         // Nullable settings are unwrapped first, so a bool? or int? personality setting rounds the
         // same way as its plain form.
-        Type type = Nullable.GetUnderlyingType(name.PropertyType) ?? name.PropertyType;
+        Type type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
         // Math.Round sends halves to the even neighbour, so 2.5 sets 2 and 3.5 sets 4. A bool is
         // on from 0.5 up, so 0.49 is off.
         object converted = type == typeof(bool) ? value >= .5 : type == typeof(int) ? (object)(int)Math.Round(value) : value;
-        name.SetValue(owner, converted);
+        property.SetValue(owner, converted);
     }
 
     /// <summary>"utility.horizonSeconds" -> (cfg.Utility, its HorizonSeconds property); "personality.economy" -> (p, p.Economy).</summary>
-    static (object Owner, PropertyInfo Name) Resolve(AiConfig cfg, Personality p, AiDial dial) {
+    static (object Owner, PropertyInfo Property) Resolve(AiConfig cfg, Personality p, AiDial dial) {
         // Personality dials write to p, not to anything reached through cfg, which is why p must
         // be the personality meant to change.
         object owner = dial.Section switch {

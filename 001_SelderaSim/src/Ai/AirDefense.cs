@@ -117,7 +117,7 @@ public sealed class AirDefense {
         var dir = dist > 1e-9 ? between * (1 / dist) : new V2(0, 0);
         var (arrival, shotsMax, interval) = Sortie(fd, dist);
         // After arrival the craft holds its position.
-        V2 At(double fy) => from + dir * (System.Math.Min(fy, arrival) * speed);
+        V2 At(double time) => from + dir * (System.Math.Min(time, arrival) * speed);
         // The craft is exposed until its last shot is out.
         var span = arrival + (shotsMax - 1) * interval;
 
@@ -172,5 +172,5 @@ public sealed class AirDefense {
     readonly GameData _data;
     readonly double _horizon, _reaction;
     readonly System.Collections.Generic.List<Gun> _guns = new();
-    readonly System.Collections.Generic.Dictionary<(WeaponDef Launcher, int X, int Y, int Rx, int Ry), double> _shares = new();
+    readonly System.Collections.Generic.Dictionary<(WeaponDef Launcher, int FromX, int FromY, int ToX, int ToY), double> _shares = new();
 }

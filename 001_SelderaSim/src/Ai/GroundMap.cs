@@ -86,7 +86,7 @@ public sealed class GroundMap {
                           .Select(u => data.Tiles(u.Weapon.Range)).DefaultIfEmpty(0).Max();
         // For an even count this takes the upper middle value: [4, 6, 8, 10] gives 8. An empty
         // list gives 0.
-        double Median(IEnumerable<double> xs) { var v = xs.OrderBy(id => id).ToList(); return v.Count > 0 ? v[v.Count / 2] : 0; }
+        double Median(IEnumerable<double> xs) { var v = xs.OrderBy(tiles => tiles).ToList(); return v.Count > 0 ? v[v.Count / 2] : 0; }
         double threatReach = Median((ground.Count > 0 ? ground
                                      : cheap != null ? new List<UnitDef> { cheap } : new List<UnitDef>())
                                     .Select(u => data.Tiles(u.Weapon.Range)));
@@ -139,8 +139,8 @@ public sealed class GroundMap {
             // now. Nothing past the beacon band counts — that demand is a ring, not here,
             // and counting it lets beacon churn stand for fighting for ground.
             double threat = 0;
-            if (threatReach > 0) foreach (var (s, hp) in targets) {
-                if (s.Rect.DistanceTo(at) <= threatReach) threat += hp;
+            if (threatReach > 0) foreach (var (s, worth) in targets) {
+                if (s.Rect.DistanceTo(at) <= threatReach) threat += worth;
             }
             // Sums the value of our priced buildings within threatReach, so the weight runs from 1
             // to 1 + GroundThreat. A value of 50 against a flux of 100 with GroundThreat 2 gives 1

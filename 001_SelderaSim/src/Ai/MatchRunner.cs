@@ -132,9 +132,9 @@ public static class MatchRunner
         var gained = w.Players.Select(_ => new List<int>()).ToList();
         var board = w.Players.Select(_ => new List<int>()).ToList();
         var income = w.Players.Select(_ => new List<int>()).ToList();
-        var dmgF = w.Players.Select(_ => new SortedDictionary<string, List<double>>()).ToList();
-        var coreH = w.Players.Select(_ => new SortedDictionary<string, List<double>>()).ToList();
-        var placedT = w.Players.Select(_ => new SortedDictionary<string, List<int>>()).ToList();
+        var damageFluxSeries = w.Players.Select(_ => new SortedDictionary<string, List<double>>()).ToList();
+        var coreDamageSeries = w.Players.Select(_ => new SortedDictionary<string, List<double>>()).ToList();
+        var placedSeries = w.Players.Select(_ => new SortedDictionary<string, List<int>>()).ToList();
         // Turns one pulse's income into a per-minute rate. With a 5-second pulse this is 12, so a
         // last pulse of 40 reports 480.
         double perMinute = 60.0 / data.Balance.Economy.PulseSeconds;
@@ -184,9 +184,9 @@ public static class MatchRunner
                     // Sample index shared by every series of this player. combat gets exactly one
                     // entry per sample, so its count minus one is the current minute.
                     int at = combat[p.Id].Count - 1;
-                    foreach ((string unit, (double hp, double f)) in p.Stats.DamageByUnit(data)) Track(dmgF[p.Id], unit, at, Math.Round(f, 1));
-                    foreach ((string unit, double hp) in p.Stats.CoreDamageByUnit(data)) Track(coreH[p.Id], unit, at, Math.Round(hp, 1));
-                    foreach ((string def, int n) in placed[p.Id]) Track(placedT[p.Id], def, at, n);
+                    foreach ((string unit, (double hp, double f)) in p.Stats.DamageByUnit(data)) Track(damageFluxSeries[p.Id], unit, at, Math.Round(f, 1));
+                    foreach ((string unit, double hp) in p.Stats.CoreDamageByUnit(data)) Track(coreDamageSeries[p.Id], unit, at, Math.Round(hp, 1));
+                    foreach ((string def, int n) in placed[p.Id]) Track(placedSeries[p.Id], def, at, n);
                 }
                 nextSample += 60;
             }
@@ -207,15 +207,15 @@ public static class MatchRunner
         {
             // Damage per unit, both in HP and in flux.
             SortedDictionary<string, (double hp, double flux)> dmg = p.Stats.DamageByUnit(data);
-            SortedDictionary<string, double> dmgT = new(dmg.ToDictionary(x => x.Key, x => Math.Round(x.Value.hp, 2)));
-            SortedDictionary<string, double> dmgFT = new(dmg.ToDictionary(x => x.Key, x => Math.Round(x.Value.flux, 1)));
+            SortedDictionary<string, double> damageHp = new(dmg.ToDictionary(x => x.Key, x => Math.Round(x.Value.hp, 2)));
+            SortedDictionary<string, double> damageFlux = new(dmg.ToDictionary(x => x.Key, x => Math.Round(x.Value.flux, 1)));
             res.Players.Add(new PlayerResult
             {
                 Id = p.Id, Agent = spec.Seats[p.Id].Agent, Team = p.Team,
                 Elements = p.Tech.Elements.Select(t => t.Element.ToString()).ToList(), Eliminated = p.Eliminated, EliminatedAt = Math.Round(p.Stats.EliminatedAt, 1), FluxGained = Math.Round(p.Stats.FluxGained), FluxSpent = Math.Round(p.Stats.FluxSpent),
                 CombatPlaced = p.Stats.CombatPlaced, InfraPlaced = p.Stats.InfraPlaced, UnitsLost = p.Stats.UnitsLost, FinalScore = Math.Round(scores[p.Id], 1),
                 Territory = Evaluator.InfluencedLand(w, p.Id),
-                Placed = placed[p.Id], Lost = lost[p.Id], DamageHp = dmgT, DamageFlux = dmgFT,
+                Placed = placed[p.Id], Lost = lost[p.Id], DamageHp = damageHp, DamageFlux = damageFlux,
                 CoreDamageHp = new(p.Stats.CoreDamageByUnit(data).ToDictionary(x => x.Key, x => Math.Round(x.Value, 2))),
                 // The air-interception tallies.
                 AirDamageHp = new(p.Stats.AirDamageBy.ToDictionary(x => x.Key, x => Math.Round(x.Value.Hp, 2))),
@@ -231,7 +231,7 @@ public static class MatchRunner
                         .MaxBy(h => h.Sum(x => x.Value))!.Key)
                     .GroupBy(k => k).ToDictionary(g => g.Key, g => g.Count())),
                 CombatUnitsByMinute = combat[p.Id], FluxByMinute = flux[p.Id], GainedByMinute = gained[p.Id], BoardByMinute = board[p.Id], IncomeByMinute = income[p.Id],
-                DamageFluxByMinute = dmgF[p.Id], CoreDamageHpByMinute = coreH[p.Id], PlacedByMinute = placedT[p.Id]
+                DamageFluxByMinute = damageFluxSeries[p.Id], CoreDamageHpByMinute = coreDamageSeries[p.Id], PlacedByMinute = placedSeries[p.Id]
             });
         }
         // The recorder is handed over only after the result is complete.

@@ -10,7 +10,7 @@ public sealed class ThreatField
 {
     private readonly World _w;
     private double[]? _share;
-    private int[]? _targets;
+    private int[]? _targetCounts;
     private List<Structure>[]? _hits;
     private Func<Gun, V2, double>? _airShare;
     public IReadOnlyList<Gun> Guns => _guns;
@@ -66,7 +66,7 @@ public sealed class ThreatField
     public void ShareAmong(IReadOnlyList<Structure> targets, Func<Gun, V2, double> airShare)
     {
         _share = new double[_guns.Count];
-        _targets = new int[_guns.Count];
+        _targetCounts = new int[_guns.Count];
         _hits = new List<Structure>[_guns.Count];
         _airShare = airShare;
         for (int i = 0; i < _guns.Count; i++)
@@ -79,7 +79,7 @@ public sealed class ThreatField
             // DPS is split evenly, for example 30 DPS over 3 reachable targets gives 10 each. A
             // gun that reaches none gets share 0.
             _share[i] = n > 0 ? g.Dps / n : 0;
-            _targets[i] = n;
+            _targetCounts[i] = n;
         }
     }
 
@@ -94,18 +94,18 @@ public sealed class ThreatField
         if (_share == null) return f;
         int n = f._guns.Count;
         f._share = new double[n];
-        f._targets = new int[n];
+        f._targetCounts = new int[n];
         f._hits = new List<Structure>[n];
         // Existing guns keep their earlier shares, and their hit lists are the same list objects
         // as in this field. Only the added guns are split among targets.
         Array.Copy(_share, f._share, _guns.Count);
-        Array.Copy(_targets!, f._targets, _guns.Count);
+        Array.Copy(_targetCounts!, f._targetCounts, _guns.Count);
         Array.Copy(_hits!, f._hits, _guns.Count);
         for (int i = _guns.Count; i < n; i++)
         {
             Gun g = f._guns[i];
             var hits = f._hits[i] = targets.Where(t => (!t.Def.ImmuneToAerial || !g.Aerial) && Damages(g, t)).ToList();
-            f._targets[i] = hits.Count;
+            f._targetCounts[i] = hits.Count;
             f._share[i] = hits.Count > 0 ? g.Dps / hits.Count : 0;
         }
         return f;
@@ -175,7 +175,7 @@ public sealed class ThreatField
                 continue;
             // The rect counts as one more target of the gun. For example, 30 DPS with 2 existing
             // targets gives 10. Before ShareAmong the gun's full DPS is used.
-            double dps = _targets == null ? g.Dps : g.Dps / (_targets[i] + 1);
+            double dps = _targetCounts == null ? g.Dps : g.Dps / (_targetCounts[i] + 1);
             if (g.Aerial && _airShare != null) dps *= _airShare(g, r.Center);
             yield return (g, dps);
         }
