@@ -40,7 +40,7 @@ public sealed class Structure
     public double Hp { get; set; }
     public double MaxHp { get; set; }
     /// <summary>
-    /// Every state but UnderConstruction counts as completed, while Firing holds only in Active.
+    /// Every state but Constructing counts as completed, while Firing holds only in Active.
     /// </summary>
     public bool Completed => State != StructureState.Constructing;
     public double FlyerDamageScale { get; set; } = 1.0;

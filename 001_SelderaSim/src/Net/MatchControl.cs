@@ -76,23 +76,23 @@ public sealed class MatchControl
     /// Returns true when the resume countdown ran out or a player has been dropped this tick.
     public bool Update(double dt)
     {
-        bool dropped = false;
+        bool changed = false;
         if (Status.PausedBy >= 0 && Status.ResumeIn > 0)
         {
             Status.ResumeIn = System.Math.Max(0, Status.ResumeIn - dt);
             // This is true only on the tick the countdown reaches zero; the Max clamp makes the
             // exact comparison hold.
-            dropped |= Status.ResumeIn == 0;
+            changed |= Status.ResumeIn == 0;
         }
         // Walks backwards because Drop removes the current entry.
         for (int i = Status.Waiting.Count - 1; i >= 0; i--)
         {
             var (player, left) = Status.Waiting[i];
             left -= dt;
-            if (left <= 0) { Drop(player); dropped = true; }
+            if (left <= 0) { Drop(player); changed = true; }
             else Status.Waiting[i] = (player, left);
         }
-        return dropped;
+        return changed;
     }
 
     /// <summary>

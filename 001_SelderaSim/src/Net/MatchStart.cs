@@ -52,23 +52,23 @@ public sealed record MatchStart(string BalanceJson, string UnitsJson, MatchSetup
 
     public static MatchStart Decode(byte[] bytes)
     {
-        using var i = new BinaryReader(new MemoryStream(bytes));
-        string balance = i.ReadString(), units = i.ReadString();
-        var setup = new MatchSetup { Seed = i.ReadUInt64() };
-        int np = i.ReadByte();
+        using var r = new BinaryReader(new MemoryStream(bytes));
+        string balance = r.ReadString(), units = r.ReadString();
+        var setup = new MatchSetup { Seed = r.ReadUInt64() };
+        int np = r.ReadByte();
         for (int k = 0; k < np; k++) setup.Players.Add(new PlayerSetup
         {
-            Name = i.ReadString(), Team = i.ReadByte(), ColorIndex = i.ReadByte(), Slot = i.ReadSByte(),
+            Name = r.ReadString(), Team = r.ReadByte(), ColorIndex = r.ReadByte(), Slot = r.ReadSByte(),
         });
 
         // Sizes enter the message from the wire: the grid allocated is width*height bytes, so
         // a crafted header would size memory before a single bit of the body is read.
-        int w = i.ReadInt16(), h = i.ReadInt16();
+        int w = r.ReadInt16(), h = r.ReadInt16();
         // At the 1024 limit the body is at most 1,048,576 cells, or 131,072 bytes of bits.
         if (w < 1 || h < 1 || w > MaxMapSide || h > MaxMapSide)
             throw new InvalidDataException($"Map size {w}x{h} is out of range.");
         var grid = new MapGrid(w, h);
-        var bits = i.ReadBytes((w * h + 7) / 8);
+        var bits = r.ReadBytes((w * h + 7) / 8);
         // ReadBytes returns a shorter array at end of stream instead of throwing, so a short body
         // is caught here.
         if (bits.Length != (w * h + 7) / 8) throw new EndOfStreamException("Map data is cut short.");
@@ -76,14 +76,14 @@ public sealed record MatchStart(string BalanceJson, string UnitsJson, MatchSetup
         // Island labels are not shipped. They are rebuilt from the land bits, so this must come
         // after the land is filled.
         grid.LabelIslands(1);
-        ulong seed = i.ReadUInt64();
-        int sym  = i.ReadByte();
-        int nc = i.ReadByte();
+        ulong seed = r.ReadUInt64();
+        int sym  = r.ReadByte();
+        int nc = r.ReadByte();
         var cores = new List<(int, int)>();
-        for (int k = 0; k < nc; k++) cores.Add((i.ReadInt16(), i.ReadInt16()));
-        int nn = i.ReadInt16();
+        for (int k = 0; k < nc; k++) cores.Add((r.ReadInt16(), r.ReadInt16()));
+        int nn = r.ReadInt16();
         var nodes = new List<(int, int)>();
-        for (int k = 0; k < nn; k++) nodes.Add((i.ReadInt16(), i.ReadInt16()));
-        return new MatchStart(balance, units, setup, new MapLayout { Grid = grid, CoreSpots = cores, Nodes = nodes, Seed = seed, Symmetry = sym }, i.ReadSingle());
+        for (int k = 0; k < nn; k++) nodes.Add((r.ReadInt16(), r.ReadInt16()));
+        return new MatchStart(balance, units, setup, new MapLayout { Grid = grid, CoreSpots = cores, Nodes = nodes, Seed = seed, Symmetry = sym }, r.ReadSingle());
     }
 }

@@ -333,14 +333,14 @@ internal static class Records
     {
         int id = r.ReadInt32();
         var def = m.Data.UnitList[r.ReadUInt16()];
-        int cur = r.ReadByte(), team = r.ReadByte();
+        int owner = r.ReadByte(), team = r.ReadByte();
         int x = r.ReadInt16(), y = r.ReadInt16();
         var facing = (Facing)r.ReadByte();
         // spawns for a building the client has not seen yet
-        var s = m.GetStructure(id) ?? m.MirrorStructure(id, def, cur, team, x, y, facing);
+        var s = m.GetStructure(id) ?? m.MirrorStructure(id, def, owner, team, x, y, facing);
         // Ownership can change, so Owner is always overwritten. Team, position and facing are used
         // only when the structure is mirrored.
-        s.Owner = cur;
+        s.Owner = owner;
         s.State = (StructureState)r.ReadByte();
         s.BuildTotal = r.ReadDouble(); s.BuildElapsed = r.ReadDouble(); s.SpinUpLeft = r.ReadDouble();
         s.Hp = r.ReadDouble(); s.MaxHp = r.ReadDouble();

@@ -11,7 +11,7 @@ public sealed class ScenarioCommsPlayer
     /// </summary>
     public const string DefaultCallsign = "Operator";
 
-    private readonly ScenarioPresentation _definition;
+    private readonly ScenarioPresentation _presentation;
     private readonly IReadOnlySet<string> _completed;
     private readonly CampaignManifest? _campaign;
     private readonly string? _mission;
@@ -59,12 +59,12 @@ public sealed class ScenarioCommsPlayer
     public IReadOnlyDictionary<string, ScenarioCharacter> Characters => _characters;
 
     /// <summary>Data-driven briefing and debrief loop.</summary>
-    public ScenarioCommsPlayer(ScenarioPresentation definition,
+    public ScenarioCommsPlayer(ScenarioPresentation presentation,
         IReadOnlySet<string>? completed = null, string? callsign = null,
         CampaignManifest? campaign = null, string? mission = null,
         IReadOnlySet<string>? flags = null)
     {
-        _definition = definition; _completed = completed ?? new HashSet<string>();
+        _presentation = presentation; _completed = completed ?? new HashSet<string>();
         _campaign = campaign; _mission = mission;
         // The flags are copied, so dialogue never adds to the caller's set.
         _flags = flags?.ToHashSet() ?? new HashSet<string>();
@@ -73,7 +73,7 @@ public sealed class ScenarioCommsPlayer
         foreach (var pair in campaign?.Presentation.Characters
                  ?? new Dictionary<string, ScenarioCharacter>()) _characters[pair.Key] = pair.Value;
         // Applied second, so a mission character replaces a campaign one with the same key.
-        foreach (var pair in definition.Characters) _characters[pair.Key] = pair.Value;
+        foreach (var pair in presentation.Characters) _characters[pair.Key] = pair.Value;
     }
 
     public IReadOnlyList<ScenarioLogEntry> History => _history;
@@ -97,11 +97,11 @@ public sealed class ScenarioCommsPlayer
     {
         if (_begun) return;
         _begun = true;
-        var title = _definition.Identifier.Length > 0 ? _definition.Identifier : mission.Definition.Title;
+        var title = _presentation.Identifier.Length > 0 ? _presentation.Identifier : mission.Definition.Title;
         // The trim drops the " · " and newline separators left at the ends when the title,
         // location or premise is empty.
-        _history.Add(new(time, "Mission briefing", $"{title} · {_definition.Location}\n{_definition.Premise}".Trim(' ', '·', '\n'), ""));
-        if (_definition.Opening is { } opening) Play(opening, time);
+        _history.Add(new(time, "Mission briefing", $"{title} · {_presentation.Location}\n{_presentation.Premise}".Trim(' ', '·', '\n'), ""));
+        if (_presentation.Opening is { } opening) Play(opening, time);
         // While this is set, cues that fire during the first Sync queue behind the opening instead
         // of replacing it.
         _starting = true;
@@ -148,17 +148,17 @@ public sealed class ScenarioCommsPlayer
 
     public void Play(string id, double time, bool debrief = false)
     {
-        if (!_definition.Dialogues.TryGetValue(id, out var source)) return;
+        if (!_presentation.Dialogues.TryGetValue(id, out var source)) return;
         // Campaign intros rotate: repeats of a scene play their alternate.
         var key = source.RepeatGroup is { } group ? "group:" + group : "conversation:" + id;
         var count = _playCounts.GetValueOrDefault(key);
         _playCounts[key] = count + 1;
         if (count > 0 && source.RepeatConversations.Count > 0)
-            source = _definition.Dialogues[source.RepeatConversations[(count - 1) % source.RepeatConversations.Count]];
+            source = _presentation.Dialogues[source.RepeatConversations[(count - 1) % source.RepeatConversations.Count]];
         // Only a debrief chains the after-debrief conversations onto its lines.
         var lines = (debrief
-            ? source.Lines.Concat(_definition.AfterDebrief.Where(_definition.Dialogues.ContainsKey)
-                .SelectMany(a => _definition.Dialogues[a].Lines))
+            ? source.Lines.Concat(_presentation.AfterDebrief.Where(_presentation.Dialogues.ContainsKey)
+                .SelectMany(a => _presentation.Dialogues[a].Lines))
             : source.Lines).Where(l => l.Says(_completed,
             // A milestone requirement holds only in a debrief, where the
             // campaign says that section was reached.
@@ -187,7 +187,7 @@ public sealed class ScenarioCommsPlayer
     {
         // A debrief clears the channel even if a blocking conversation is active.
         _active = null; _queue.Clear();
-        if ((id ?? _definition.Debrief) is { } debrief) Play(debrief, time, debrief: true);
+        if ((id ?? _presentation.Debrief) is { } debrief) Play(debrief, time, debrief: true);
         // An intermission reached at the end of a mission has no further scene
         // to hang off, so it plays in the debrief itself, tagged to it.
         // Intermissions that fell due while the chapter was still going are
@@ -277,9 +277,9 @@ public sealed class ScenarioCommsPlayer
         foreach (var flag in Line.SetFlags)
             if (_flags.Add(flag)) FlagSet?.Invoke(flag);
         if (++_line < _active.Conversation.Lines.Count) { _age = 0; return; }
-        var completed = _active.Intermission;
+        var intermission = _active.Intermission;
         // Completion is reported only after the last line, never on a dismiss.
-        if (completed is not null) IntermissionCompleted?.Invoke(completed);
+        if (intermission is not null) IntermissionCompleted?.Invoke(intermission);
         _active = null;
         if (_queue.TryDequeue(out var next)) Start(next);
     }

@@ -106,8 +106,8 @@ public sealed class ScenarioRuntime
                 // destroyed non-cores first (false sorts before true) and then by id, so the core
                 // always goes last. Projectiles are dropped without an event.
                 var owner = a.Player!.Value; _dormant.Add(owner);
-                foreach (var core in W.Structures.Where(s => !s.Dead && s.Owner == owner)
-                    .OrderBy(s => s.Def.Category == UnitCategory.Core).ThenBy(s => s.Id).ToArray()) Combat.DestroyStructure(W, core, false);
+                foreach (var structure in W.Structures.Where(s => !s.Dead && s.Owner == owner)
+                    .OrderBy(s => s.Def.Category == UnitCategory.Core).ThenBy(s => s.Id).ToArray()) Combat.DestroyStructure(W, structure, false);
                 foreach (var flyer in W.Flyers.Where(f => !f.Dead && f.Owner == owner))
                 { flyer.Dead = true; W.Events.Add(new FlyerDestroyedEvent(flyer.Id, flyer.Def.Id, flyer.Pos, false)); }
                 foreach (var shot in W.Projectiles.Where(p => p.Owner == owner)) shot.Dead = true;
@@ -321,7 +321,7 @@ public sealed class ScenarioRuntime
             .Concat(d.Stages.SelectMany(s => s.Suggestions).Select(s => s.Unit)))
             if (!data.Units.ContainsKey(id)) throw new InvalidDataException($"Unknown scenario unit '{id}'.");
         if (d.Triggers.Any(t => string.IsNullOrWhiteSpace(t.Id) || !Enum.IsDefined(t.Edge) || t.When.Count == 0
-            || t.Actions.Count == 0 || t.Repeat && !(t.IntervalSeconds > 0) || t.Stage is { } s && d.Stages.All(s2 => s2.Id != s))
+            || t.Actions.Count == 0 || t.Repeat && !(t.IntervalSeconds > 0) || t.Stage is { } s && d.Stages.All(stage => stage.Id != s))
             || d.Triggers.Select(t => t.Id).Distinct().Count() != d.Triggers.Count)
             throw new InvalidDataException("Scenario triggers need unique ids, conditions, actions, a known stage and (when repeating) an interval.");
         var conditions = d.Stages.SelectMany(s => s.Objectives.Concat(s.FailConditions))
@@ -543,7 +543,7 @@ public sealed class ScenarioRuntime
         if (spawn.WarningGlow)
         {
             _warnings.Add(s.Id);
-            if (W.ScenarioPolicy is { } policy2) W.ScenarioPolicy = policy2 with { WarningUnits = _warnings.ToHashSet() };
+            if (W.ScenarioPolicy is { } policy) W.ScenarioPolicy = policy with { WarningUnits = _warnings.ToHashSet() };
         }
         _tags.Add(spawn.Tag, s.Id);
         W.Events.Add(new StructurePlacedEvent(s.Id));
@@ -724,10 +724,10 @@ public sealed class ScenarioRuntime
             _built.Add((structure.Owner, structure.Def.Id, structure.X, structure.Y));
             // A tag binds only once; later matching completions leave it on the first structure.
             foreach (var o in Flatten(Stage.Objectives))
-                if (o is { Kind: ScenarioConditionKind.Built, Tag: { } catalogueTag } &&
-                    !_tags.ContainsKey(catalogueTag) && o.Player == structure.Owner && o.Unit == structure.Def.Id &&
+                if (o is { Kind: ScenarioConditionKind.Built, Tag: { } objectiveTag } &&
+                    !_tags.ContainsKey(objectiveTag) && o.Player == structure.Owner && o.Unit == structure.Def.Id &&
                     (o.Area == null || o.Area.Contains(structure.X, structure.Y)))
-                    _tags.Add(catalogueTag, structure.Id);
+                    _tags.Add(objectiveTag, structure.Id);
         }
         if (W.PlayerById(Definition.Player).Eliminated)
         {
@@ -844,8 +844,8 @@ public sealed class ScenarioRuntime
         if (c.Kind == ScenarioConditionKind.Held) return Clock(Math.Min(_held.GetValueOrDefault(c), c.Seconds)) + " / " + Clock(c.Seconds);
         if (c.Kind == ScenarioConditionKind.Destroyed) return $"{c.Targets.Count(t => _tags.TryGetValue(t, out var id) && W.GetStructure(id) == null)}/{c.Targets.Count}";
         if (c.Kind == ScenarioConditionKind.HealthBelow &&
-            c.Targets.FirstOrDefault() is { } tag && _tags.TryGetValue(tag, out var id2) &&
-            W.GetStructure(id2) is { } s)
+            c.Targets.FirstOrDefault() is { } tag && _tags.TryGetValue(tag, out var targetId) &&
+            W.GetStructure(targetId) is { } s)
             return $"{Math.Ceiling(100 * s.Hp / s.MaxHp):0}% HP";
         // The countdown rounds up, so 61.2s left reads "1:02".
         if (TimeLeft(c) is double left) return $"{(int)Math.Ceiling(left) / 60}:{(int)Math.Ceiling(left) % 60:00}";
