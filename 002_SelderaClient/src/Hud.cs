@@ -198,7 +198,7 @@ public partial class Hud : Control
 		_spawnNotice.Visible = false;
 		_battleOverlay.AddChild(_spawnNotice);
 
-		// Second-element notice (ideas.md §7). Two lines: what unlocked, then the perk —
+		// Second-element notice. Two lines: what unlocked, then the perk —
 		// a new unit name alone would read as "you can now build X", which isn't the deal.
 		var el = new VBoxContainer { MouseFilter = MouseFilterEnum.Ignore, Visible = false };
 		el.AddThemeConstantOverride("separation", 0);
@@ -219,7 +219,7 @@ public partial class Hud : Control
 		_elementNotice = el;
 		_battleOverlay.AddChild(_elementNotice);
 
-		// Home-base threat (ideas.md §10). The Core is the map's defining landmark, so being
+		// Home-base threat. The Core is the map's defining landmark, so being
 		// hit reads off the battlefield, not the 26x40 px of screen it occupies.
 		var alert = new VBoxContainer { MouseFilter = MouseFilterEnum.Ignore, Visible = false };
 		alert.AddThemeConstantOverride("separation", 0);
@@ -253,7 +253,7 @@ public partial class Hud : Control
 		_eliminated.Visible = false;
 		_battleOverlay.AddChild(_eliminated);
 
-		// Start-of-match countdown (ideas.md §1). Nobody fights while this is on, so read it
+		// Start-of-match countdown. Nobody fights while this is on, so read it
 		// as "look around, nothing is happening to you yet", not as a warning.
 		var countdown = new VBoxContainer { MouseFilter = MouseFilterEnum.Ignore, Visible = false };
 		countdown.AddThemeConstantOverride("separation", -6);
@@ -638,7 +638,7 @@ public partial class Hud : Control
 		_spawnNotice.Modulate = new Color(1, 1, 1, SpawnNoticeAlpha * fade * (2f - fade));
 	}
 
-	/// <summary>The match menu's Statistics button (ideas.md §4).</summary>
+	/// <summary>The match menu's Statistics button.</summary>
 	public void ShowStats() { _stats.Open(); }
 
 	public void ShowSpawnNotice() { _spawnNoticeAt = Time.GetTicksMsec() / 1000.0; }

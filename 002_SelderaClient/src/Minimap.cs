@@ -7,17 +7,17 @@ namespace Seldera.Client;
 
 /// <summary>Corner map: map-shaped island tints, existing resources, structures, flyers, local camera rect.</summary>
 public partial class Minimap : Control {
-    /// <summary>Seconds the red flash + ring persist after the core is struck (§2A.6, task 070).</summary>
+    /// <summary>Seconds the red flash + ring persist after the core is struck.</summary>
     public static double CoreFlashSeconds = 3.0;
 
-    /// <summary>Spawn-effect marker (task 119 / FOLLOWUP J1): the circle shrinks on the minimap over this many seconds…</summary>
+    /// <summary>Spawn-effect marker: the circle shrinks on the minimap over this many seconds…</summary>
     public static double SpawnMarkShrinkSeconds = 1.5;
     /// <summary>…then fades out over this many seconds (so the whole thing lasts shrink + fade = 4.5 s by default).</summary>
     public static double SpawnMarkFadeSeconds = 3.0;
     /// <summary>Starting alpha of the spawn circle.</summary>
     public static float SpawnMarkAlpha = 0.7f;
 
-    /// <summary>Core hit-pulse (task 114): the core marker eases to a bright flare and back.</summary>
+    /// <summary>Core hit-pulse: the core marker eases to a bright flare and back.</summary>
     public static double CorePulseSeconds = 3.0;
     /// <summary>Nodejack: the crystal square is this fraction of the infrastructure footprint inside the stolen mine's outline.</summary>
     public static float NodejackCrystalShare = 0.5f;
@@ -32,7 +32,7 @@ public partial class Minimap : Control {
     /// <summary>Timestamp of the last core hit; NegativeInfinity when inactive.</summary>
     public double CoreHitAt { get; set; } = double.NegativeInfinity;
 
-    /// <summary>Core structure id → (hp last frame, hp-drop timestamp), to detect hits (task 114).</summary>
+    /// <summary>Core structure id → (hp last frame, hp-drop timestamp), to detect hits.</summary>
     readonly Dictionary<int, (double Hp, double HitAt)> _cores = new();
 
     GameSession _session;
@@ -41,10 +41,10 @@ public partial class Minimap : Control {
     ImageTexture _terrain;
     bool _dragging;
 
-    /// <summary>The on-map ping the server relayed (task 020 + cross-machine follow-up #4): a brief ring at the tile, in the pinger's colour.</summary>
+    /// <summary>The on-map ping the server relayed: a brief ring at the tile, in the pinger's colour.</summary>
     readonly List<(Marker M, double Birth)> _markers = new();
 
-    /// <summary>How long a marker stays on the minimap, seconds (tasks.md 020: "a couple of seconds").</summary>
+    /// <summary>How long a marker stays on the minimap, seconds.</summary>
     public static double MarkerSeconds = 3.5;
     /// <summary>Marker ring radius, minimap pixels.</summary>
     public static float MarkerRadius = 16f;
@@ -121,7 +121,7 @@ public partial class Minimap : Control {
             var control = _session.World.IslandControllers();
             string sig = IslandOwnershipLayer.Signature(_session.World, control);
             if (sig != _ownershipSig) { _ownershipSig = sig; RebuildTerrain(control); }   // flips, not per-frame recolor
-            // Core HP-drop detection for the hit effect (task 114; reads sim state, no ticks).
+            // Core HP-drop detection for the hit effect (reads sim state, no ticks).
             double now = Time.GetTicksMsec() / 1000.0;
             foreach (Player pl in _session.World.Players) {
                 Structure core = _session.World.GetStructure(pl.CoreId);
@@ -155,7 +155,7 @@ public partial class Minimap : Control {
             DrawRect(new Rect2(ToMini(new V2(n.X, n.Y), r), new Vector2(n.Size, n.Size) * scale),
                 new Color(kind == 0 ? Palette.Flux : Palette.Crystal(kind), .4f + .6f * (float)n.Fraction));
         }
-        // Spawn-effect markers (task 119 / FOLLOWUP J1): circle shrinks 1.5s then fades over 3s.
+        // Spawn-effect markers: circle shrinks 1.5s then fades over 3s.
         double now = Time.GetTicksMsec() / 1000.0;
         // Expired marks are pruned before drawing, so the list holds at most the last 4.5 s of
         // spawns at the default settings.
@@ -184,7 +184,7 @@ public partial class Minimap : Control {
             if (!s.Completed) col = new Color(col, .45f);
             float sz = Mathf.Max(2f, s.Size * scale);
             Rect2 dot = new Rect2(ToMini(s.Center, r) - new Vector2(sz, sz) / 2f, new Vector2(sz, sz));
-            // Core hit-pulse (task 114): the core marker pulses bright for CorePulseSeconds after any HP drop.
+            // Core hit-pulse: the core marker pulses bright for CorePulseSeconds after any HP drop.
             double ph = (s.Def.Category == UnitCategory.Core && _cores.TryGetValue(s.Id, out var seen)) ? now - seen.HitAt : double.PositiveInfinity;
             if (ph >= 0 && ph < CorePulseSeconds) {
                 // Fade holds at 1 until the last 0.8 s. At ph 2.6 of 3 it is 0.4/0.8 = 0.5.
@@ -218,7 +218,7 @@ public partial class Minimap : Control {
             if (f.Dead) continue;
             DrawCircle(ToMini(f.Pos, r), 1.5f, Palette.Player(w.PlayerById(f.Owner).ColorIndex).Lightened(.4f));
         }
-        // Pings: two staggered ring pulses that expand & fade over MarkerSeconds, then deleted (task 020 + follow-up #4).
+        // Pings: two staggered ring pulses that expand & fade over MarkerSeconds, then deleted.
         _markers.RemoveAll(m => now - m.Birth > MarkerSeconds);
         foreach (var (m, birth) in _markers) {
             float age = (float)(now - birth);
@@ -234,7 +234,7 @@ public partial class Minimap : Control {
             }
             DrawCircle(at, 2.5f, new Color(col, t));
         }
-        // Core strike flash: a pulsing red ring + a tinted band, fading over CoreFlashSeconds (task 070).
+        // Core strike flash: a pulsing red ring + a tinted band, fading over CoreFlashSeconds.
         double hit = Time.GetTicksMsec() / 1000.0 - CoreHitAt;
         if (hit >= 0 && hit < CoreFlashSeconds) {
             Structure core = _session.World.GetStructure(_session.LocalPlayer.CoreId);
@@ -274,7 +274,7 @@ public partial class Minimap : Control {
 
     public override void _GuiInput(InputEvent e) {
         if (_session?.HasMatch != true || _rig == null) return;
-        if (e is InputEventMouseButton mb && mb.ButtonIndex == MouseButton.Right && mb.Pressed) {   // ping a tile (tasks.md 020)
+        if (e is InputEventMouseButton mb && mb.ButtonIndex == MouseButton.Right && mb.Pressed) {   // ping a tile
             Rect2 r = MapRect(); MapGrid m = _session.World.Map;
             // Bounds are tested on the float value because the int cast rounds toward zero.
             // Without that test, clicks just left of or above the map would land on tile 0.
