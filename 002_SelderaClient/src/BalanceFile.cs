@@ -5,17 +5,15 @@ using System.Text.RegularExpressions;
 namespace Seldera.Client;
 
 /// <summary>
-/// Textual .tres editing — deliberately the SAME technique as
-/// MapSave: regex the balance.tres authored source rather than
-/// rebuild a GDScript generator (the headline invariant: the file
-/// the panel writes IS the file the build reads). Comments and the
-/// rest of the resource are untouched; only each key's own value is
-/// replaced, in place.
+/// Textual JSON editing: regex the balance.json authored source
+/// rather than re-serialise it (the file the panel writes IS the
+/// file the build reads). Comments and the rest of the file are
+/// untouched; only each key's own value is replaced, in place.
 /// </summary>
 public static class BalanceFile
 {
     /// <summary>
-    /// Replace the `= <number>` after a top-level `key` (or, for a
+    /// Replace the `: <number>` after a top-level `key` (or, for a
     /// "sizes.X.Y" key, after key Y inside the `"X": {...}` object).
     /// Numbers are written with up to three decimals — enough for the
     /// authored balance (4.9, -3.2, 0.745) without float noise; exact
@@ -38,10 +36,10 @@ public static class BalanceFile
             if (si < 0) return false;
             // The object body cannot contain '}', so only a flat object matches; the search begins
             // at "sizes", so the first "X" object after it is used.
-            var obj = new Regex("\"" + p[1] + "\"\\s*:\\s*\\{[^}]*\\}").Match(text, si);
-            if (!obj.Success) return false;
-            start = obj.Index;
-            end = obj.Index + obj.Length;
+            var sizeMatch = new Regex("\"" + p[1] + "\"\\s*:\\s*\\{[^}]*\\}").Match(text, si);
+            if (!sizeMatch.Success) return false;
+            start = sizeMatch.Index;
+            end = sizeMatch.Index + sizeMatch.Length;
             bare = p[2];
         }
         var pat = new Regex("(\"" + bare + "\"\\s*:\\s*)-?[0-9]+(\\.[0-9]+)?([eE][-+]?[0-9]+)?");

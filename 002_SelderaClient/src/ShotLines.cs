@@ -41,7 +41,7 @@ public static class ShotLines
         switch (wd.Geometry)
         {
             case Geometry.Line: Line(facing); break;
-            // FourWay always casts all four cardinals, whatever the current facing.
+            // Cross always casts all four cardinals, whatever the current facing.
             case Geometry.Cross: for (int i = 0; i < 4; i++) Line((Facing)i); break;
             case Geometry.Fan: foreach (double da in wd.FanAngles) Fan(facing.Dir().Rotated(da)); break;
             // An unhandled geometry previews no lanes.

@@ -22,7 +22,7 @@ public sealed class StructureView
     private readonly Dictionary<StandardMaterial3D, float> _glowBase = new();
     private bool _ghost;
     private float _turretYaw;  // relative to body facing
-    private Facing _aim;       // last sim aim (fourway), to detect changes
+    private Facing _aim;       // last sim aim (cross), to detect changes
     private float _aimFrom;    // yaw at last change
     private float _time;
     private float _doorOpen;   // 0 closed .. 1 open
@@ -116,15 +116,15 @@ public sealed class StructureView
         }
 
         bool active = s.State == StructureState.Active;
-        // Outside Active, spinners turn at a quarter of their speed; glowMul only feeds spinners.
-        float glowMul = active ? 1f : 0.25f;
+        // Outside Active, spinners turn at a quarter of their speed.
+        float spinMul = active ? 1f : 0.25f;
 
         // Spinners (generators' rings): advance regardless, slower when cold.
         foreach (var n in Model.Spinners)
         {
             // A node without a "speed" meta spins at 1.
-            float spd = n.HasMeta("speed") ? (float)(float)n.GetMeta("speed") : 1f;
-            n.RotateY(dt * spd * glowMul * 1.6f);
+            float spd = n.HasMeta("speed") ? (float)n.GetMeta("speed") : 1f;
+            n.RotateY(dt * spd * spinMul * 1.6f);
         }
 
         if (Model.Doors.Count > 0 || Model.Blinkers.Count > 0)
