@@ -46,7 +46,7 @@ public partial class ChatBox : VBoxContainer
         var row = new HBoxContainer { MouseFilter = MouseFilterEnum.Ignore };
         _input = new LineEdit
         {
-            MaxLength = 200,
+            MaxLength = ChatLine.MaxLength,
             PlaceholderText = "Message",
             CustomMinimumSize = new Vector2(Width * 0.62f, 0),
             Visible = false,

@@ -190,7 +190,7 @@ public partial class LobbyScreen : Control
             // variable is shared across iterations, so without the copy every button would act on
             // seat state.Seats.Count.
             var s = seat;
-            var structure = state.Seats[seat];
+            var occupant = state.Seats[seat];
             var row = new HBoxContainer();
             row.AddChild(new ColorRect { Color = Palette.Player(seat), CustomMinimumSize = new Vector2(14, 14),
                 SizeFlagsVertical = SizeFlags.ShrinkCenter });
@@ -201,19 +201,19 @@ public partial class LobbyScreen : Control
             // The PeerId != 0 checks keep a seat whose peer id is 0 from showing "(you)" or
             // "leader" when MyPeer or LeaderPeer is also 0.
             var who = Ui.Label(
-                structure.Empty ? "(open)" : structure.Name +
-                    (structure.PeerId != 0 && structure.PeerId == _lobby.MyPeer ? "  (you)" : "") +
-                    (structure.PeerId != 0 && structure.PeerId == state.LeaderPeer ? "  · leader" : ""),
-                14, structure.Empty ? Palette.TextDim : Palette.Player(seat).Lightened(0.3f));
+                occupant.Empty ? "(open)" : occupant.Name +
+                    (occupant.PeerId != 0 && occupant.PeerId == _lobby.MyPeer ? "  (you)" : "") +
+                    (occupant.PeerId != 0 && occupant.PeerId == state.LeaderPeer ? "  · leader" : ""),
+                14, occupant.Empty ? Palette.TextDim : Palette.Player(seat).Lightened(0.3f));
             who.SizeFlagsHorizontal = SizeFlags.ExpandFill;
             row.AddChild(who);
             // Only offered once this client has a nonzero peer id.
-            if (structure.Empty && _lobby.MyPeer != 0)
+            if (occupant.Empty && _lobby.MyPeer != 0)
                 row.AddChild(Ui.Button("Sit here", () => _lobby?.TakeSeat(s), 12));
-            if (iAmLeader && structure.Empty && _aiSpecs.Length > 0)
+            if (iAmLeader && occupant.Empty && _aiSpecs.Length > 0)
                 row.AddChild(Ui.Button("Add computer", () =>
                     _lobby?.SetAi(s, _aiSpecs[Math.Max(0, _aiPreset.Selected)]), 12));
-            if (iAmLeader && structure.IsAi)
+            if (iAmLeader && occupant.IsAi)
                 row.AddChild(Ui.Button("Remove", () => _lobby?.SetAi(s, ""), 12));
             _seats.AddChild(row);
         }

@@ -285,8 +285,8 @@ public partial class Main : Node
                 _debugShiftScroll = new Vector2(float.Parse(bits[0], inv), float.Parse(bits[1], inv));
                 _hotSeatArg = true;
             }
-            else if (arg == "--host" || arg.StartsWith("--host=")) _hostPort = arg.Length > 7 && int.TryParse(arg[7..], out var p) ? p : 7777;
-            else if (arg == "--server" || arg.StartsWith("--server=")) _serverPort = arg.Length > 9 && int.TryParse(arg[9..], out var sp2) ? sp2 : 7777;
+            else if (arg == "--host" || arg.StartsWith("--host=")) _hostPort = arg.Length > 7 && int.TryParse(arg[7..], out var p) ? p : NetProtocol.DefaultPort;
+            else if (arg == "--server" || arg.StartsWith("--server=")) _serverPort = arg.Length > 9 && int.TryParse(arg[9..], out var port) ? port : NetProtocol.DefaultPort;
             else if (arg.StartsWith("--join=")) _joinAddress = arg[7..];
             else if (arg.StartsWith("--name=")) _nameArg = arg[7..];
             else if (arg.StartsWith("--seed-text=")) _lobbySeedArg = arg[12..];
@@ -333,8 +333,7 @@ public partial class Main : Node
             };
         if (_debugShiftScroll is { } frac)
         {
-            var el = (Control)_hud.BattleContainer;
-            var rect = el.GetGlobalRect();
+            var rect = _hud.BattleContainer.GetGlobalRect();
             _pc.DebugMouse = rect.Position + rect.Size * frac;
             _pc.DebugShift = true;
             _nextScrollLog = _elapsed;
@@ -363,7 +362,7 @@ public partial class Main : Node
         }
         if (_debugPlace != null)
         {
-            var rect = ((Control)_hud.BattleContainer).GetGlobalRect();
+            var rect = _hud.BattleContainer.GetGlobalRect();
             // This is the structure just selected by --select, so --place builds off it when both
             // are given.
             var sel = w.GetStructure(_pc.SelectedId);
@@ -693,9 +692,9 @@ public partial class Main : Node
 
     private void JoinArg(string name, string address)
     {
-        int port = 7777;
-        int e = address.LastIndexOf(':');
-        if (e > 0 && int.TryParse(address[(e + 1)..], out var p)) { port = p; address = address[..e]; }
+        int port = NetProtocol.DefaultPort;
+        int colon = address.LastIndexOf(':');
+        if (colon > 0 && int.TryParse(address[(colon + 1)..], out var p)) { port = p; address = address[..colon]; }
         Join(name, address, port);
     }
 

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Godot;
 using Seldera.Sim.Ai;
+using Seldera.Sim.Net;
 
 namespace Seldera.Client;
 
@@ -80,9 +81,9 @@ public partial class MainMenu : Control
 		var heading = Ui.Label("ARCFRONT", 30, Palette.Flux);
 		heading.HorizontalAlignment = HorizontalAlignment.Center;
 		titleText.AddChild(heading);
-		var studio = Ui.Label("working title", 12, Palette.TextDim);
-		studio.HorizontalAlignment = HorizontalAlignment.Center;
-		titleText.AddChild(studio);
+		var subtitle = Ui.Label("working title", 12, Palette.TextDim);
+		subtitle.HorizontalAlignment = HorizontalAlignment.Center;
+		titleText.AddChild(subtitle);
 		title.AddChild(titleText);
 		// This spacer is as wide as the logo, which keeps the heading centred across the whole
 		// row.
@@ -165,7 +166,7 @@ public partial class MainMenu : Control
 		hostRow.AddChild(host);
 		hostRow.AddChild(Field("Port"));
 		// The lower bound keeps hosting off the privileged ports below 1024.
-		_hostPort = new SpinBox { MinValue = 1024, MaxValue = 65535, Value = 7777, CustomMinimumSize = new Vector2(110, 0) };
+		_hostPort = new SpinBox { MinValue = 1024, MaxValue = 65535, Value = NetProtocol.DefaultPort, CustomMinimumSize = new Vector2(110, 0) };
 		hostRow.AddChild(_hostPort);
 		v.AddChild(hostRow);
 
@@ -237,7 +238,7 @@ public partial class MainMenu : Control
 		var address = _address.Text.Trim();
 		// An empty address means a local test on this machine.
 		if (address.Length == 0) address = "127.0.0.1";
-		var port = 7777;
+		var port = NetProtocol.DefaultPort;
 		var colon = address.LastIndexOf(':');
 		if (colon > 0 && int.TryParse(address[(colon + 1)..], out var p))
 		{
@@ -261,7 +262,7 @@ public partial class MainMenu : Control
 		if (cfg.Load(SettingsPath) != Error.Ok) return;
 		_name.Text = (string)cfg.GetValue("player", "name", "");
 		_address.Text = (string)cfg.GetValue("net", "address", "127.0.0.1");
-		_hostPort.Value = (int)cfg.GetValue("net", "port", 7777);
+		_hostPort.Value = (int)cfg.GetValue("net", "port", NetProtocol.DefaultPort);
 		// Choices are stored by name, not index, so reordering the catalogue keeps them. A name
 		// the catalogue no longer has leaves the default selection built in _Ready.
 		var personality = Array.IndexOf(_personalities, (string)cfg.GetValue("computer", "personality", "balanced"));

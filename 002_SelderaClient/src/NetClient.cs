@@ -48,7 +48,7 @@ public partial class NetClient : Node, INetSession, ILobbySession
         _link.PeerConnected += id =>
         {
             // Hello goes out only when peer 1, the host, connects.
-            if (id == 1) Send(w => { w.Write((byte)Msg.Hello); w.Write(1); w.Write(_name); });
+            if (id == 1) Send(w => { w.Write((byte)Msg.Hello); w.Write(NetProtocol.Version); w.Write(_name); });
         };
         _link.ConnectionLost += () =>
         {
@@ -77,7 +77,7 @@ public partial class NetClient : Node, INetSession, ILobbySession
             // replaces these values.
             _status.ResumeIn = Math.Max(0, _status.ResumeIn - delta);
             for (var i = 0; i < _status.Waiting.Count; i++)
-                _status.Waiting[i] = (_status.Waiting[i].Item1, Math.Max(0, _status.Waiting[i].Item2 - delta));
+                _status.Waiting[i] = (_status.Waiting[i].Player, Math.Max(0, _status.Waiting[i].Seconds - delta));
         }
         _pingTimer -= delta;
         if (_pingTimer > 0) return;

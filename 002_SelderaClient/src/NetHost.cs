@@ -63,7 +63,7 @@ public partial class NetHost : Node, INetSession, ILobbySession
 	/// <summary>
 	/// A dedicated server has no local peer, so it reports 0; otherwise this is HostPeer.
 	/// </summary>
-	public int MyPeer => _dedicated ? 0 : 1;
+	public int MyPeer => _dedicated ? 0 : HostPeer;
 	public int Port { get; private set; }
 	public bool InMatch => _control != null;
 	public bool IsLeader => !_dedicated;
@@ -370,11 +370,11 @@ public partial class NetHost : Node, INetSession, ILobbySession
 	void BeginMatch()
 	{
 		GameData data;
-		string balance, layers;
+		string balance, units;
 		try
 		{
-			(balance, layers) = DataLoader.ReadTexts();
-			data = GameData.Load(balance, layers);
+			(balance, units) = DataLoader.ReadTexts();
+			data = GameData.Load(balance, units);
 		}
 		catch (Exception error) { Notice?.Invoke($"Data error: {error.Message}"); return; }
 
@@ -388,7 +388,7 @@ public partial class NetHost : Node, INetSession, ILobbySession
 
 		// The start payload is encoded once; each peer's copy only adds its own player index in
 		// front.
-		byte[] start = new MatchStart(balance, layers, setup, layout, Lobby.Speed).Encode();
+		byte[] start = new MatchStart(balance, units, setup, layout, Lobby.Speed).Encode();
 		foreach (Peer peer in _peers.Values.Where(p => p.Phase == PeerPhase.Joined))
 		{
 			// Joined peers that BuildSetup left without a player are rejected.
@@ -459,7 +459,7 @@ public partial class NetHost : Node, INetSession, ILobbySession
 	{
 		World world = _session.World;
 		Player owner = world.PlayerById(player);
-		if (!_markers.Allow(player, Time.GetTicksMsec() / 1000.0, owner.Eliminated)) return;
+		if (!_markers.Allow(player, Now, owner.Eliminated)) return;
 		// Coordinates are clamped into the map, so x = -5 becomes 0 and x = 300 on a 256-wide map
 		// becomes 255.
 		var marker = new Marker(player,
@@ -517,6 +517,6 @@ public partial class NetHost : Node, INetSession, ILobbySession
 		// An index outside the status arrays gets no note.
 		if (player < 0 || player >= status.Dropped.Length) return "";
 		if (status.Dropped[player]) return "dropped";
-		return status.Waiting.Any(w => w.Item1 == player) ? "disconnected" : "";
+		return status.Waiting.Any(w => w.Player == player) ? "disconnected" : "";
 	}
 }

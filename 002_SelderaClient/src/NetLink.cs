@@ -68,7 +68,7 @@ public sealed class NetLink
         while (_peer.GetAvailablePacketCount() > 0)
         {
             var from = _peer.GetPacketPeer();
-            Received?.Invoke((int)from, _peer.GetPacket());
+            Received?.Invoke(from, _peer.GetPacket());
         }
 
         var status = _peer.GetConnectionStatus();
