@@ -31,10 +31,10 @@ public partial class CampaignFeaturesSmoke : SceneTree
             {
                 // _age is reset only once the session and its scenario are found, so a session
                 // that never appears runs into the 15 s timeout.
-                var data = (_session = Root.GetNodeOrNull<GameSession>("Main/Session"))?.Scenario;
-                if (data != null)
+                var scenario = (_session = Root.GetNodeOrNull<GameSession>("Main/Session"))?.Scenario;
+                if (scenario != null)
                 {
-                    ScenarioDefinition definition = Campaigns.Load(data.Definition.Id);
+                    ScenarioDefinition definition = Campaigns.Load(scenario.Definition.Id);
                     // The meter starts at 35 with one rate entry of 1, so after about a second of
                     // play it must read above 35 for the phase 1 check.
                     definition.Meters.Add(new ScenarioMeter

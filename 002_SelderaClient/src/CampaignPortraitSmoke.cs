@@ -9,7 +9,7 @@ using Seldera.Sim.Scenarios;
 public partial class CampaignPortraitSmoke : SceneTree
 {
     /// <summary>
-    /// The order must match the four preview lines. _expression indexes both the expected file name
+    /// The order must match the four preview lines. _expressionIndex indexes both the expected file name
     /// and the line currently shown.
     /// </summary>
     private readonly string[] _expressions = ["neutral", "smiling", "frowning", "surprised"];
@@ -17,7 +17,7 @@ public partial class CampaignPortraitSmoke : SceneTree
     private double _age;
     private double _stageAge;
     private int _phase;
-    private int _expression;
+    private int _expressionIndex;
     private GameSession _session;
 
     public override void _Initialize()
@@ -120,13 +120,13 @@ public partial class CampaignPortraitSmoke : SceneTree
                 // The catch turns that into a failure.
                 var portrait = transmission.GetChildren(false).OfType<HBoxContainer>().Single()
                     .GetChildren(false).OfType<CommsPortrait>().Single();
-                Check(portrait.ResolvedPortraitPath?.EndsWith($"/{_speaker}/{_expressions[_expression]}.png") == true,
+                Check(portrait.ResolvedPortraitPath?.EndsWith($"/{_speaker}/{_expressions[_expressionIndex]}.png") == true,
                     "Wrong actor or expression loaded.");
                 Check(Math.Abs(portrait.Size.X - portrait.Size.Y) < 1, "Portrait frame must stay square.");
                 ((Texture2D)Root.GetTexture()).GetImage()
-                    .SavePng($"res://screenshots/portraits/{_speaker}-{_expressions[_expression]}.png");
-                _expression++;
-                if (_expression == _expressions.Length)
+                    .SavePng($"res://screenshots/portraits/{_speaker}-{_expressions[_expressionIndex]}.png");
+                _expressionIndex++;
+                if (_expressionIndex == _expressions.Length)
                 {
                     GD.Print("Campaign portrait smoke passed: four expressions, neutral fallback, placeholder fallback and safe paths.");
                     Quit();
@@ -135,7 +135,7 @@ public partial class CampaignPortraitSmoke : SceneTree
                 else
                 {
                     // Two Advance calls per step are expected to bring up the next line, matching
-                    // the incremented _expression.
+                    // the incremented _expressionIndex.
                     _session.Comms.Advance(); _session.Comms.Advance();
                     _stageAge = 0;
                 }

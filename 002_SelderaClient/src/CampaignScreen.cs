@@ -166,7 +166,7 @@ public partial class CampaignScreen : Control
 				{
 					Text = profile.Exists ? profile.Name : "",
 					PlaceholderText = "Operator",
-					MaxLength = 20,
+					MaxLength = Campaigns.NameLength,
 					SizeFlagsHorizontal = SizeFlags.ExpandFill,
 				};
 				// Veteran is offered only when creating a profile; renaming cannot change it.
@@ -203,21 +203,20 @@ public partial class CampaignScreen : Control
 					+ (profile.LastPlayed.Length > 0 ? " · last played " + profile.LastPlayed[..Math.Min(16, profile.LastPlayed.Length)] : ""),
 					11, Palette.TextDim));
 				row.AddChild(info);
-				var chosen = profile;
 				var use = Ui.Button(profile.Slot == inUse ? "In use" : "Use", () =>
 				{
-					Campaigns.SwitchProfile(chosen.Slot);
+					Campaigns.SwitchProfile(profile.Slot);
 					ProfilesChanged();
 				}, 13);
 				use.Disabled = profile.Slot == inUse;
 				row.AddChild(use);
-				row.AddChild(Ui.Button("Rename", () => { _editing = chosen.Slot; RebuildProfiles(); }, 13));
+				row.AddChild(Ui.Button("Rename", () => { _editing = profile.Slot; RebuildProfiles(); }, 13));
 				row.AddChild(Ui.Button("Delete", () =>
 				{
 					// The dialog is shared by all rows. Each Delete press overwrites _onConfirm,
 					// so confirming always deletes the profile whose Delete was pressed last.
-					_confirm.DialogText = $"Delete \"{chosen.Name}\"? Its campaign progress ({chosen.Completed} of {total} missions) is lost for good.";
-					_onConfirm = () => { Campaigns.DeleteProfile(chosen.Slot); ProfilesChanged(); };
+					_confirm.DialogText = $"Delete \"{profile.Name}\"? Its campaign progress ({profile.Completed} of {total} missions) is lost for good.";
+					_onConfirm = () => { Campaigns.DeleteProfile(profile.Slot); ProfilesChanged(); };
 					_confirm.PopupCentered();
 				}, 13));
 			}
@@ -296,11 +295,10 @@ public partial class CampaignScreen : Control
 				contracts.AddThemeConstantOverride("v_separation", 8);
 				foreach (var contract in section.Offers)
 				{
-					var selected = contract;
 					var button = Ui.Button($"{contract.Element} · {contract.Employer}", () =>
 					{
 						// Only the brief is rebuilt; the section list is untouched.
-						_selectedOffer = selected; Brief(done);
+						_selectedOffer = contract; Brief(done);
 					}, 13);
 					button.CustomMinimumSize = new Vector2(236, 42);
 					button.AddThemeColorOverride("font_color", Palette.ElementColor(contract.Element));

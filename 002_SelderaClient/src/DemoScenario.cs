@@ -74,8 +74,8 @@ public static class DemoScenario
         var free = w.Nodes.Where(n => !n.Removed && n.NodejackId == 0).OrderBy(n => V2.Distance(n.Rect.Center, core.Center));
         foreach (var n in free)
         {
-            var nj2 = PlaceNear(w, p, nj, n.Rect.Center, Facing.North, 0, 1);
-            if (nj2 is not null) break;
+            var placed = PlaceNear(w, p, nj, n.Rect.Center, Facing.North, 0, 1);
+            if (placed is not null) break;
         }
 
         // the arsenal: one of each chosen-element piece facing the enemy

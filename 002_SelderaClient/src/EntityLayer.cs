@@ -340,7 +340,7 @@ public partial class EntityLayer : Node3D
             AddChild(node);
             _projectiles[p.Id] = node;
             }
-            var p2 = Lerp(p.PrevPos, p.Pos, _session.Alpha);
+            var pos = Lerp(p.PrevPos, p.Pos, _session.Alpha);
             var y = ShotHeight;
             switch (p.Kind)
             {
@@ -367,7 +367,7 @@ public partial class EntityLayer : Node3D
                     y = 0.4f + 3.9f * (float)Math.Clamp(p.FuseLeft / 0.5, 0, 1);
                     break;
             }
-            node.Position = new Vector3((float)p2.X, y, (float)p2.Y);
+            node.Position = new Vector3((float)pos.X, y, (float)pos.Y);
             var dir = p.Dir;
             var flatDir = new Vector3((float)dir.X, 0, (float)dir.Y);
             if (p.Kind is ProjectileKind.Aerial or ProjectileKind.Bomb) flatDir = Vector3.Down;
@@ -413,7 +413,7 @@ public partial class EntityLayer : Node3D
         float height = 0.55f, radius = 0.14f;
         switch (id)
         {
-            case "pyrelance": height = 1.4f; radius = 0.42f; color = new Color("fff2c0"); break;
+            case "pyrelance": height = 1.4f; radius = 0.42f; color = PyreHot; break;
             case "gale_repeater": height = 1.5f; radius = 0.075f; break;
             case "surge_driver": height = 0.8f; radius = 0.2f; break;
             case "cinderfan": height = 0.35f; radius = 0.13f; color = new Color("ffb347"); break;
@@ -621,7 +621,7 @@ public partial class EntityLayer : Node3D
 
     private static StandardMaterial3D FxMat(Color c)
     {
-        var m = new StandardMaterial3D
+        return new StandardMaterial3D
         {
             ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded,
             Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
@@ -631,7 +631,6 @@ public partial class EntityLayer : Node3D
             EmissionEnergyMultiplier = 2.5f,
             NoDepthTest = false,
         };
-        return m;
     }
 
     public void SpawnFlash(Vector3 pos, Color color, float size, float life)
@@ -740,7 +739,7 @@ public partial class EntityLayer : Node3D
     }
 
     // Two crossed quads per segment (no end caps), widened by each line's weight.
-    private static ArrayMesh BoltMesh(List<(Vector3[] pts, float weight)> lines, float w)
+    private static ArrayMesh BoltMesh(List<(Vector3[] pts, float weight)> lines, float halfWidth)
     {
         var st = new SurfaceTool();
         st.Begin(Mesh.PrimitiveType.Triangles);
@@ -756,9 +755,9 @@ public partial class EntityLayer : Node3D
                 {
                     var side = seed - axis * seed.Dot(axis); // perpendicular to the segment
                     if (side.LengthSquared() < 1e-4f) continue;
-                    // Half-width is w × weight, so a 0.55-weight fork at w 0.06 is 0.066 wide in
-                    // total.
-                    side = side.Normalized() * w * weight;
+                    // The half-width is halfWidth × weight, so a 0.55-weight fork at 0.06 is 0.066 wide
+                    // in total.
+                    side = side.Normalized() * halfWidth * weight;
                     st.AddVertex(a - side); st.AddVertex(a + side); st.AddVertex(b + side);
                     st.AddVertex(a - side); st.AddVertex(b + side); st.AddVertex(b - side);
                 }
@@ -1189,8 +1188,8 @@ public partial class EntityLayer : Node3D
                 if (main) SpawnRing(pos with { Y = 0.12f }, FaultGlow, 1.8f, 0.3f, true);
                 for (int i = 0; i < (main ? 9 : 4); i++)
                 {
-                    var ang = new Vector3(Rand(-1, 1), 0, Rand(-1, 1));
-                    var vel = ang.Normalized() * Rand(1.5f, 3.5f) + Vector3.Up * Rand(2, 4.5f);
+                    var flatDir = new Vector3(Rand(-1, 1), 0, Rand(-1, 1));
+                    var vel = flatDir.Normalized() * Rand(1.5f, 3.5f) + Vector3.Up * Rand(2, 4.5f);
                     SpawnPuff(pos, vel, FaultRock, FaultDust, Rand(0.1f, 0.18f), 0.06f, Rand(0.45f, 0.65f), false, gravity: 14);
                 }
                 for (int i = 0; i < (main ? 6 : 3); i++)

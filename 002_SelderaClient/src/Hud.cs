@@ -515,11 +515,11 @@ public partial class Hud : Control
 			_coreAlert.Modulate = new Color(1, 1, 1, pulse * fade * (2f - fade));
 		}
 
-		double eage = now - _eliminatedAt;
-		_eliminated.Visible = eage >= 0 && eage < EliminatedHold + EliminatedFade;
+		double eliminatedAge = now - _eliminatedAt;
+		_eliminated.Visible = eliminatedAge >= 0 && eliminatedAge < EliminatedHold + EliminatedFade;
 		if (_eliminated.Visible)
 		{
-			float fade = eage <= EliminatedHold ? 1f : 1f - (float)((eage - EliminatedHold) / EliminatedFade);
+			float fade = eliminatedAge <= EliminatedHold ? 1f : 1f - (float)((eliminatedAge - EliminatedHold) / EliminatedFade);
 			_eliminated.Modulate = new Color(1, 1, 1, fade * (2f - fade));
 		}
 	}

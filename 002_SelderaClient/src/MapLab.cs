@@ -206,7 +206,7 @@ public partial class MapLab : Control
     private List<Param> Params()
     {
         var area = _players == 2 ? "2" : "4";
-        var p = new List<Param>
+        return new List<Param>
         {
             new("Playable area", "Width", $"sizes.{area}.width", 64, 256, 2, () => AreaSize.Width, v => AreaSize.Width = (int)v),
             new("Playable area", "Height", $"sizes.{area}.height", 64, 256, 2, () => AreaSize.Height, v => AreaSize.Height = (int)v),
@@ -260,7 +260,6 @@ public partial class MapLab : Control
             new("Crystal spawns", "Preview at minute", "", 0, 40, 0.5, () => _previewMinute, v => _previewMinute = v,
                 "Lab only: show crystals spawned by this time (nobody harvesting)"),
         };
-        return p;
     }
 
     private readonly List<Param> _rows = new();
@@ -283,21 +282,20 @@ public partial class MapLab : Control
             label.MouseFilter = MouseFilterEnum.Pass; // so the tip shows over the label text too
             label.TooltipText = p.Tip;
             row.AddChild(label);
-            var rowParam = p;
             var slider = new HSlider
             {
                 MinValue = p.Min, MaxValue = p.Max, Step = p.Step, Value = p.Get(),
                 SizeFlagsHorizontal = SizeFlags.ExpandFill, SizeFlagsVertical = SizeFlags.ShrinkCenter,
                 FocusMode = FocusModeEnum.None, TooltipText = p.Tip,
             };
-            rowParam.Slider = slider;
+            p.Slider = slider;
             var box = new SpinBox
             {
                 MinValue = p.Min, MaxValue = p.Max, Step = p.Step, Value = p.Get(),
                 AllowGreater = true, AllowLesser = true, CustomMinimumSize = new Vector2(90, 0),
                 SelectAllOnFocus = true,
             };
-            rowParam.Box = box;
+            p.Box = box;
             // Guards against the two controls re-entering Changed while they copy each other's
             // value.
             var syncing = false;
@@ -310,7 +308,7 @@ public partial class MapLab : Control
                 syncing = false;
                 // The slider clamps what it shows, but the SpinBox allows values past Min/Max, so
                 // Set can receive, and Save can write, values outside the slider range.
-                rowParam.Set(v);
+                p.Set(v);
                 // Each change pushes the deadline back, so dragging a slider regenerates once,
                 // about 0.12 s after the last change, not on every step.
                 _regenAt = Time.GetTicksMsec() / 1000.0 + 0.12; // debounce: regenerate shortly after the last change
@@ -322,7 +320,7 @@ public partial class MapLab : Control
             row.AddChild(slider);
             row.AddChild(box);
             _params.AddChild(row);
-            _rows.Add(rowParam);
+            _rows.Add(p);
             // Placed straight after "Crystals per player" because the amounts list must match that
             // count. It is not in _rows, so Save writes it separately.
             if (p.Key == "nodesPerPlayer")
@@ -519,16 +517,16 @@ public partial class MapLab : Control
         var cores = w.Players.Select(p => w.GetStructure(p.CoreId))
             .Where(c => c != null).Select(c => c.Center).ToList();
         // Index of the nearest Core.
-        int Half(V2 p) => Enumerable.Range(0, cores.Count).MinBy(i => V2.Distance(cores[i], p));
+        int NearestCore(V2 p) => Enumerable.Range(0, cores.Count).MinBy(i => V2.Distance(cores[i], p));
         // Percent of the total, e.g. land 3000 and 2000 gives "60% / 40%". Math.Max(1, ...) keeps
         // an all-zero count from dividing by zero.
         string Share(int[] v) => string.Join(" / ", v.Select(c => $"{100.0 * c / Math.Max(1, v.Sum()):0}%"));
         var land = new int[cores.Count];
         for (var y = 0; y < map.Height; y++)
             for (var x = 0; x < map.Width; x++)
-                if (map.IsLand(x, y)) land[Half(new V2(x + 0.5, y + 0.5))]++;
+                if (map.IsLand(x, y)) land[NearestCore(new V2(x + 0.5, y + 0.5))]++;
         var nodes = new int[cores.Count];
-        foreach (var n in w.Nodes.Take(initialNodes)) nodes[Half(n.Center)]++;
+        foreach (var n in w.Nodes.Take(initialNodes)) nodes[NearestCore(n.Center)]++;
         return $"land nearer each Core {Share(land)}  ·  starting crystals {string.Join(" / ", nodes)}";
     }
 

@@ -278,15 +278,15 @@ public partial class Minimap : Control {
             Rect2 r = MapRect(); MapGrid m = _session.World.Map;
             // Bounds are tested on the float value because the int cast rounds toward zero.
             // Without that test, clicks just left of or above the map would land on tile 0.
-            Vector2 mápos = (mb.Position - r.Position) / (r.Size.X / m.Width);
-            if (mápos.X >= 0 && mápos.Y >= 0 && mápos.X < m.Width && mápos.Y < m.Height) _session.SendMarker((int)mápos.X, (int)mápos.Y);
+            Vector2 tilePos = (mb.Position - r.Position) / (r.Size.X / m.Width);
+            if (tilePos.X >= 0 && tilePos.Y >= 0 && tilePos.X < m.Width && tilePos.Y < m.Height) _session.SendMarker((int)tilePos.X, (int)tilePos.Y);
             // The right-click is consumed even outside the map, so it never reaches controls
             // underneath.
             AcceptEvent(); return;
         }
         // Pressing jumps the camera and starts a drag, and releasing ends it. Motion only moves
         // the camera while the button is held.
-        if (e is InputEventMouseButton mb2 && mb2.ButtonIndex == MouseButton.Left) { _dragging = mb2.Pressed; if (mb2.Pressed) MoveCamera(mb2.Position); AcceptEvent(); }
+        if (e is InputEventMouseButton leftButton && leftButton.ButtonIndex == MouseButton.Left) { _dragging = leftButton.Pressed; if (leftButton.Pressed) MoveCamera(leftButton.Position); AcceptEvent(); }
         else if (e is InputEventMouseMotion mm && _dragging) { MoveCamera(mm.Position); AcceptEvent(); }
     }
 

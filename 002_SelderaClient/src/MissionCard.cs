@@ -210,8 +210,8 @@ public partial class MissionCard : PanelContainer
             actions.AddChild(Ui.Button($"Next: {Campaigns.Title(next)}", () => MissionRequested?.Invoke(next), 13));
         actions.AddChild(Ui.Button(mission.Complete ? "Play again" : "Retry",
             () => MissionRequested?.Invoke(definition.Id), 13));
-        if (mission.Complete && definition.Presentation.HandoffSection is { } notice)
-            actions.AddChild(Ui.Button("Contract board", () => CampaignSectionRequested?.Invoke(notice), 13));
+        if (mission.Complete && definition.Presentation.HandoffSection is { } section)
+            actions.AddChild(Ui.Button("Contract board", () => CampaignSectionRequested?.Invoke(section), 13));
         else
             actions.AddChild(Ui.Button("Campaign", () => CampaignRequested?.Invoke(), 13));
         _actions.AddChild(actions);

@@ -60,17 +60,17 @@ public static class ModelFactory
                 // centre.
                 buttress.Position = new Vector3(0, 1.4f, 0) + Quat(i) * new Vector3(0, 0, -footprint * 0.26f);
                 buttress.Rotation = new Vector3(0, i * Mathf.Pi / 2f, 0);
-                var ring = (Node3D)b.Box(root, Vector3.Zero, new Vector3(0.25f, 0.12f, footprint * 0.38f), b.Glow(1.5f));
-                ring.Position = new Vector3(0, 2.25f, 0) + Quat(i) * new Vector3(0, 0, -footprint * 0.26f);
-                ring.Rotation = buttress.Rotation;
+                var glowBar = b.Box(root, Vector3.Zero, new Vector3(0.25f, 0.12f, footprint * 0.38f), b.Glow(1.5f));
+                glowBar.Position = new Vector3(0, 2.25f, 0) + Quat(i) * new Vector3(0, 0, -footprint * 0.26f);
+                glowBar.Rotation = buttress.Rotation;
             }
             b.Sphere(root, new Vector3(0, 3.4f, 0), 1.05f, b.Glow(1.4f));
             var spin = b.Spin(root, new Vector3(0, 3.4f, 0), 1f);
-            ((Node3D)b.Mesh(spin, new TorusMesh { InnerRadius = 1.6f, OuterRadius = 1.8f, Rings = 32 }, Vector3.Zero, b.MetalLight)).RotationDegrees = new Vector3(70, 0, 0);
+            b.Mesh(spin, new TorusMesh { InnerRadius = 1.6f, OuterRadius = 1.8f, Rings = 32 }, Vector3.Zero, b.MetalLight).RotationDegrees = new Vector3(70, 0, 0);
             // Shares the centre of the first ring but has its own speed and tilt, so the two rings
             // never move in step.
             var spin2 = b.Spin(root, new Vector3(0, 3.4f, 0), -0.7f);
-            ((Node3D)b.Mesh(spin2, new TorusMesh { InnerRadius = 2.15f, OuterRadius = 2.35f, Rings = 32 }, Vector3.Zero, b.MetalMid)).RotationDegrees = new Vector3(0, 0, 60);
+            b.Mesh(spin2, new TorusMesh { InnerRadius = 2.15f, OuterRadius = 2.35f, Rings = 32 }, Vector3.Zero, b.MetalMid).RotationDegrees = new Vector3(0, 0, 60);
             b.Mesh(root, new CylinderMesh { TopRadius = 0.15f, BottomRadius = 0.25f, Height = 1f }, new Vector3(0, 4.7f, 0), b.MetalMid);
             b.Box(root, new Vector3(0, 5.3f, 0), new Vector3(1.2f, 0.2f, 1.2f), b.Team);
             b.Mesh(root, new CylinderMesh { TopRadius = footprint * 0.485f, BottomRadius = footprint * 0.485f, Height = 0.12f, RadialSegments = 8 }, new Vector3(0, 0.75f, 0), b.Team);
@@ -86,7 +86,7 @@ public static class ModelFactory
                 var spin = b.Spin(root, new Vector3(0, 2.35f, 0), 1f);
                 for (var i = 0; i < 3; i++)
                 {
-                    var arm = (Node3D)b.Box(spin, Vector3.Zero, new Vector3(0.12f, 0.6f, 0.35f), b.MetalLight);
+                    var arm = b.Box(spin, Vector3.Zero, new Vector3(0.12f, 0.6f, 0.35f), b.MetalLight);
                     // 4/3 quarter turns is 120°, so the three arms sit at 0°, 120° and 240°. That
                     // matches the i·2π/3 yaw.
                     arm.Position = Quat(i * 4f / 3) * new Vector3(0, 0, -0.75f);
@@ -97,7 +97,7 @@ public static class ModelFactory
             case InfraRole.Nodejack: // transport node (landing pad): 4 diagonal fins + pad + Team band + top launch light.
                 for (var i = 0; i < 4; i++)
                 {
-                    var fin = (Node3D)b.Box(root, Vector3.Zero, new Vector3(0.35f, 1.3f, 0.35f), b.MetalMid);
+                    var fin = b.Box(root, Vector3.Zero, new Vector3(0.35f, 1.3f, 0.35f), b.MetalMid);
                     // i%2 picks the X sign and i<2 the Z sign, giving one fin per corner. The 0.35
                     // rad tilts push each fin's top away from the centre.
                     fin.Position = new Vector3((i % 2 == 0 ? -1 : 1) * 0.8f, 0.6f, (i < 2 ? -1 : 1) * 0.8f);
@@ -112,7 +112,7 @@ public static class ModelFactory
                 Base(b, width, 0.4f);
                 for (var i = 0; i < 4; i++)
                 {
-                    var leg = (Node3D)b.Box(root, Vector3.Zero, new Vector3(0.45f, 1.6f, 0.45f), b.MetalMid);
+                    var leg = b.Box(root, Vector3.Zero, new Vector3(0.45f, 1.6f, 0.45f), b.MetalMid);
                     // The signs are the reverse of the transport fins, so these legs lean their
                     // tops in toward the mast.
                     leg.Position = new Vector3((i % 2 == 0 ? -1 : 1) * 1.3f, 1f, (i < 2 ? -1 : 1) * 1.3f);
@@ -207,7 +207,7 @@ public static class ModelFactory
                         // "Glass" takes priority over the neutral check, so glass glows at 0.45
                         // even in the neutral colour. Otherwise neutral glows at 0.9 and element
                         // colours at 2.2.
-                        var alpha = role.Contains("Glass");
+                        var glass = role.Contains("Glass");
                         var m = (StandardMaterial3D)src.Duplicate(false);
                         // Keeps the file's alpha, so transparent glow surfaces stay transparent
                         // after recolouring.
@@ -216,7 +216,7 @@ public static class ModelFactory
                         // This is exact colour equality, so only the palette's own neutral value
                         // gets the dimmer 0.9.
                         var neutral = glow == Palette.Neutral;
-                        m.EmissionEnergyMultiplier = alpha ? 0.45f : neutral ? 0.9f : 2.2f;
+                        m.EmissionEnergyMultiplier = glass ? 0.45f : neutral ? 0.9f : 2.2f;
                         mi.SetSurfaceOverrideMaterial(s, m);
                         // Only glow materials are listed on the model; the team copies are not.
                         model.GlowMaterials.Add(m);
@@ -260,7 +260,7 @@ public static class ModelFactory
                 break;
             case FlyerBehavior.Ashwing:
                 var wedge = new PrismMesh { Size = new Vector3(1.1f, 1.2f, 0.25f) };
-                ((Node3D)b.Mesh(b.Root, wedge, Vector3.Zero, b.MetalDark)).RotationDegrees = new Vector3(-90, 0, 0);
+                b.Mesh(b.Root, wedge, Vector3.Zero, b.MetalDark).RotationDegrees = new Vector3(-90, 0, 0);
                 b.Box(b.Root, new Vector3(0, 0.05f, 0.45f), new Vector3(0.5f, 0.1f, 0.12f), b.Glow(3f));
                 b.Box(b.Root, new Vector3(0, 0.15f, 0.1f), new Vector3(0.2f, 0.05f, 0.4f), b.Team);
                 break;
@@ -296,7 +296,7 @@ public static class ModelFactory
                 Position = new Vector3(Mathf.Cos(ang) * dist, h * 0.45f, Mathf.Sin(ang) * dist),
             };
             var t = lean + rng.Range(-6, 6);               // jittered outward lean, random yaw
-            shard.RotationDegrees = new Vector3(Mathf.Sin(ang) * t, (float)rng.Range(0, 360), -Mathf.Cos(ang) * t);
+            shard.RotationDegrees = new Vector3(Mathf.Sin(ang) * t, rng.Range(0, 360), -Mathf.Cos(ang) * t);
             shard.MaterialOverride = m;
             root.AddChild(shard);
             crystals.Add(shard);
@@ -485,7 +485,7 @@ public static class ModelFactory
             if (def.Id == "stormray_dock")
             {
                 var spin = b.Spin(root, new Vector3(0, 1.4f, -0.3f), 1.2f);
-                ((Node3D)b.Mesh(spin, new TorusMesh { InnerRadius = 0.85f, OuterRadius = 0.95f }, Vector3.Zero, b.Glow(1.6f))).RotationDegrees = new Vector3(90, 0, 0);
+                b.Mesh(spin, new TorusMesh { InnerRadius = 0.85f, OuterRadius = 0.95f }, Vector3.Zero, b.Glow(1.6f)).RotationDegrees = new Vector3(90, 0, 0);
             }
             return;
         }

@@ -36,7 +36,7 @@ public partial class ScenarioPanel : PanelContainer
         if (_shown != mission) { _shown = mission; _signature = ""; _hintLevel = 0; _hintStage = -1; }
         // Each new stage hides hints again, so the hint conversation can play once per stage.
         if (_hintStage != mission.StageIndex) { _hintStage = mission.StageIndex; _hintLevel = 0; }
-        bool ready = _hintLevel > 0;
+        bool hints = _hintLevel > 0;
         // Live progress (such as remaining enemies) must refresh even when no
         // scenario event advanced the revision counter.
         string live = string.Join(",", mission.Stage.Objectives.ConvertAll(c =>
@@ -47,7 +47,7 @@ public partial class ScenarioPanel : PanelContainer
         // left and one objective met gives "4:1:3,1".
         string signature = mission.Revision + ":" + _hintLevel + ":" + live;
         if (_signature == signature) return;
-        _signature = signature; Rebuild(mission, ready);
+        _signature = signature; Rebuild(mission, hints);
     }
 
     Label Text(string text, int size = 13, Color? color = null)

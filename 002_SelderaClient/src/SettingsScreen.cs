@@ -63,10 +63,10 @@ public partial class SettingsScreen : Control
             SizeFlagsVertical = SizeFlags.ShrinkCenter,
             FocusMode = Control.FocusModeEnum.None,
         };
-        _volume.ValueChanged += v =>
+        _volume.ValueChanged += value =>
         {
             // The slider runs 0–100 in steps of 5 and maps to 0..1, so 35 is stored as 0.35.
-            GameSettings.SfxVolume = (float)v / 100f;
+            GameSettings.SfxVolume = (float)value / 100f;
             ApplyAudio();
         };
         soundRow.AddChild(_volume);

@@ -246,7 +246,7 @@ public partial class SfxPlayer : Node
 		{
 			// This fallback assumes a 16:9 view centred on the rig focus.
 			float halfH = _rig.Distance * Mathf.Tan(Mathf.DegToRad(cam.Fov * .5f))
-				/ Mathf.Sin(Mathf.DegToRad(56));
+				/ Mathf.Sin(Mathf.DegToRad(CameraRig.PitchDegrees));
 			var rel = new Vector2(pos.X, pos.Z) - _rig.Focus;
 			ndc = new Vector2(rel.X / (halfH * 16f / 9f), rel.Y / halfH);
 		}
@@ -259,7 +259,7 @@ public partial class SfxPlayer : Node
 			: EdgeGain * Mathf.Max(0f, 1f - (r - 1f) / OffscreenFade);
 		// Zoomed out, cut the whole gain by ZoomedOutGain, ramped over the
 		// camera distance from 14 to 170.
-		float m = Mathf.Clamp((_rig.Distance - 14f) / (170f - 14f), 0f, 1f);
+		float m = Mathf.Clamp((_rig.Distance - CameraRig.MinDistance) / (CameraRig.MaxDistance - CameraRig.MinDistance), 0f, 1f);
 		return gain * Mathf.Lerp(1f, ZoomedOutGain, m);
 	}
 

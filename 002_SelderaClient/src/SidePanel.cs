@@ -500,8 +500,8 @@ public partial class SidePanel : PanelContainer
 
     Control SpecialSlot(UnitIcon.Glyph glyph, Color color, string title, string sub, Action onPress)
     {
-        var cost = Ui.Label(sub, 11, Palette.TextDim);
-        var btn = SlotButton(title, cost, out var icon);
+        var subLabel = Ui.Label(sub, 11, Palette.TextDim);
+        var btn = SlotButton(title, subLabel, out var icon);
         icon.SetGlyph(glyph, color);
         btn.Pressed += onPress;
         btn.AddThemeStyleboxOverride("normal", Ui.Box(new Color("181e24"), new Color("3a4550"), 4, 1, 6));
@@ -667,10 +667,9 @@ public partial class SidePanel : PanelContainer
         }
         else if (have < tcfg.MaxElements)
         {
-            int openAt = have;
             // The opening notice is hidden when the seat has already reached its own element
             // limit.
-            var reached = world.ScenarioPolicy?.SeatOf(me.Id)?.MaxElements is { } seatLimit && openAt >= seatLimit;
+            var reached = world.ScenarioPolicy?.SeatOf(me.Id)?.MaxElements is { } seatLimit && have >= seatLimit;
             if (!reached && TechRules.SecondElementOpens(world))
             {
                 _techBox.AddChild(Ui.Label("A second element opens for everyone at " + TechRules.OpeningClock(world) + " (free).", 12, Palette.TextDim, true));

@@ -136,8 +136,8 @@ public partial class StatsPanel : PanelContainer
 
         var w = _session.World;
         // Seconds are truncated, so 125.7 shows as "02:05".
-        int m = (int)w.Time;
-        _title.Text = $"Match stats  ·  {m / 60:00}:{m % 60:00}";
+        int seconds = (int)w.Time;
+        _title.Text = $"Match stats  ·  {seconds / 60:00}:{seconds % 60:00}";
         // Both counts are checked because rows are made only in Open, while the player list is
         // read every frame.
         for (int i = 0; i < _rows.Count && i < w.Players.Count; i++)

@@ -83,13 +83,13 @@ public partial class UnitIcon : Control
         var w = d.Weapon;
         if (w != null)
         {
-            var amber = new Color(tone, 0.75f);
+            var weaponTone = new Color(tone, 0.75f);
             // 0.46u stays just inside the 0.5u half-extent of the square.
             float reach = u * 0.46f;
             switch (w.Geometry)
             {
                 case Geometry.Omni:
-                    DrawArc(c, reach, 0, Mathf.Tau, 32, amber, u * 0.04f);
+                    DrawArc(c, reach, 0, Mathf.Tau, 32, weaponTone, u * 0.04f);
                     break;
                 case Geometry.Arc:
                 case Geometry.Fan:
@@ -115,7 +115,7 @@ public partial class UnitIcon : Control
                             // Fan angles are degrees from straight up. Because y points down,
                             // positive angles lean to the right.
                             float a = -Mathf.Pi / 2 + Mathf.DegToRad((float)fa);
-                            DrawLine(c, c + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * reach, amber, u * 0.035f);
+                            DrawLine(c, c + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * reach, weaponTone, u * 0.035f);
                         }
                     break;
                 case Geometry.Line:
@@ -124,14 +124,14 @@ public partial class UnitIcon : Control
                         // a stem with a diamond bob under a bar that has
                         // arrowheads at both ends
                         float bob = c.Y - u * 0.29f, top = c.Y - u * 0.39f, barb = u * 0.09f;
-                        DrawRect(new Rect2(c.X - u * 0.05f, bob, u * 0.1f, c.Y - bob), amber);
-                        DrawLine(new Vector2(c.X, bob), new Vector2(c.X, top), amber, u * 0.035f);
+                        DrawRect(new Rect2(c.X - u * 0.05f, bob, u * 0.1f, c.Y - bob), weaponTone);
+                        DrawLine(new Vector2(c.X, bob), new Vector2(c.X, top), weaponTone, u * 0.035f);
                         DrawColoredPolygon(new[] {
                             new Vector2(c.X, bob - u * 0.06f), new Vector2(c.X + u * 0.06f, bob),
                             new Vector2(c.X, bob + u * 0.06f), new Vector2(c.X - u * 0.06f, bob) }, tone);
                         // The bar stops barb short of each end. The arrowheads then put their tips
                         // at ±reach, and their bases face the centre.
-                        DrawRect(new Rect2(c.X - reach + barb, top - u * 0.04f, (reach - barb) * 2, u * 0.08f), amber);
+                        DrawRect(new Rect2(c.X - reach + barb, top - u * 0.04f, (reach - barb) * 2, u * 0.08f), weaponTone);
                         foreach (float dir in new[] { -1f, 1f })
                         {
                             float x = c.X + dir * reach;
@@ -149,25 +149,25 @@ public partial class UnitIcon : Control
                             // peaks at c.Y-0.335u and ring 1 at c.Y-0.47u, each spanning ±45°
                             // around up.
                             DrawArc(new Vector2(c.X, wy + rad), rad, -Mathf.Pi / 2 - hh,
-                                -Mathf.Pi / 2 + hh, 14, ring == 1 ? tone : amber, u * 0.06f);
+                                -Mathf.Pi / 2 + hh, 14, ring == 1 ? tone : weaponTone, u * 0.06f);
                         }
                     }
                     else if (w.Mode == WeaponMode.Direct)
                     {
                         // T-avatar: node icon over a stem landing on the tile edge
-                        DrawRect(new Rect2(c.X - u * 0.08f, c.Y - reach + u * 0.08f, u * 0.16f, reach + u * 0.26f), amber);
+                        DrawRect(new Rect2(c.X - u * 0.08f, c.Y - reach + u * 0.08f, u * 0.16f, reach + u * 0.26f), weaponTone);
                         DrawColoredPolygon(new[] { new Vector2(c.X, c.Y - u * 0.5f), new Vector2(c.X - u * 0.16f, c.Y - reach + u * 0.12f), new Vector2(c.X + u * 0.16f, c.Y - reach + u * 0.12f) }, tone);
                     }
                     else
                     {
                         // lance: a thin stem with a pointed tip
-                        DrawRect(new Rect2(c.X - u * 0.05f, c.Y - reach, u * 0.1f, reach), amber);
+                        DrawRect(new Rect2(c.X - u * 0.05f, c.Y - reach, u * 0.1f, reach), weaponTone);
                         DrawColoredPolygon(new[] { new Vector2(c.X, c.Y - reach - u * 0.04f), new Vector2(c.X - u * 0.1f, c.Y - reach + u * 0.1f), new Vector2(c.X + u * 0.1f, c.Y - reach + u * 0.1f) }, tone);
                     }
                     break;
                 case Geometry.Cross:
-                    DrawRect(new Rect2(c.X - u * 0.05f, c.Y - reach, u * 0.1f, reach * 2), amber);
-                    DrawRect(new Rect2(c.X - reach, c.Y - u * 0.05f, reach * 2, u * 0.1f), amber);
+                    DrawRect(new Rect2(c.X - u * 0.05f, c.Y - reach, u * 0.1f, reach * 2), weaponTone);
+                    DrawRect(new Rect2(c.X - reach, c.Y - u * 0.05f, reach * 2, u * 0.1f), weaponTone);
                     break;
             }
         }
@@ -205,10 +205,10 @@ public partial class UnitIcon : Control
         else
         {
             // skimmer flyers: rotor blades seen from above, drawn without the frame
-            bool top = d.Weapon is { Mode: WeaponMode.Launcher, Flyer: "skimmer" };
+            bool skimmer = d.Weapon is { Mode: WeaponMode.Launcher, Flyer: "skimmer" };
             // A skimmer replaces the carapace, so none of the tower perk marks or the armed pip
             // are drawn for it.
-            if (top)
+            if (skimmer)
             {
                 DrawCircle(c, u * 0.3f, new Color(Palette.MetalLight, 0.12f));
                 foreach (float dir in new[] { Mathf.Pi / 4, -Mathf.Pi / 4 })

@@ -45,7 +45,7 @@ public partial class WorldOverlay2D : Control
 
         if (!_session.BriefingOpen && _session.ObjectiveMarker is { } mk)
         {
-            Vector3 mp = new((float)mk.X, 1.5f, (float)mk.Y);
+            Vector3 mp = new(mk.X, 1.5f, mk.Y);
             // Points behind the camera still unproject to screen coordinates, so every projection
             // here is guarded by IsPositionBehind.
             if (!cam.IsPositionBehind(mp))
@@ -222,8 +222,8 @@ public partial class WorldOverlay2D : Control
             if (cmd is not PlaceCommand pl || !w.Data.Units.TryGetValue(pl.UnitId, out UnitDef d)) continue;
             int fp = d.Footprint;
             Vector3[] wp = {
-                new((float)pl.X, 0.05f, (float)pl.Y), new((float)(pl.X + fp), 0.05f, (float)pl.Y),
-                new((float)(pl.X + fp), 0.05f, (float)(pl.Y + fp)), new((float)pl.X, 0.05f, (float)(pl.Y + fp)) };
+                new(pl.X, 0.05f, pl.Y), new(pl.X + fp, 0.05f, pl.Y),
+                new(pl.X + fp, 0.05f, pl.Y + fp), new(pl.X, 0.05f, pl.Y + fp) };
             // The footprint spans fp cells from (X, Y) in both axes. It is skipped if any corner
             // is behind the camera.
             if (System.Linq.Enumerable.Any(wp, cam.IsPositionBehind)) continue;
