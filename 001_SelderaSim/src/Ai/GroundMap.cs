@@ -264,10 +264,10 @@ public sealed class GroundMap {
                 // wall has to touch the shooter or the edge the shots come off — the
                 // edge rule, which the damage model uses too, not `RectD.DistanceTo == 0`
                 // (that put the unit inside the wall, where nothing ever reports blocked).
-                if (wd.Mode != WeaponMode.Pierce) {
+                if (!flyers && wd.Mode != WeaponMode.Pierce) {
                     // Our building only blocks when the shot reaches it before the target (t < d).
-                    bool blocked = !flyers && ours.Any(s => WeaponGeometry.Test(p, facing, wd, range, min, s.Rect, out _) is { } t && t < d);
-                    if (!flyers) blocked |= (ShotModel.ShotDir(p, facing, wd, range, min, rect) is { } ray
+                    bool blocked = ours.Any(s => WeaponGeometry.Test(p, facing, wd, range, min, s.Rect, out _) is { } t && t < d);
+                    blocked |= (ShotModel.ShotDir(p, facing, wd, range, min, rect) is { } ray
                         && ShotModel.Blocked(_w, _enemyTeam, p, ray, wd, rect));
                     // A blocked volley keeps a quarter of its pellets and a split keeps its split
                     // fraction: an open share of 0.8 under a blocked volley scores 0.2.
